@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using MelriLix.Core.Abstractions;
 using MelriLix.Core.Models;
-using MelriLix.Core.Queries;
 
 namespace MelriLix.Core.Analytics
 {

@@ -95,7 +95,7 @@ namespace MelriLix.Core.Licensing
         /// Vérifie si la licence est valide (statut OK ou grace + non expirée)
         /// </summary>
         public bool IsValid =>
-            (Status == LicenseStatus.Active || Status == LicenseStatus.GracePeriod)
+            (Status == LicenseStatus.Valid || Status == LicenseStatus.GracePeriod)
             && ExpirationDate > DateTime.UtcNow;
 
         /// <summary>

@@ -7,7 +7,7 @@ namespace MelriLix.Core.Models
     /// <summary>
     /// Résultat d'une vérification individuelle.
     /// </summary>
-    public class IfcCheckResult
+    public class CheckResult
     {
         public string CheckId { get; set; }
         public string CheckName { get; set; }
@@ -18,37 +18,39 @@ namespace MelriLix.Core.Models
         /// </summary>
         public string Status { get; set; } // "OK" ou "KO"
         public string Message { get; set; }
-        public List<IfcCheckDetail> Details { get; set; } = new List<IfcCheckDetail>();
+        public List<CheckDetail> Details { get; set; } = new List<CheckDetail>();
 
-        public static IfcCheckResult Ok(string checkId, string checkName, string message)
-            => new IfcCheckResult { CheckId = checkId, CheckName = checkName, IsValid = true, Status = "OK", Message = message };
+        public static CheckResult Ok(string checkId, string checkName, string message)
+            => new CheckResult { CheckId = checkId, CheckName = checkName, IsValid = true, Status = "OK", Message = message };
 
         /// <summary>
         /// A null details list is replaced by an empty one, so Details is never null on results
         /// built by this factory.
         /// </summary>
-        public static IfcCheckResult Ko(string checkId, string checkName, string message, List<IfcCheckDetail> details = null)
-            => new IfcCheckResult { CheckId = checkId, CheckName = checkName, IsValid = false, Status = "KO", Message = message, Details = details ?? new List<IfcCheckDetail>() };
+        public static CheckResult Ko(string checkId, string checkName, string message, List<CheckDetail> details = null)
+            => new CheckResult { CheckId = checkId, CheckName = checkName, IsValid = false, Status = "KO", Message = message, Details = details ?? new List<CheckDetail>() };
     }
 
     /// <summary>
     /// Détail d'un élément non conforme.
     /// </summary>
-    public class IfcCheckDetail
+    public class CheckDetail
     {
         public string ElementId { get; set; }
         public string ElementName { get; set; }
-        public string IfcType { get; set; }
+        public string Type { get; set; }
         public string Issue { get; set; }
+        public string Level { get; set; }
+        public string View { get; set; }
     }
 
     /// <summary>
     /// Rapport complet de validation IFC.
     /// </summary>
-    public class IfcValidationReport
+    public class ValidationReport
     {
         public string FilePath { get; set; }
-        public List<IfcCheckResult> Checks { get; set; } = new List<IfcCheckResult>();
+        public List<CheckResult> Checks { get; set; } = new List<CheckResult>();
 
         /// <summary>
         /// Each of these is recomputed from Checks on every access, and all of them throw if Checks

@@ -7,7 +7,8 @@ namespace MelriLix.Core.Models
     {
         ByLevel,
         ByCategory,
-        ByCategoryThenLevel
+        ByCategoryThenLevel,
+        ByPhase
     }
 
     /// <summary>Options globales pour la génération d'un rapport de phasage.</summary>

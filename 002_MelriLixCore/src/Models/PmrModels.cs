@@ -22,8 +22,8 @@ namespace MelriLix.Core.Models
 
     public enum PmrCheckType
     {
-        DoorWidth,           // Largeur passage de porte ≥ 0,90m
-        RotationCircle,      // Surface disponible pour cercle ≥ 1,50m
+        DoorPassageWidth,    // Largeur passage de porte ≥ 0,90m
+        SanitaryRotationArea, // Surface disponible pour cercle ≥ 1,50m
         RampSlope,           // Pente rampe ≤ 5%
         ElevatorAccess,      // Accès ascenseur présent
         StaircaseWidth       // Largeur de cheminement

@@ -412,6 +412,31 @@ namespace MelriLix.Core.Services
         }
 
         /// <summary>
+        /// Génère le rapport dans le dossier temporaire avec l'exportateur du format demandé
+        /// et renvoie le chemin du fichier écrit.
+        /// </summary>
+        public async Task<string> GenerateReportAsync(ExportData data, ReportFormat format)
+        {
+            var extension = format switch
+            {
+                ReportFormat.Excel => ".xlsx",
+                ReportFormat.Pdf => ".pdf",
+                ReportFormat.Csv => ".csv",
+                _ => throw new NotSupportedException($"Format de rapport non supporté : {format}")
+            };
+            var filePath = Path.Combine(Path.GetTempPath(), $"MelriLix_Rapport_{DateTime.Now:yyyyMMdd_HHmmss}{extension}");
+
+            if (format == ReportFormat.Excel)
+                await ExportToExcelAsync(filePath, data);
+            else if (format == ReportFormat.Pdf)
+                await Task.Run(() => ExportToPdf(filePath, data.Quantities, data.QcResults, data.Elements, data.ProjectInfo, null));
+            else
+                await Task.Run(() => ExportToCsv(filePath, data.Quantities, data.QcResults, null));
+
+            return filePath;
+        }
+
+        /// <summary>
         /// All workbook building and saving runs on a thread-pool thread, so a UI caller is not
         /// blocked. Exceptions are logged and then surface through the returned Task.
         /// </summary>
@@ -627,7 +652,7 @@ namespace MelriLix.Core.Services
 
                 if (!result.IsValid)
                 {
-                    var rowColor = result.Severity == Rules.Severity.Blocking
+                    var rowColor = result.Severity == SeverityLevel.Blocking
                         ? XLColor.LightCoral
                         : XLColor.LightYellow;
                     sheet.Range(row, 1, row, 6).Style.Fill.BackgroundColor = rowColor;

@@ -149,7 +149,7 @@ namespace MelriLix.Core.Services
                 {
                     Baseline = baseElement,
                     Current = cur,
-                    Type = identical ? MatchType.ExactIdMatch : MatchType.IdMatchModified,
+                    Type = identical ? MatchType.Exact : MatchType.Modified,
                     SimilarityScore = identical ? 1.0 : CalculateSimilarity(baseElement, cur, options)
                 });
                 matchedBaselineIds.Add(cur.Id);
@@ -693,7 +693,7 @@ namespace MelriLix.Core.Services
                 SimilarityScore = match.SimilarityScore
             };
 
-            if (match.Type == MatchType.ExactIdMatch)
+            if (match.Type == MatchType.Exact)
             {
                 delta.Change = ChangeType.Unchanged;
                 return delta;
@@ -1018,7 +1018,7 @@ namespace MelriLix.Core.Services
             // Ajouter les inchangés comptés depuis les matches
             foreach (var match in matches)
             {
-                if (match.Type == MatchType.ExactIdMatch)
+                if (match.Type == MatchType.Exact)
                 {
                     string disc = GetDiscipline(match.Current ?? match.Baseline);
                     if (!disciplineMap.TryGetValue(disc, out var summary))
@@ -1067,7 +1067,7 @@ namespace MelriLix.Core.Services
                 }
             }
 
-            foreach (var match in matches.Where(m => m.Type == MatchType.ExactIdMatch))
+            foreach (var match in matches.Where(m => m.Type == MatchType.Exact))
             {
                 string cat = (match.Current ?? match.Baseline).Category ?? "Unknown";
                 if (!map.TryGetValue(cat, out var summary))
@@ -1111,7 +1111,7 @@ namespace MelriLix.Core.Services
                 }
             }
 
-            foreach (var match in matches.Where(m => m.Type == MatchType.ExactIdMatch))
+            foreach (var match in matches.Where(m => m.Type == MatchType.Exact))
             {
                 string lvl = (match.Current ?? match.Baseline).Level ?? "Non défini";
                 if (!map.TryGetValue(lvl, out var summary))

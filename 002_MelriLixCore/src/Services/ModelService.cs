@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.IO;
 using MelriLix.Core.Abstractions;
 using MelriLix.Core.Models;
-using MelriLix.Core.Domain;
 using MelriLix.Core.Configuration;
 using MelriLix.Core.Licensing;
 

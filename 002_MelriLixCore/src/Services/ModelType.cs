@@ -1,9 +1,6 @@
 using System.Security.Cryptography;
 using MelriLix.Core.Licensing;
 using MelriLix.Core.Models;
-using MelriLix.Core.Qc.Engines;
-using MelriLix.Core.Qc.Models;
-using MelriLix.Core.Qto;
 using MelriLix.Core.Telemetry;
 
 namespace MelriLix.Core.Services

@@ -180,7 +180,7 @@ namespace MelriLix.Core.Services
             ComputeRunResult runResult = _computeGateway.RunAsync(
                 ComputeOperation,
                 payloadJson,
-                progressCallback: null,
+                featureToken: null,
                 cancellationToken: default
             ).ConfigureAwait(false).GetAwaiter().GetResult();
 

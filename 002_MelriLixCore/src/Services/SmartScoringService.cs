@@ -534,9 +534,9 @@ namespace MelriLix.Core.Services
 
                     // Déterminer le type de pattern depuis le résultat de règle
                     string patternType = "OutOfRange";
-                    // A rule's Error severity maps to "Geometry", weight 1.0. Every other severity
+                    // A rule's Blocking severity maps to "Geometry", weight 1.0. Every other severity
                     // maps to "OutOfRange", weight 0.9.
-                    if (result.Severity == RuleSeverity.Error)
+                    if (result.Severity == SeverityLevel.Blocking)
                     {
                         patternType = "Geometry";
                     }
