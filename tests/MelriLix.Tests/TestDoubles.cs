@@ -26,7 +26,9 @@ public sealed class TestLicenseManager : ILicenseManager
     public Task<LicenseInfo> ValidateLicenseAsync(string licenseKey) => Task.FromResult(CurrentLicense);
     public Task<bool> ActivateLicenseAsync(string licenseKey, string email, string name) => Task.FromResult(false);
     public Task<bool> CheckForUpdatesAsync() => Task.FromResult(false);
-    public bool CheckFeatureAccess(string featureName) => CurrentLicense.IsValid && !DeniedFeatures.Contains(featureName);
+    /// <summary>Trial and Personal are refused the advanced features, as LicenseManager decides.</summary>
+    public bool CheckFeatureAccess(string featureName) => CurrentLicense.IsValid && !DeniedFeatures.Contains(featureName)
+        && !(CurrentLicense.Type is LicenseType.Trial or LicenseType.Personal && AdvancedFeatures.IsAdvanced(featureName));
     public bool CanProcessProject(int elementCount) => CurrentLicense.IsValid;
     public void ResetToTrial() { }
     public bool HasTrialBeenUsed() => true;

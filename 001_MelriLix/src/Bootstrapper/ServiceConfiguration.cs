@@ -15,6 +15,7 @@ using MelriLix.Core.Caching;
 using MelriLix.Core.Logging;
 using MelriLix.Core.Rules;
 using MelriLix.Core.Services;
+using MelriLix.Core.Services.Security;
 using MelriLix.Core.Spatial;
 using MelriLix.Core.Updates;
 
@@ -178,14 +179,14 @@ namespace MelriLix.Bootstrapper
             // caller cancels it. It is built inside the factory and owned only by the gateway,
             // separate from the shared HttpClient below.
             services.AddSingleton<IComputeGateway>(sp => new ComputeGateway(
-                client: new HttpClient(CertificatePinning.CreatePinnedHandler())
+                httpClient: new HttpClient(CertificatePinning.CreatePinnedHandler())
                 {
                     Timeout = System.Threading.Timeout.InfiniteTimeSpan,
                     BaseAddress = new Uri("https://compute.example/v1/")
                 },
-                license: sp.GetRequiredService<MelriLix.Core.Licensing.ILicenseManager>(),
-                verifier: sp.GetRequiredService<MelriLix.Core.Abstractions.ILicenseSignatureVerifier>(),
-                keyProvider: sp.GetRequiredService<MelriLix.Core.Abstractions.IEmbeddedPublicKeyProvider>(),
+                licenseManager: sp.GetRequiredService<MelriLix.Core.Licensing.ILicenseManager>(),
+                signatureVerifier: sp.GetRequiredService<MelriLix.Core.Abstractions.ILicenseSignatureVerifier>(),
+                publicKeyProvider: sp.GetRequiredService<MelriLix.Core.Abstractions.IEmbeddedPublicKeyProvider>(),
                 logger: sp.GetRequiredService<MelriLix.Core.Abstractions.ILogger>()));
 
             // ========== LAYER 6: Spatial Indexer ==========
