@@ -12,6 +12,7 @@ public static class IfcServiceRegistration
     services.AddSingleton<IBimExtractor, IfcExtractor>();
     services.AddSingleton<IExtractorFactory, IfcExtractorFactory>();
     services.AddSingleton<IIfcValidator, IfcValidator>();
+    services.AddSingleton<IThermalDataExtractor, MelriLix.Ifc.Thermal.IfcThermalExtractor>();
 
     return services;
   }

@@ -590,7 +590,7 @@ namespace MelriLix.Core.Services
         /// <summary>
         /// Résout le domaine d'un check à partir de son ID.
         /// </summary>
-        private static string ResolveDomain(string checkId)
+        internal static string ResolveDomain(string checkId)
         {
             foreach (var kvp in DomainCheckMapping)
             {
