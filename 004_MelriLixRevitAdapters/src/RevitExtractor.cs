@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Wall = Autodesk.Revit.DB.Wall;
+using Floor = Autodesk.Revit.DB.Floor;
 
 namespace MelriLix.Revit.Adapters;
 
