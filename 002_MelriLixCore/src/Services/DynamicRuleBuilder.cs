@@ -92,7 +92,7 @@ namespace MelriLix.Core.Services
                 var property = typeof(RuleDefinition).GetProperty(param.Key);
                 if (property != null && property.CanWrite)
                 {
-                    property.SetValue(rule, Convert.ChangeType(param.Value, property.PropertyType));
+                    property.SetValue(rule, Convert.ChangeType(param.Value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
                 }
             }
         }

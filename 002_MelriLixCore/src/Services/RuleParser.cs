@@ -25,7 +25,7 @@ namespace MelriLix.Core.Services
             Expression expression = Expression.Constant(true);
 
             // Vérification des paramètres requis
-            foreach (var requiredParam in rule.RequiredParameters)
+            foreach (var requiredParam in rule.RequiredParameters ?? new List<string>())
             {
                 // Only dictionary keys are checked here. Typed properties are not consulted,
                 // unlike CheckRule.

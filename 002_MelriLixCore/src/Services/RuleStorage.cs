@@ -201,7 +201,8 @@ namespace MelriLix.Core.Services
         {
             string json = JsonConvert.SerializeObject(
                 rules,
-                Formatting.Indented
+                Formatting.Indented,
+                new Newtonsoft.Json.Converters.StringEnumConverter()
             );
 
             File.WriteAllText(_filePath, json);

@@ -198,7 +198,7 @@ public class CarbonViewModel : ObservableObject
                 // The building type is parsed case-insensitively; an unknown or empty value falls
                 // back to Residential.
                 if (!Enum.TryParse<Re2020BuildingType>(carbonSettings.BuildingType, true, out var buildingType))
-                    buildingType = Re2020BuildingType.Residential;
+                    buildingType = Re2020BuildingType.LogementCollectif;
 
                 return new CarbonEstimationOptions
                 {

@@ -6,7 +6,6 @@ using MelriLix.Core.Localization;
 using MelriLix.Core.Abstractions;
 using MelriLix.Core.Licensing;
 using MelriLix.Core.Models;
-using MelriLix.Core.IO;
 using MelriLix.Core.Services;
 
 namespace MelriLix.UI.ViewModels;

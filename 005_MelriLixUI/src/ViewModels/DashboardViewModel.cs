@@ -652,13 +652,13 @@ namespace MelriLix.UI.ViewModels
             double weight = 0;
             foreach (var error in errors)
             {
-                // Critical weighs 5, Error 2 and Warning 0.5. Any other severity is weighted like
-                // Error.
+                // Blocking weighs 5, Warning 2 and Info 0.5, as in QualityScoreService. Any other
+                // severity is weighted like Warning.
                 double severityWeight = error.Severity switch
                 {
-                    SeverityLevel.Critical => 5.0,
-                    SeverityLevel.Error => 2.0,
-                    SeverityLevel.Warning => 0.5,
+                    SeverityLevel.Blocking => 5.0,
+                    SeverityLevel.Warning => 2.0,
+                    SeverityLevel.Info => 0.5,
                     _ => 2.0
                 };
                 int count = (error.FailedElementIds != null && error.FailedElementIds.Count > 0)
@@ -666,8 +666,8 @@ namespace MelriLix.UI.ViewModels
                 weight += severityWeight * count;
             }
 
-            // Score example: 100 elements, two Critical results on one element each (weight 10)
-            // and one Warning result with 4 ids (weight 2) give a total weight of 12 and a score
+            // Score example: 100 elements, two Blocking results on one element each (weight 10)
+            // and one Info result with 4 ids (weight 2) give a total weight of 12 and a score
             // of 88.0, labelled "Bon". The score is clamped at 0 when the weight exceeds the
             // element count.
             double score = Math.Max(0, Math.Round(100 - (weight / totalElements * 100), 1));

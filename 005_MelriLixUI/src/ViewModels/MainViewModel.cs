@@ -169,7 +169,7 @@ namespace MelriLix.UI.ViewModels
 
         /// <summary>
         /// Sous-ViewModels des modules spécialisés (carbone, PMR, corrections, analytics, comparaison,
-        /// dashboard, clashes, sécurité incendie, phasage).
+        /// dashboard, clashes, sécurité incendie, phasage, thermique).
         /// </summary>
         public CarbonViewModel CarbonVm { get; }
         public PmrViewModel PmrVm { get; }
@@ -180,6 +180,7 @@ namespace MelriLix.UI.ViewModels
         public ClashViewModel ClashVm { get; }
         public FireSafetyViewModel FireSafetyVm { get; }
         public PhasingViewModel PhasingVm { get; }
+        public ThermalAnalysisViewModel ThermalVm { get; }
 
         /// <summary>Déclenché quand une analyse se termine (succès, erreur ou annulation).</summary>
         public event EventHandler? AnalysisCompleted;
@@ -458,9 +459,18 @@ namespace MelriLix.UI.ViewModels
                 licenseManager,
                 logger,
                 scheduleImportService: App.Services.GetService<IScheduleImportService>(),
-                taskElementLinkingService: App.Services.GetService<ITaskElementLinkingService>(),
-                temporalConflictDetector: App.Services.GetService<ITemporalConflictDetector>(),
+                linkingService: App.Services.GetService<ITaskElementLinkingService>(),
+                conflictDetector: App.Services.GetService<ITemporalConflictDetector>(),
                 scheduleExportService: App.Services.GetService<ScheduleExportService>());
+
+            // Pré-analyse thermique (extracteur IFC enregistré par AddIfc)
+            ThermalVm = new ThermalAnalysisViewModel(
+                App.Services.GetRequiredService<IThermalDataExtractor>(),
+                App.Services.GetRequiredService<ThermalComplianceService>(),
+                App.Services.GetRequiredService<ThermalBridgeDetector>(),
+                App.Services.GetRequiredService<ThermalReportGenerator>(),
+                licenseManager,
+                logger);
 
             // Initialiser l'état de l'analyse PMR depuis la configuration
             try
@@ -624,9 +634,10 @@ namespace MelriLix.UI.ViewModels
                 // detection.
                 await ClashVm.RunDetectionAsync(_bimElements!, cancellationToken);
 
-                // 14. Peupler automatiquement les modules Sécurité Incendie et Phasage
+                // 14. Peupler automatiquement les modules Sécurité Incendie, Phasage et Thermique
                 FireSafetyVm.SetElements(_bimElements!);
                 PhasingVm.SetElements(_bimElements!);
+                ThermalVm.SetElements(_bimElements!);
 
                 // The snapshot, the dashboard refresh and the quota record happen only when every
                 // earlier step succeeded. A cancelled or failed run is never saved or charged to
@@ -1696,14 +1707,15 @@ namespace MelriLix.UI.ViewModels
 
                 if (saveDialog.ShowDialog() == true)
                 {
-                    // The extension chosen in the dialog selects the format: .txt gives Tcd, .xml
-                    // gives Xml, .csv gives Csv, and anything else gives Json.
+                    // The extension chosen in the dialog selects the format: .txt gives Attic+ (TXT),
+                    // .xml gives DeviSOC (XML), .csv gives BatChiffrage (CSV), and anything else
+                    // gives the generic Excel workbook.
                     var format = Path.GetExtension(saveDialog.FileName).ToLower() switch
                     {
-                        ".txt" => ChiffrageFormat.Tcd,
-                        ".xml" => ChiffrageFormat.Xml,
-                        ".csv" => ChiffrageFormat.Csv,
-                        _ => ChiffrageFormat.Json
+                        ".txt" => ChiffrageFormat.AtticPlus,
+                        ".xml" => ChiffrageFormat.DeviSOC,
+                        ".csv" => ChiffrageFormat.BatChiffrage,
+                        _ => ChiffrageFormat.GenericExcel
                     };
 
                     var result = _chiffrageService.Export(BordereauReport, saveDialog.FileName, format);
@@ -1976,7 +1988,9 @@ namespace MelriLix.UI.ViewModels
                     baselineElements,
                     _bimElements,
                     Path.GetFileName(openFileDialog.FileName),
-                    Path.GetFileName(CurrentModelPath ?? "Modèle courant"));
+                    Path.GetFileName(CurrentModelPath ?? "Modèle courant"),
+                    null,
+                    null);
 
                 // The badge is the sum of added, deleted and modified elements.
                 ComparisonChangesCount = ComparisonVm.AddedCount + ComparisonVm.DeletedCount + ComparisonVm.ModifiedCount;

@@ -97,7 +97,7 @@ namespace MelriLix.UI.ViewModels
 
             // Setting these through the properties raises change notifications, so bindings pick
             // up the defaults as soon as they attach.
-            SelectedStrategy = PhasingStrategy.Combined;
+            SelectedStrategy = PhasingStrategy.ByCategoryThenLevel;
             StatusMessage = LocalizationService.Get("Phasing_Ready");
         }
 
@@ -318,7 +318,7 @@ namespace MelriLix.UI.ViewModels
         // --- Methodes ---
 
         /// <summary>Strategies disponibles.</summary>
-        public IEnumerable<PhasingStrategy> AvailableStrategies => new[] { PhasingStrategy.ByLevel, PhasingStrategy.ByCategory, PhasingStrategy.Combined };
+        public IEnumerable<PhasingStrategy> AvailableStrategies => new[] { PhasingStrategy.ByLevel, PhasingStrategy.ByCategory, PhasingStrategy.ByCategoryThenLevel };
 
         /// <summary>
         /// The command stays disabled until SetElements supplies a non-empty list. ExecuteGenerate

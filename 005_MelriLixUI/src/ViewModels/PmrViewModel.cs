@@ -151,13 +151,13 @@ public class PmrViewModel : ObservableObject
                 // the report keeps its previous label, which is "—" before any run.
                 switch (check.CheckType)
                 {
-                    case PmrCheckType.Door:
+                    case PmrCheckType.DoorPassageWidth:
                         PmrDoorComplianceLabel = label;
                         break;
-                    case PmrCheckType.Sanitary:
+                    case PmrCheckType.SanitaryRotationArea:
                         PmrSanitaryComplianceLabel = label;
                         break;
-                    case PmrCheckType.Ramp:
+                    case PmrCheckType.RampSlope:
                         PmrRampComplianceLabel = label;
                         break;
                 }

@@ -14,6 +14,7 @@ using MelriLix.Core.Localization;
 using MelriLix.Core.Models;
 using CoreModels = MelriLix.Core.Models;
 using SysControls = System.Windows.Controls;
+using Window = System.Windows.Window;
 using MelriLix.Core;
 
 namespace MelriLix.UI.Views

@@ -51,12 +51,12 @@ public partial class DynamicRuleEditor : Window
             var ruleDef = new RuleDefinition
             {
                 Id = txtRuleId.Text,
-                Type = cbRuleType.SelectedIndex == 0 ? RuleType.IfcLog : RuleType.OmniClass,
+                Type = RuleType.QC,
                 Category = selectedCategory,
                 Parameter = txtParameter.Text,
                 Severity = cbSeverity.SelectedIndex == 0 ? SeverityLevel.Info : 
                            cbSeverity.SelectedIndex == 1 ? SeverityLevel.Warning : 
-                           cbSeverity.SelectedIndex == 2 ? SeverityLevel.Critical : SeverityLevel.Warning,
+                           cbSeverity.SelectedIndex == 2 ? SeverityLevel.Blocking : SeverityLevel.Warning,
                 ErrorMessage = txtErrorMessage.Text
             };
 

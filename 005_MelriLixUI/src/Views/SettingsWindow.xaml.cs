@@ -797,7 +797,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Walls_TotalArea",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Walls",
                     Parameter = "Area",
                     Unit = "m²",
@@ -807,7 +807,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Walls_Count",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Walls",
                     Parameter = "",
                     Unit = "unité",
@@ -817,7 +817,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Doors_Count",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Doors",
                     Parameter = "",
                     Unit = "unité",
@@ -827,7 +827,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Windows_Count",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Windows",
                     Parameter = "",
                     Unit = "unité",
@@ -837,7 +837,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Slabs_TotalArea",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Slabs",
                     Parameter = "Area",
                     Unit = "m²",
@@ -847,7 +847,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Columns_Count",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Columns",
                     Parameter = "",
                     Unit = "unité",
@@ -857,7 +857,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Beams_Count",
-                    Type = RuleType.Quantity,
+                    Type = RuleType.Quantitative,
                     Category = "Beams",
                     Parameter = "",
                     Unit = "unité",
@@ -867,7 +867,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Walls_MissingName",
-                    Type = RuleType.Consistency,
+                    Type = RuleType.QC,
                     Category = "Walls",
                     Parameter = "",
                     RequiredParameters = new List<string> { "Name" },
@@ -877,7 +877,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Walls_AreaZero",
-                    Type = RuleType.Consistency,
+                    Type = RuleType.QC,
                     Category = "Walls",
                     Parameter = "Area",
                     Unit = "m²",
@@ -888,7 +888,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Doors_MissingName",
-                    Type = RuleType.Consistency,
+                    Type = RuleType.QC,
                     Category = "Doors",
                     Parameter = "",
                     RequiredParameters = new List<string> { "Name" },
@@ -898,7 +898,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Windows_MissingName",
-                    Type = RuleType.Consistency,
+                    Type = RuleType.QC,
                     Category = "Windows",
                     Parameter = "",
                     RequiredParameters = new List<string> { "Name" },
@@ -908,7 +908,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Slabs_MissingName",
-                    Type = RuleType.Consistency,
+                    Type = RuleType.QC,
                     Category = "Slabs",
                     Parameter = "",
                     RequiredParameters = new List<string> { "Name" },
@@ -918,7 +918,7 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Slabs_AreaZero",
-                    Type = RuleType.Consistency,
+                    Type = RuleType.QC,
                     Category = "Slabs",
                     Parameter = "Area",
                     Unit = "m²",
@@ -929,26 +929,26 @@ namespace MelriLix.UI.Views
                 new RuleDefinition
                 {
                     Id = "Walls_AreaAberrant",
-                    Type = RuleType.Geometry,
+                    Type = RuleType.QC,
                     Category = "Walls",
                     Parameter = "Area",
                     Unit = "m²",
                     MinValue = 0.1,
                     MaxValue = 500,
                     ErrorMessage = "Surface de mur aberrante",
-                    Severity = SeverityLevel.Error
+                    Severity = SeverityLevel.Blocking
                 },
                 new RuleDefinition
                 {
                     Id = "Doors_WidthRange",
-                    Type = RuleType.Geometry,
+                    Type = RuleType.QC,
                     Category = "Doors",
                     Parameter = "Width",
                     Unit = "m",
                     MinValue = 0.6,
                     MaxValue = 3.0,
                     ErrorMessage = "Largeur de porte hors norme",
-                    Severity = SeverityLevel.Error
+                    Severity = SeverityLevel.Blocking
                 }
             };
         }

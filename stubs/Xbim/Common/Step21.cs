@@ -19,7 +19,6 @@ namespace Xbim.Common
     public interface IEntityCollection : IEnumerable<IPersistEntity>
     {
         IEnumerable<T> OfType<T>();
-        int Count { get; }
     }
 }
 

@@ -3,11 +3,11 @@
 // Table des positions : ordre des attributs EXPRESS, hérités d'abord ; identique en IFC2X3 et IFC4
 // pour tous les attributs lus ici, sauf IfcTask.TaskTime (IFC4 seulement).
 //   IfcRoot : GlobalId 0, OwnerHistory 1, Name 2, Description 3 ; IfcObject : ObjectType 4
-//   IfcProduct : ObjectPlacement 5, Representation 6 ; IfcElement : Tag 7
+//   IfcProduct : ObjectPlacement 5, Representation 6
 //   IfcDoor/IfcWindow : OverallHeight 8, OverallWidth 9 ; IfcSlab : PredefinedType 8
-//   IfcSpatialElement : LongName 7 ; IfcBuildingStorey : Elevation 9 ; IfcSite : RefLatitude 9, RefLongitude 10, RefElevation 11
-//   IfcProject : LongName 5, UnitsInContext 8 ; IfcTypeObject : HasPropertySets 5 ; IfcElementType : ElementType 8
-//   IfcRel* : objets liés 4 / 5 (IfcRelAssignsToProcess : RelatingProcess 6)
+//   IfcBuildingStorey : Elevation 9 ; IfcSite : RefLatitude 9, RefLongitude 10, RefElevation 11
+//   IfcProject : UnitsInContext 8 ; IfcTypeObject : HasPropertySets 5 ; IfcElementType : ElementType 8
+//   IfcRel* : objets liés 4 / 5 (IfcRelAssignsToProcess : RelatedObjects 4, RelatingProcess 6)
 using System.Collections.Generic;
 using System.Linq;
 using Xbim.Ifc4.Interfaces;
@@ -27,7 +27,6 @@ namespace Xbim.Ifc
     {
         public IEnumerable<IIfcRelAssociates> HasAssociations => Inverse<IIfcRelAssociates>(nameof(HasAssociations));
         public IEnumerable<IIfcRelAggregates> Decomposes => Inverse<IIfcRelAggregates>(nameof(Decomposes));
-        public IEnumerable<IIfcRelAggregates> IsDecomposedBy => Inverse<IIfcRelAggregates>(nameof(IsDecomposedBy));
     }
 
     internal abstract class IfcObject : IfcObjectDefinition, IIfcObject
@@ -45,16 +44,14 @@ namespace Xbim.Ifc
 
     internal abstract class IfcElement : IfcProduct, IIfcElement
     {
-        public string? Tag => Str(7);
         public IEnumerable<IIfcRelContainedInSpatialStructure> ContainedInStructure => Inverse<IIfcRelContainedInSpatialStructure>(nameof(ContainedInStructure));
         public IEnumerable<IIfcRelFillsElement> FillsVoids => Inverse<IIfcRelFillsElement>(nameof(FillsVoids));
-        public IEnumerable<IIfcRelVoidsElement> HasOpenings => Inverse<IIfcRelVoidsElement>(nameof(HasOpenings));
     }
 
     // Éléments de construction (sous-types de IfcBuildingElement en IFC2X3 et IFC4)
     internal abstract class IfcBuildingElement : IfcElement, IIfcBuildingElement { }
     internal class IfcWall : IfcBuildingElement, IIfcWall { }
-    internal class IfcWallStandardCase : IfcWall, IIfcWallStandardCase { }
+    internal class IfcWallStandardCase : IfcWall { }
     internal class IfcWallElementedCase : IfcWall { }
     internal class IfcCurtainWall : IfcBuildingElement, IIfcCurtainWall { }
     internal class IfcDoor : IfcBuildingElement, IIfcDoor
@@ -105,19 +102,12 @@ namespace Xbim.Ifc
     {
         public IIfcRelVoidsElement? VoidsElements => Inverse<IIfcRelVoidsElement>(nameof(VoidsElements)).FirstOrDefault();
     }
-    internal class IfcOpeningElement : IfcFeatureElementSubtraction, IIfcOpeningElement
-    {
-        public IEnumerable<IIfcRelFillsElement> HasFillings => Inverse<IIfcRelFillsElement>(nameof(HasFillings));
-    }
+    internal class IfcOpeningElement : IfcFeatureElementSubtraction, IIfcOpeningElement { }
     internal class IfcOpeningStandardCase : IfcOpeningElement { }
 
     // ---------------- Structure spatiale ----------------
-    internal abstract class IfcSpatialElement : IfcProduct, IIfcSpatialElement
-    {
-        public string? LongName => Str(7);
-        public IEnumerable<IIfcRelContainedInSpatialStructure> ContainsElements => Inverse<IIfcRelContainedInSpatialStructure>(nameof(ContainsElements));
-    }
-    internal abstract class IfcSpatialStructureElement : IfcSpatialElement, IIfcSpatialStructureElement { }
+    internal abstract class IfcSpatialElement : IfcProduct, IIfcSpatialElement { }
+    internal abstract class IfcSpatialStructureElement : IfcSpatialElement { }
     internal class IfcSite : IfcSpatialStructureElement, IIfcSite
     {
         public IfcCompoundPlaneAngleMeasure? RefLatitude => Angle(9);
@@ -133,7 +123,6 @@ namespace Xbim.Ifc
 
     internal class IfcProject : IfcObjectDefinition, IIfcProject
     {
-        public string? LongName => Str(5);
         public IIfcUnitAssignment? UnitsInContext => Get<IIfcUnitAssignment>(8);
     }
 
@@ -148,11 +137,11 @@ namespace Xbim.Ifc
     internal class IfcWindowStyle : IfcTypeProduct { }
 
     // ---------------- Relations ----------------
-    internal abstract class IfcRelationship : IfcRoot, IIfcRelationship { }
+    internal abstract class IfcRelationship : IfcRoot { }
 
     internal class IfcRelContainedInSpatialStructure : IfcRelationship, IIfcRelContainedInSpatialStructure
     {
-        private static readonly (int, string)[] Links = { (4, "ContainedInStructure"), (5, "ContainsElements") };
+        private static readonly (int, string)[] Links = { (4, "ContainedInStructure") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
         public IEnumerable<IIfcProduct> RelatedElements => Many<IIfcProduct>(4);
         public IIfcSpatialElement? RelatingStructure => Get<IIfcSpatialElement>(5);
@@ -160,7 +149,7 @@ namespace Xbim.Ifc
 
     internal class IfcRelAggregates : IfcRelationship, IIfcRelAggregates
     {
-        private static readonly (int, string)[] Links = { (4, "IsDecomposedBy"), (5, "Decomposes") };
+        private static readonly (int, string)[] Links = { (5, "Decomposes") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
         public IIfcObjectDefinition? RelatingObject => Get<IIfcObjectDefinition>(4);
         public IEnumerable<IIfcObjectDefinition> RelatedObjects => Many<IIfcObjectDefinition>(5);
@@ -168,7 +157,7 @@ namespace Xbim.Ifc
 
     internal class IfcRelVoidsElement : IfcRelationship, IIfcRelVoidsElement
     {
-        private static readonly (int, string)[] Links = { (4, "HasOpenings"), (5, "VoidsElements") };
+        private static readonly (int, string)[] Links = { (5, "VoidsElements") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
         public IIfcElement? RelatingBuildingElement => Get<IIfcElement>(4);
         public IIfcFeatureElementSubtraction? RelatedOpeningElement => Get<IIfcFeatureElementSubtraction>(5);
@@ -176,7 +165,7 @@ namespace Xbim.Ifc
 
     internal class IfcRelFillsElement : IfcRelationship, IIfcRelFillsElement
     {
-        private static readonly (int, string)[] Links = { (4, "HasFillings"), (5, "FillsVoids") };
+        private static readonly (int, string)[] Links = { (5, "FillsVoids") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
         public IIfcOpeningElement? RelatingOpeningElement => Get<IIfcOpeningElement>(4);
         public IIfcElement? RelatedBuildingElement => Get<IIfcElement>(5);
@@ -186,7 +175,6 @@ namespace Xbim.Ifc
     {
         private static readonly (int, string)[] Links = { (4, "IsDefinedBy") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
-        public IEnumerable<IIfcObjectDefinition> RelatedObjects => Many<IIfcObjectDefinition>(4);
         public IIfcPropertySetDefinitionSelect? RelatingPropertyDefinition => Get<IIfcPropertySetDefinitionSelect>(5);
     }
 
@@ -194,7 +182,6 @@ namespace Xbim.Ifc
     {
         private static readonly (int, string)[] Links = { (4, "IsTypedBy") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
-        public IEnumerable<IIfcObject> RelatedObjects => Many<IIfcObject>(4);
         public IIfcTypeObject? RelatingType => Get<IIfcTypeObject>(5);
     }
 
@@ -215,7 +202,6 @@ namespace Xbim.Ifc
         private static readonly (int, string)[] Links = { (6, "OperatesOn") };
         internal override (int Arg, string Name)[] InverseLinks => Links;
         public IEnumerable<IIfcObjectDefinition> RelatedObjects => Many<IIfcObjectDefinition>(4);
-        public IIfcProcess? RelatingProcess => Get<IIfcProcess>(6);
     }
 
     // ---------------- Propriétés et quantités ----------------
@@ -308,23 +294,20 @@ namespace Xbim.Ifc
     {
         public IEnumerable<IIfcRepresentation> Representations => Many<IIfcRepresentation>(2);
     }
-    internal class IfcShapeRepresentation : IfcEntity, IIfcShapeRepresentation
+    internal class IfcShapeRepresentation : IfcEntity, IIfcRepresentation
     {
         public string? RepresentationIdentifier => Str(1);
-        public string? RepresentationType => Str(2);
         public IEnumerable<IIfcRepresentationItem> Items => Many<IIfcRepresentationItem>(3);
     }
     internal class IfcGeometricRepresentationContext : IfcEntity, IIfcGeometricRepresentationContext
     {
-        public string? ContextIdentifier => Str(0);
         public string? ContextType => Str(1);
         public virtual IIfcDirection? TrueNorth => Get<IIfcDirection>(5);
     }
-    internal class IfcGeometricRepresentationSubContext : IfcGeometricRepresentationContext, IIfcGeometricRepresentationSubContext
+    internal class IfcGeometricRepresentationSubContext : IfcGeometricRepresentationContext
     {
-        public IIfcGeometricRepresentationContext? ParentContext => Get<IIfcGeometricRepresentationContext>(6);
-        // Attribut dérivé (*) : celui du contexte parent
-        public override IIfcDirection? TrueNorth => ParentContext?.TrueNorth;
+        // Attribut dérivé (*) : celui du contexte parent (ParentContext en 7e position)
+        public override IIfcDirection? TrueNorth => Get<IIfcGeometricRepresentationContext>(6)?.TrueNorth;
     }
     internal class IfcExtrudedAreaSolid : IfcEntity, IIfcExtrudedAreaSolid
     {
@@ -390,13 +373,9 @@ namespace Xbim.Ifc
         public double Eastings => Num(2) ?? 0;
         public double Northings => Num(3) ?? 0;
     }
-    internal class IfcProjectedCRS : IfcEntity, IIfcProjectedCRS { public string? Name => Str(0); }
+    internal class IfcProjectedCRS : IfcEntity, IIfcProjectedCRS { }
     internal class IfcClassification : IfcEntity, IIfcClassification { public string? Name => Str(3); }
-    internal class IfcClassificationReference : IfcEntity, IIfcClassificationReference
-    {
-        public string? Identification => Str(1);
-        public string? Name => Str(2);
-    }
+    internal class IfcClassificationReference : IfcEntity, IIfcClassificationReference { }
 
     // ---------------- Matériaux ----------------
     internal class IfcMaterial : IfcEntity, IIfcMaterial { public string? Name => Str(0); }
@@ -416,8 +395,8 @@ namespace Xbim.Ifc
     internal class IfcMaterialProfile : IfcEntity, IIfcMaterialProfile { public IIfcMaterial? Material => Get<IIfcMaterial>(2); }
 
     // ---------------- Planning ----------------
-    internal class IfcWorkSchedule : IfcObject, IIfcWorkSchedule { }
-    internal class IfcTask : IfcObject, IIfcTask
+    internal class IfcWorkSchedule : IfcRoot, IIfcWorkSchedule { }
+    internal class IfcTask : IfcRoot, IIfcTask
     {
         public IEnumerable<IIfcRelAssignsToProcess> OperatesOn => Inverse<IIfcRelAssignsToProcess>(nameof(OperatesOn));
         // IFC4 : TaskTime en 12e position ; IFC2X3 n'a pas cet attribut

@@ -131,7 +131,6 @@ namespace Xbim.Ifc
             private readonly List<IfcEntity> _list;
             public EntityCollection(List<IfcEntity> list) { _list = list; }
             public IEnumerable<T> OfType<T>() => Enumerable.OfType<T>(_list);
-            public int Count => _list.Count;
             public IEnumerator<IPersistEntity> GetEnumerator() => _list.GetEnumerator();
             IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         }

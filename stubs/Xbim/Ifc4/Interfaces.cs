@@ -21,7 +21,6 @@ namespace Xbim.Ifc4.Interfaces
     {
         IEnumerable<IIfcRelAssociates> HasAssociations { get; }
         IEnumerable<IIfcRelAggregates> Decomposes { get; }
-        IEnumerable<IIfcRelAggregates> IsDecomposedBy { get; }
     }
 
     public interface IIfcObject : IIfcObjectDefinition
@@ -39,15 +38,12 @@ namespace Xbim.Ifc4.Interfaces
 
     public interface IIfcElement : IIfcProduct
     {
-        string? Tag { get; }
         IEnumerable<IIfcRelContainedInSpatialStructure> ContainedInStructure { get; }
         IEnumerable<IIfcRelFillsElement> FillsVoids { get; }
-        IEnumerable<IIfcRelVoidsElement> HasOpenings { get; }
     }
 
     public interface IIfcBuildingElement : IIfcElement { }
     public interface IIfcWall : IIfcBuildingElement { }
-    public interface IIfcWallStandardCase : IIfcWall { }
     public interface IIfcCurtainWall : IIfcBuildingElement { }
     public interface IIfcDoor : IIfcBuildingElement { double? OverallHeight { get; } double? OverallWidth { get; } }
     public interface IIfcWindow : IIfcBuildingElement { double? OverallHeight { get; } double? OverallWidth { get; } }
@@ -67,36 +63,23 @@ namespace Xbim.Ifc4.Interfaces
         IIfcRelVoidsElement? VoidsElements { get; }
     }
 
-    public interface IIfcOpeningElement : IIfcFeatureElementSubtraction
-    {
-        IEnumerable<IIfcRelFillsElement> HasFillings { get; }
-    }
+    public interface IIfcOpeningElement : IIfcFeatureElementSubtraction { }
 
     // ---------------- Structure spatiale ----------------
-    public interface IIfcSpatialElement : IIfcProduct
-    {
-        string? LongName { get; }
-        IEnumerable<IIfcRelContainedInSpatialStructure> ContainsElements { get; }
-    }
+    public interface IIfcSpatialElement : IIfcProduct { }
 
-    public interface IIfcSpatialStructureElement : IIfcSpatialElement { }
-
-    public interface IIfcSite : IIfcSpatialStructureElement
+    public interface IIfcSite : IIfcSpatialElement
     {
         IfcCompoundPlaneAngleMeasure? RefLatitude { get; }
         IfcCompoundPlaneAngleMeasure? RefLongitude { get; }
         double? RefElevation { get; }
     }
 
-    public interface IIfcBuilding : IIfcSpatialStructureElement { }
-    public interface IIfcBuildingStorey : IIfcSpatialStructureElement { double? Elevation { get; } }
-    public interface IIfcSpace : IIfcSpatialStructureElement { }
+    public interface IIfcBuilding : IIfcSpatialElement { }
+    public interface IIfcBuildingStorey : IIfcSpatialElement { double? Elevation { get; } }
+    public interface IIfcSpace : IIfcSpatialElement { }
 
-    public interface IIfcProject : IIfcObjectDefinition
-    {
-        string? LongName { get; }
-        IIfcUnitAssignment? UnitsInContext { get; }
-    }
+    public interface IIfcProject : IIfcObjectDefinition { IIfcUnitAssignment? UnitsInContext { get; } }
 
     // ---------------- Types ----------------
     public interface IIfcTypeObject : IIfcObjectDefinition
@@ -107,45 +90,38 @@ namespace Xbim.Ifc4.Interfaces
     public interface IIfcElementType : IIfcTypeObject { string? ElementType { get; } }
 
     // ---------------- Relations ----------------
-    public interface IIfcRelationship : IIfcRoot { }
-
-    public interface IIfcRelContainedInSpatialStructure : IIfcRelationship
+    public interface IIfcRelContainedInSpatialStructure : IIfcRoot
     {
         IEnumerable<IIfcProduct> RelatedElements { get; }
         IIfcSpatialElement? RelatingStructure { get; }
     }
 
-    public interface IIfcRelAggregates : IIfcRelationship
+    public interface IIfcRelAggregates : IIfcRoot
     {
         IIfcObjectDefinition? RelatingObject { get; }
         IEnumerable<IIfcObjectDefinition> RelatedObjects { get; }
     }
 
-    public interface IIfcRelVoidsElement : IIfcRelationship
+    public interface IIfcRelVoidsElement : IIfcRoot
     {
         IIfcElement? RelatingBuildingElement { get; }
         IIfcFeatureElementSubtraction? RelatedOpeningElement { get; }
     }
 
-    public interface IIfcRelFillsElement : IIfcRelationship
+    public interface IIfcRelFillsElement : IIfcRoot
     {
         IIfcOpeningElement? RelatingOpeningElement { get; }
         IIfcElement? RelatedBuildingElement { get; }
     }
 
-    public interface IIfcRelDefinesByProperties : IIfcRelationship
+    public interface IIfcRelDefinesByProperties : IIfcRoot
     {
-        IEnumerable<IIfcObjectDefinition> RelatedObjects { get; }
         IIfcPropertySetDefinitionSelect? RelatingPropertyDefinition { get; }
     }
 
-    public interface IIfcRelDefinesByType : IIfcRelationship
-    {
-        IEnumerable<IIfcObject> RelatedObjects { get; }
-        IIfcTypeObject? RelatingType { get; }
-    }
+    public interface IIfcRelDefinesByType : IIfcRoot { IIfcTypeObject? RelatingType { get; } }
 
-    public interface IIfcRelAssociates : IIfcRelationship
+    public interface IIfcRelAssociates : IIfcRoot
     {
         IEnumerable<IIfcObjectDefinition> RelatedObjects { get; }
     }
@@ -153,11 +129,7 @@ namespace Xbim.Ifc4.Interfaces
     public interface IIfcRelAssociatesClassification : IIfcRelAssociates { }
     public interface IIfcRelAssociatesMaterial : IIfcRelAssociates { IIfcMaterialSelect? RelatingMaterial { get; } }
 
-    public interface IIfcRelAssignsToProcess : IIfcRelationship
-    {
-        IEnumerable<IIfcObjectDefinition> RelatedObjects { get; }
-        IIfcProcess? RelatingProcess { get; }
-    }
+    public interface IIfcRelAssignsToProcess : IIfcRoot { IEnumerable<IIfcObjectDefinition> RelatedObjects { get; } }
 
     // ---------------- Propriétés et quantités ----------------
     public interface IIfcPropertySetDefinitionSelect
@@ -258,31 +230,26 @@ namespace Xbim.Ifc4.Interfaces
     }
 
     public interface IIfcAxis2Placement : IPersistEntity { }
-    public interface IIfcPlacement : IIfcRepresentationItem { IIfcCartesianPoint? Location { get; } }
-    public interface IIfcAxis2Placement3D : IIfcPlacement, IIfcAxis2Placement { IIfcDirection? Axis { get; } IIfcDirection? RefDirection { get; } }
-    public interface IIfcAxis2Placement2D : IIfcPlacement, IIfcAxis2Placement { IIfcDirection? RefDirection { get; } }
+    public interface IIfcAxis2Placement3D : IIfcAxis2Placement
+    {
+        IIfcCartesianPoint? Location { get; }
+        IIfcDirection? Axis { get; }
+        IIfcDirection? RefDirection { get; }
+    }
+    public interface IIfcAxis2Placement2D : IIfcAxis2Placement { IIfcCartesianPoint? Location { get; } IIfcDirection? RefDirection { get; } }
 
     public interface IIfcProductRepresentation : IPersistEntity { IEnumerable<IIfcRepresentation> Representations { get; } }
 
     public interface IIfcRepresentation : IPersistEntity
     {
         string? RepresentationIdentifier { get; }
-        string? RepresentationType { get; }
         IEnumerable<IIfcRepresentationItem> Items { get; }
     }
 
-    public interface IIfcShapeRepresentation : IIfcRepresentation { }
-
-    public interface IIfcRepresentationContext : IPersistEntity
+    public interface IIfcGeometricRepresentationContext : IPersistEntity
     {
-        string? ContextIdentifier { get; }
         string? ContextType { get; }
-    }
-
-    public interface IIfcGeometricRepresentationContext : IIfcRepresentationContext { IIfcDirection? TrueNorth { get; } }
-    public interface IIfcGeometricRepresentationSubContext : IIfcGeometricRepresentationContext
-    {
-        IIfcGeometricRepresentationContext? ParentContext { get; }
+        IIfcDirection? TrueNorth { get; }
     }
 
     public interface IIfcExtrudedAreaSolid : IIfcRepresentationItem
@@ -294,9 +261,8 @@ namespace Xbim.Ifc4.Interfaces
     }
 
     public interface IIfcProfileDef : IPersistEntity { }
-    public interface IIfcParameterizedProfileDef : IIfcProfileDef { IIfcAxis2Placement2D? Position { get; } }
-    public interface IIfcRectangleProfileDef : IIfcParameterizedProfileDef { double XDim { get; } double YDim { get; } }
-    public interface IIfcCircleProfileDef : IIfcParameterizedProfileDef { double Radius { get; } }
+    public interface IIfcRectangleProfileDef : IIfcProfileDef { IIfcAxis2Placement2D? Position { get; } double XDim { get; } double YDim { get; } }
+    public interface IIfcCircleProfileDef : IIfcProfileDef { IIfcAxis2Placement2D? Position { get; } double Radius { get; } }
     public interface IIfcArbitraryClosedProfileDef : IIfcProfileDef { IIfcCurve? OuterCurve { get; } }
     public interface IIfcCurve : IIfcRepresentationItem { }
     public interface IIfcPolyline : IIfcCurve { IEnumerable<IIfcCartesianPoint> Points { get; } }
@@ -338,11 +304,11 @@ namespace Xbim.Ifc4.Interfaces
 
     // ---------------- Géoréférencement ----------------
     public interface IIfcMapConversion : IPersistEntity { double Eastings { get; } double Northings { get; } }
-    public interface IIfcProjectedCRS : IPersistEntity { string? Name { get; } }
+    public interface IIfcProjectedCRS : IPersistEntity { }
 
     // ---------------- Classification ----------------
     public interface IIfcClassification : IPersistEntity { string? Name { get; } }
-    public interface IIfcClassificationReference : IPersistEntity { string? Identification { get; } string? Name { get; } }
+    public interface IIfcClassificationReference : IPersistEntity { }
 
     // ---------------- Matériaux ----------------
     public interface IIfcMaterialSelect : IPersistEntity { }
@@ -358,9 +324,11 @@ namespace Xbim.Ifc4.Interfaces
     public interface IIfcMaterialProfile : IIfcMaterialSelect { IIfcMaterial? Material { get; } }
 
     // ---------------- Planning (IFC4) ----------------
-    public interface IIfcControl : IIfcObject { }
-    public interface IIfcWorkSchedule : IIfcControl { }
-    public interface IIfcProcess : IIfcObject { IEnumerable<IIfcRelAssignsToProcess> OperatesOn { get; } }
-    public interface IIfcTask : IIfcProcess { IIfcTaskTime? TaskTime { get; } }
+    public interface IIfcWorkSchedule : IIfcRoot { }
+    public interface IIfcTask : IIfcRoot
+    {
+        IEnumerable<IIfcRelAssignsToProcess> OperatesOn { get; }
+        IIfcTaskTime? TaskTime { get; }
+    }
     public interface IIfcTaskTime : IPersistEntity { string? ScheduleStart { get; } string? ScheduleFinish { get; } }
 }
