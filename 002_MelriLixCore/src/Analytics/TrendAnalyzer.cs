@@ -51,9 +51,11 @@ namespace MelriLix.Core.Analytics
             // ComputeDirection are the oldest and the newest.
             foreach (var h in history.OrderBy(h => h.Date).ToList())
             {
-                // A snapshot with a null element list still adds a point, with the value 0. This
-                // series alone keeps empty snapshots, while the other two series skip them.
-                int count = h.Elements != null ? h.Elements.Count : 0;
+                // Snapshots from the history carry no element list, only Metadata["ElementCount"]
+                // (as AnalyticsViewModel fills it); a snapshot with neither adds the value 0. This
+                // series alone keeps such snapshots, while the other two series skip them.
+                int count = h.Elements != null && h.Elements.Count > 0 ? h.Elements.Count
+                    : h.Metadata != null && h.Metadata.TryGetValue("ElementCount", out var c) ? Convert.ToInt32(c) : 0;
                 trend.DataPoints.Add(new DataPoint
                 {
                     Date = h.Date,

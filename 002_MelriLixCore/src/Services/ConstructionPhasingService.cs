@@ -17,8 +17,8 @@ namespace MelriLix.Core.Services
         private static readonly Dictionary<string, int> CategoryOrder = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { "StructuralFoundations", 1 },
-            { "StructuralColumns", 2 },
-            { "StructuralFraming", 2 },
+            { "Columns", 2 },
+            { "Beams", 2 },
             { "Floors", 3 },
             { "Walls", 4 },
             { "CurtainWalls", 4 },
