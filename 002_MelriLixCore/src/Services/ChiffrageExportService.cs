@@ -377,8 +377,9 @@ namespace MelriLix.Core.Services
                 !outputPath.EndsWith(".csv", StringComparison.OrdinalIgnoreCase))
                 outputPath = Path.ChangeExtension(outputPath, ".txt");
 
-            // Code page 1252 cannot represent every character; unmappable ones such as "—" or "œ"
-            // may be replaced on write.
+            // Code page 1252 cannot represent every character; unmappable ones (outside the
+            // Western European set) may be replaced on write. .NET 8 needs the code-pages provider for it.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var encoding = Encoding.GetEncoding(1252); // ANSI pour Attic+
             var sb = new StringBuilder();
             sb.AppendLine("Code\tDésignation\tUnité\tQuantité\tPU HT\tTotal HT\tNiveau\tCommentaire");
