@@ -50,6 +50,9 @@ namespace MelriLix.UI
 
             try
             {
+                // Dossier Config et réglages par défaut créés s'ils manquent, avant toute lecture
+                new DefaultConfigurationInitializer().InitializeAll();
+
                 // Configuration des services
                 var serviceCollection = new ServiceCollection();
                 serviceCollection.AddCoreServices();

@@ -31,6 +31,8 @@ namespace MelriLix.UI
 
             try
             {
+                new DefaultConfigurationInitializer().InitializeAll();
+
                 // Configuration des services (comme App.OnStartup), AddRevit après AddIfc
                 var serviceCollection = new ServiceCollection();
                 serviceCollection.AddCoreServices();

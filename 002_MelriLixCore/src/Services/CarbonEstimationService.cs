@@ -342,7 +342,7 @@ namespace MelriLix.Core.Services
         }
 
         /// <summary>Propriété typée positive, sinon paramètre de même nom ; 0 si inconnue.</summary>
-        private static double Measure(BimElement element, string name)
+        internal static double Measure(BimElement element, string name)
         {
             var property = RuleEngine.GetCachedProperty(element.GetType(), name);
             if (property != null && property.PropertyType == typeof(double) && property.GetValue(element) is double d && d > 0)

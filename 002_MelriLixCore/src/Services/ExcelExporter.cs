@@ -376,7 +376,7 @@ namespace MelriLix.Core.Services
         /// are doubled. For example, a"b becomes "a""b". Null and empty strings both become an
         /// empty field.
         /// </summary>
-        private static string CsvEscape(string value)
+        internal static string CsvEscape(string value)
         {
             if (string.IsNullOrEmpty(value)) return "";
             if (value.IndexOf(';') >= 0 || value.IndexOf('"') >= 0 || value.IndexOf('\n') >= 0 || value.IndexOf('\r') >= 0)

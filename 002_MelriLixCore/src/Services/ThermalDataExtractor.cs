@@ -113,18 +113,18 @@ namespace MelriLix.Core.Services
             {
                 foreach (var space in spaces)
                 {
-                    var v = Measure(space, "Volume");
+                    var v = CarbonEstimationService.Measure(space, "Volume");
                     if (v <= 0)
                     {
-                        var height = Measure(space, "Height");
-                        v = Measure(space, "Area") * (height > 0 ? height : DefaultStoreyHeight);
+                        var height = CarbonEstimationService.Measure(space, "Height");
+                        v = CarbonEstimationService.Measure(space, "Area") * (height > 0 ? height : DefaultStoreyHeight);
                     }
                     volume += v;
                 }
                 return volume;
             }
 
-            var floorArea = elements.Where(e => e != null && GetEnvelopeKind(e) == "Floor").Sum(e => Measure(e, "Area"));
+            var floorArea = elements.Where(e => e != null && GetEnvelopeKind(e) == "Floor").Sum(e => CarbonEstimationService.Measure(e, "Area"));
             volume = floorArea * DefaultStoreyHeight;
             if (volume > 0)
                 _logger.Warning($"Thermique : aucun espace dans le modèle, volume chauffé estimé à {volume:F0} m³ (surface des planchers × {DefaultStoreyHeight} m)");
@@ -156,18 +156,8 @@ namespace MelriLix.Core.Services
         /// <summary>Surface en m² : Area, sinon largeur × hauteur (baies et portes).</summary>
         private static double GetArea(BimElement element)
         {
-            var area = Measure(element, "Area");
-            return area > 0 ? area : Measure(element, "Width") * Measure(element, "Height");
-        }
-
-        /// <summary>Propriété typée positive, sinon paramètre de même nom ; 0 si inconnue.</summary>
-        private static double Measure(BimElement element, string name)
-        {
-            var property = RuleEngine.GetCachedProperty(element.GetType(), name);
-            if (property != null && property.PropertyType == typeof(double) && property.GetValue(element) is double d && d > 0)
-                return d;
-            var value = element.GetDouble(name);
-            return value.HasValue && value.Value > 0 ? value.Value : 0;
+            var area = CarbonEstimationService.Measure(element, "Area");
+            return area > 0 ? area : CarbonEstimationService.Measure(element, "Width") * CarbonEstimationService.Measure(element, "Height");
         }
     }
 }
