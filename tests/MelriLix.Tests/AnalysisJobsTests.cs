@@ -40,13 +40,13 @@ public class AnalysisJobsTests
 
         Assert.Equal($"Fichier IFC: {path}", models.GetModelInfo(path));
         Assert.True(models.ValidateModel(path));
-        Assert.Equal(8, (await models.LoadModelAsync(path)).Count);
+        Assert.Equal(9, (await models.LoadModelAsync(path)).Count);
 
         // Même chemin, même date d'écriture : le cache sert les 8 éléments sans relire le fichier
         var written = File.GetLastWriteTimeUtc(path);
         File.Copy(AnalysisPipelineTests.DataFile("defects.ifc"), path, overwrite: true);
         File.SetLastWriteTimeUtc(path, written);
-        Assert.Equal(8, (await models.LoadModelAsync(path)).Count);
+        Assert.Equal(9, (await models.LoadModelAsync(path)).Count);
 
         // Le fichier a changé : le cache est invalidé et le nouveau contenu est lu
         File.SetLastWriteTimeUtc(path, written.AddMinutes(1));
@@ -269,7 +269,7 @@ public class AnalysisJobsTests
         // Moins de 5 analyses : heuristique. 8 éléments tous quantifiés (60), 7 catégories (20), moins de 50 éléments (10)
         var fresh = new QualityPredictionService(new AnalysisHistoryService(TestEnvironment.NewTempDir()), new TestLogger());
         var metrics = fresh.ExtractQuickMetrics(elements);
-        Assert.Equal((8, 7, 1.0), (metrics.TotalElements, metrics.DistinctCategoryCount, metrics.ParameterFillRate));
+        Assert.Equal((9, 8, 1.0), (metrics.TotalElements, metrics.DistinctCategoryCount, metrics.ParameterFillRate));
         var heuristic = fresh.Predict(metrics);
         Assert.Equal((90.0, true, "Heuristic"), (heuristic.PredictedScore, heuristic.IsFallbackHeuristic, heuristic.Algorithm));
 

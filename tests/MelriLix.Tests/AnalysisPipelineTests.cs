@@ -54,13 +54,14 @@ public class AnalysisPipelineTests
         // 2. Extraction : deux murs, une porte, une fenêtre, une dalle de plancher, un poteau, une poutre, une toiture
         var elements = await sp.GetRequiredService<IModelService>().LoadModelAsync(path, CancellationToken.None, new Progress<int>());
         Assert.Equal(
-            new Dictionary<string, int> { ["beams"] = 1, ["columns"] = 1, ["doors"] = 1, ["floors"] = 1, ["roofs"] = 1, ["walls"] = 2, ["windows"] = 1 },
+            new Dictionary<string, int> { ["beams"] = 1, ["columns"] = 1, ["doors"] = 1, ["floors"] = 1, ["roofs"] = 1, ["rooms"] = 1, ["walls"] = 2, ["windows"] = 1 },
             elements.GroupBy(e => e.Category).OrderBy(g => g.Key).ToDictionary(g => g.Key, g => g.Count()));
 
         // 4. Validation post-extraction, ajoutée au rapport IFC
         var postReport = sp.GetRequiredService<IElementValidationService>().ValidateExtractedElements(elements, "IFC");
         validationReport.Checks.AddRange(postReport.Checks);
-        foreach (var id in new[] { "NAME", "DUP", "LEVEL", "PARAM_WALLS", "PARAM_DOORS", "PARAM_WINDOWS" })
+        // RANGE : l'épaisseur de 0,20 m des murs et de la dalle n'est pas lue comme une largeur de baie
+        foreach (var id in new[] { "NAME", "DUP", "LEVEL", "RANGE", "PARAM_WALLS", "PARAM_DOORS", "PARAM_WINDOWS" })
             Assert.True(postReport.Checks.Single(c => c.CheckId == id).IsValid, id);
 
         // 5. Règles : la liste de l'onglet Règles part de GetRules(), puis l'éditeur ajoute chaque règle au moteur
@@ -70,7 +71,9 @@ public class AnalysisPipelineTests
         {
             new RuleDefinition { Id = "FEN_UW", Type = RuleType.QC, Category = "windows", Parameter = "ThermalTransmittance", MaxValue = 1.3, ErrorMessage = "Uw > 1,3 W/m².K", Severity = SeverityLevel.Warning },
             new RuleDefinition { Id = "PORTE_PMR", Type = RuleType.QC, Category = "doors", Parameter = "Width", MinValue = 0.9, ErrorMessage = "Passage < 0,90 m", Severity = SeverityLevel.Blocking },
-            new RuleDefinition { Id = "MURS_SURF", Type = RuleType.Quantitative, Category = "walls", Parameter = "Area", Calculation = "sum", Unit = "m²" }
+            new RuleDefinition { Id = "MURS_SURF", Type = RuleType.Quantitative, Category = "walls", Parameter = "Area", Calculation = "sum", Unit = "m²" },
+            // Règle par défaut de SettingsWindow : les dalles sont les "floors" des extracteurs
+            new RuleDefinition { Id = "Slabs_TotalArea", Type = RuleType.Quantitative, Category = "Slabs", Parameter = "Area", Unit = "m²", Calculation = "Sum", Severity = SeverityLevel.Info }
         })
         {
             engine.AddDynamicRule(rule);
@@ -83,19 +86,20 @@ public class AnalysisPipelineTests
         Assert.Equal("FEN_UW", failed.RuleId);
         Assert.Equal(new[] { WindowId }, failed.FailedElementIds);   // Uw 1,4 de la fenêtre F1
         Assert.Equal(13.11 + 12.0, results.Single(r => r.RuleId == "MURS_SURF").CalculatedValue!.Value, 6);
+        Assert.Equal(20.0, results.Single(r => r.RuleId == "Slabs_TotalArea").CalculatedValue!.Value, 6);
 
-        // 6. Score : une règle Warning (poids 2) en échec sur 1 élément des 8 → 100 − 2/8 × 100
+        // 6. Score : une règle Warning (poids 2) en échec sur 1 élément des 9 → 100 − 2/9 × 100
         var score = sp.GetRequiredService<IQualityScoreService>().Compute(elements.Count, results, rules.ToList());
-        Assert.Equal(75, score.Score);
+        Assert.Equal(77.8, score.Score);
         Assert.Equal("windows", Assert.Single(score.CategoryBreakdowns).Category);
 
         // 7. Charte (vide, comme LoadBimCharter sans fichier), tableau de santé, métrés, bordereau
         var charterReport = sp.GetRequiredService<IBimCharterComplianceService>().CheckCompliance(elements, new BimCharterDefinition(), path);
         var dashboard = sp.GetRequiredService<ModelHealthDashboardService>().BuildDashboard(elements, validationReport, results, charterReport, path);
-        Assert.Equal(8, dashboard.TotalElements);
+        Assert.Equal(9, dashboard.TotalElements);
         Assert.Equal(6, dashboard.GeometricQuality.TotalGeometricElements);      // portes et fenêtres exclues
         Assert.Equal(100, dashboard.GeometricQuality.ValidObjectRate);
-        Assert.Equal(1, dashboard.DataQuality.ElementsWithoutMaterial);          // la fenêtre n'a pas de matériau
+        Assert.Equal(2, dashboard.DataQuality.ElementsWithoutMaterial);          // ni la fenêtre ni la pièce n'ont de matériau
         Assert.Null(sp.GetRequiredService<AnalysisHistoryService>().GetLatestSnapshotOrNull(path));
         Assert.Null(dashboard.ScoreTrend);
 
@@ -105,7 +109,7 @@ public class AnalysisPipelineTests
         Assert.Equal(3.0 + 5.0 + 9.0, quantities.LotSummaries.Single(s => s.LotCode == "01").TotalLength, 6); // poteau + poutre + murs
 
         var bordereau = sp.GetRequiredService<ChiffrageExportService>().BuildBordereau(elements, null, path);
-        Assert.Empty(bordereau.UnmappedCategories);
+        Assert.Equal("rooms", Assert.Single(bordereau.UnmappedCategories));
         Assert.Equal(new[] { "01", "04", "05", "07", "08" }, bordereau.LotSummaries.Select(s => s.LotCode));
         Assert.Equal(1, bordereau.Lines.Single(l => l.PosteCCTP == "05.01").Quantity);
 
@@ -119,7 +123,7 @@ public class AnalysisPipelineTests
         sp.GetRequiredService<IAnalysisSnapshotBuilder>().BuildAndSave(elements, results, "IFC", path, score.Score);
         var snapshot = sp.GetRequiredService<AnalysisHistoryService>().GetLatestSnapshotOrNull(path);
         Assert.NotNull(snapshot);
-        Assert.Equal((8, 1, 75.0), (snapshot!.TotalElements, snapshot.TotalErrors, snapshot.QualityScore));
+        Assert.Equal((9, 1, 77.8), (snapshot!.TotalElements, snapshot.TotalErrors, snapshot.QualityScore));
         Assert.Equal(1, snapshot.CategoryStats.Single(c => c.Category == "windows").Errors);
     }
 }

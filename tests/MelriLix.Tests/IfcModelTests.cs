@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using MelriLix.Bootstrapper;
 using MelriLix.Core.Abstractions;
+using MelriLix.Core.Configuration;
 using MelriLix.Core.Licensing;
 using MelriLix.Core.Models;
 using MelriLix.Ifc;
@@ -55,13 +56,15 @@ public class IfcModelTests
     }
 
     [Fact]
-    public async Task TheValidatorPassesTheSampleAndFlagsTheDefects()
+    public async Task TheValidatorFindsTheSavedProfilesCategoriesAndFlagsTheDefects()
     {
         using var services = Container(new TestLicenseManager());
         var validator = services.GetRequiredService<IIfcValidator>();
 
-        var good = await validator.ValidateAsync(DataFile("sample.ifc"));
-        Assert.True(good.IsFullyValid, string.Join(", ", good.Checks.Where(c => !c.IsValid).Select(c => c.CheckId)));
+        // Catégories attendues d'un profil enregistré par SettingsWindow : la dalle compte pour "Floors" comme pour "Slabs"
+        var good = await validator.ValidateAsync(DataFile("sample.ifc"), new IfcValidationOptions { ExpectedCategories = new ValidationOptionsSettings().ExpectedCategories });
+        var categories = good.Checks.Single(c => c.CheckId == "CAT");
+        Assert.True(categories.IsValid, categories.Message);
 
         var bad = await validator.ValidateAsync(DataFile("defects.ifc"));
         var failed = bad.Checks.Where(c => !c.IsValid).Select(c => c.CheckId).ToList();

@@ -51,6 +51,12 @@ public class ModuleJobsTests
             Id = "PIPE1", Name = "Tuyau EU", Category = "Pipes", Level = "Niveau 1",
             Parameters = { ["BoundingBoxMin"] = "2,0.095,4", ["BoundingBoxMax"] = "3,0.5,4.1" }
         });
+        // Une poutre, rangée sous "beams" comme le font les extracteurs, qui traverse la fenêtre F1.
+        elements.Add(new Beam
+        {
+            Id = "B2", Name = "Linteau", Category = "beams", Level = "Niveau 1",
+            Parameters = { ["BoundingBoxMin"] = "4.8,1.6,4.5", ["BoundingBoxMax"] = "5.2,1.8,4.7" }
+        });
         var clashService = services.GetRequiredService<IClashDetectionService>();
         var settings = services.GetRequiredService<IConfigurationManager>().GetSettings().Rules.ClashDetection;
         var tests = clashService.GetDefaultTests();
@@ -61,11 +67,11 @@ public class ModuleJobsTests
 
         var report = await clashService.DetectClashesAsync(elements, tests, CancellationToken.None);
 
-        Assert.Equal(new[] { (MurSud, PorteP1), (MurEst, FenetreF1) }.OrderBy(p => p.Item1),
+        Assert.Equal(new[] { (MurSud, PorteP1), (MurEst, FenetreF1), ("B2", FenetreF1) }.OrderBy(p => p.Item1),
             report.Clashes.Select(c => (c.ElementIdA, c.ElementIdB)).OrderBy(p => p.Item1));
         Assert.All(report.Clashes, c => Assert.Equal("STR vs ARQ", c.TestName));
         Assert.All(report.Clashes, c => Assert.Equal(0.2, c.PenetrationDepth, 6));
-        Assert.Equal(2, report.CriticalCount);
+        Assert.Equal(3, report.CriticalCount);
         Assert.Equal("Niveau 1", Assert.Single(report.GroupsByLevel).Key);
 
         var dir = TestEnvironment.NewTempDir();
@@ -81,17 +87,17 @@ public class ModuleJobsTests
             Assert.Contains("STR vs ARQ: Mur Est vs Fenêtre F1", titles);
             var selected = zip.Entries.Where(e => e.Name == "viewpoint.bcfv")
                 .SelectMany(e => { using var s = e.Open(); return XDocument.Load(s).Descendants("Component").Select(c => (string)c.Attribute("IfcGuid")!).ToList(); });
-            Assert.Equal(new[] { FenetreF1, MurEst, MurSud, PorteP1 }.OrderBy(x => x), selected.OrderBy(x => x));
+            Assert.Equal(new[] { "B2", FenetreF1, FenetreF1, MurEst, MurSud, PorteP1 }.OrderBy(x => x), selected.OrderBy(x => x));
         }
 
         var xlsx = Path.Combine(dir, "clashes.xlsx");
         services.GetRequiredService<ClashExcelExportService>().ExportToExcel(report, xlsx);
         using var workbook = new XLWorkbook(xlsx);
-        Assert.Equal(2, workbook.Worksheet("Synthese").Cell("B5").GetValue<int>());
+        Assert.Equal(3, workbook.Worksheet("Synthese").Cell("B5").GetValue<int>());
         var all = workbook.Worksheet("Tous les Clashes");
-        Assert.Equal(new[] { "Mur Est", "Mur Sud" }, new[] { all.Cell(2, 3).GetString(), all.Cell(3, 3).GetString() }.OrderBy(x => x));
-        Assert.True(all.Cell(4, 1).IsEmpty());
-        Assert.Equal(2, workbook.Worksheet("Critical").RowsUsed().Count() - 1);
+        Assert.Equal(new[] { "Linteau", "Mur Est", "Mur Sud" }, new[] { all.Cell(2, 3).GetString(), all.Cell(3, 3).GetString(), all.Cell(4, 3).GetString() }.OrderBy(x => x));
+        Assert.True(all.Cell(5, 1).IsEmpty());
+        Assert.Equal(3, workbook.Worksheet("Critical").RowsUsed().Count() - 1);
     }
 
     [Fact]
@@ -99,7 +105,6 @@ public class ModuleJobsTests
     {
         using var services = Container();
         var elements = await LoadSample(services);
-        elements.Add(new Floor { Id = "SP1", Name = "Hall", Category = "Spaces", Level = "Niveau 1", Area = 20 });
 
         // Les options par défaut de FireSafetyViewModel.
         var result = await services.GetRequiredService<IFireSafetyService>().AnalyzeAsync(elements, new FireSafetyOptions
@@ -113,7 +118,7 @@ public class ModuleJobsTests
         Assert.Equal("REI 60", compartment.WallFireRating);
         var egress = Assert.Single(result.EgressResults);
         Assert.True(egress.IsCompliant);
-        Assert.Equal((2, 1, 0.9), (egress.OccupantLoad, egress.ExitCount, egress.EgressWidth));
+        Assert.Equal((1, 1, 0.9), (egress.OccupantLoad, egress.ExitCount, egress.EgressWidth));
         var door = Assert.Single(result.FireDoorResults);
         Assert.Equal((PorteP1, "EI 30", "EI 60", false), (door.DoorId, door.FireRating, door.RequiredRating, door.IsCompliant));
         Assert.Equal(100.0 / 3, result.GlobalComplianceRate, 6);
@@ -155,13 +160,13 @@ public class ModuleJobsTests
         var doors = report.Checks[0];
         Assert.Equal((2, 1), (doors.TotalChecked, doors.CompliantCount)); // Porte P1 à 0,90 m passe
         Assert.Equal("D2", Assert.Single(doors.Details).ElementId);
-        Assert.Equal("WC1", Assert.Single(report.Checks[1].Details).ElementId);
+        Assert.Equal("WC1", Assert.Single(report.Checks[1].Details).ElementId); // le WC de la maquette (4,50 m²) passe
         Assert.Equal(0.08, Assert.Single(report.Checks[2].Details).MeasuredValue, 6);
         Assert.Equal(3, report.TotalNonCompliantElements);
         Assert.Equal(0, report.CompliantChecks);
         // Taux en pourcentage, sur les éléments vérifiés : PmrViewModel le compare à 100 et 80.
         Assert.Equal(50, doors.ComplianceRate, 6);
-        Assert.Equal(25, report.ComplianceRate, 6);
+        Assert.Equal(40, report.ComplianceRate, 6);
 
         var corrections = pmr.GeneratePmrCorrections(report);
 

@@ -47,13 +47,13 @@ public class PlanningAndComparisonTests
 
         var report = phasing.GeneratePhasing(elements, new PhasingOptions { Strategy = PhasingStrategy.ByCategoryThenLevel });
 
-        Assert.Equal(8, report.TotalElements);
-        // Poteau et poutre (ossature) d'abord, la dalle ensuite ; menuiseries et mur intérieur en dernier
+        Assert.Equal(9, report.TotalElements);
+        // Poteau et poutre (ossature) d'abord, la dalle ensuite ; menuiseries et mur intérieur, puis la pièce en dernier
         Assert.Equal(new[] { "Poteau C1", "Poutre B1" }, report.Steps[0].ElementIds.Select(id => report.ElementIndex[id].Name).OrderBy(n => n));
         Assert.Equal("Dalle N1", report.ElementIndex[report.Steps[1].ElementIds.Single()].Name);
-        Assert.Equal(new[] { "Fenêtre F1", "Mur Est", "Porte P1" }, report.Steps[^1].ElementIds.Select(id => report.ElementIndex[id].Name).OrderBy(n => n));
+        Assert.Equal(new[] { "Fenêtre F1", "Mur Est", "Porte P1" }, report.Steps[^2].ElementIds.Select(id => report.ElementIndex[id].Name).OrderBy(n => n));
         Assert.Equal(3, phasing.GetElementsAtStep(report, 1).Count);
-        Assert.Equal(8, phasing.GetElementsAtStep(report, report.Steps.Count - 1).Count);
+        Assert.Equal(9, phasing.GetElementsAtStep(report, report.Steps.Count - 1).Count);
 
         var dir = TestEnvironment.NewTempDir();
         var export = services.GetRequiredService<PhasingExportService>();
@@ -65,7 +65,7 @@ public class PlanningAndComparisonTests
         Assert.Equal(report.Steps[1].ElementIds, json["steps"]![1]!["elementIds"]!.Select(t => (string)t!));
         using var book = new XLWorkbook(Path.Combine(dir, "phasage.xlsx"));
         Assert.Equal(report.Steps.Count + 1, book.Worksheets.Count);
-        Assert.Equal(8, book.Worksheet("Synthèse").Cell(5, 2).GetValue<int>());
+        Assert.Equal(9, book.Worksheet("Synthèse").Cell(5, 2).GetValue<int>());
         Assert.Equal("Dalle N1", book.Worksheet("Étape 2").Cell(5, 6).GetString());
     }
 
@@ -124,7 +124,7 @@ public class PlanningAndComparisonTests
 
         var report = linking.LinkAutomatically(tasks, elements);
 
-        Assert.Equal((4, 4, 8, 8, 0), (report.TotalTasks, report.LinkedTasks, report.TotalElements, report.LinkedElements, report.UnlinkedElements));
+        Assert.Equal((4, 4, 9, 8, 1), (report.TotalTasks, report.LinkedTasks, report.TotalElements, report.LinkedElements, report.UnlinkedElements));
         Assert.Equal(new[] { "Mur Est", "Mur Sud" }, report.Links.Where(l => l.TaskId == "T2").Select(l => elements.Single(e => e.Id == l.ElementId).Name).OrderBy(n => n));
 
         // Lien manuel : ajouté une fois, retiré ; un lien automatique n'est pas retiré
@@ -211,7 +211,7 @@ public class PlanningAndComparisonTests
             EnableGeometricComparison = true, EnableHeuristicMatching = true, CompareMaterials = true, CompareClassification = true
         });
 
-        Assert.Equal((1, 1, 1, 6), (result.Statistics.AddedElements, result.Statistics.DeletedElements, result.Statistics.ModifiedElements, result.Statistics.UnchangedElements));
+        Assert.Equal((1, 1, 1, 7), (result.Statistics.AddedElements, result.Statistics.DeletedElements, result.Statistics.ModifiedElements, result.Statistics.UnchangedElements));
         var moved = result.Deltas.Single(d => d.Change == ChangeType.Modified);
         Assert.Equal("Poteau C1", moved.ElementName);
         Assert.Equal(Math.Sqrt(8), moved.SpatialDisplacementMeters!.Value, 2);
@@ -251,7 +251,7 @@ public class PlanningAndComparisonTests
         var failed = result.FileResults.Single(f => !f.Success);
         Assert.Equal("c_casse.ifc", failed.FileName);
         Assert.False(string.IsNullOrWhiteSpace(failed.ErrorMessage));
-        Assert.Equal(8, result.FileResults.Single(f => f.FileName == "a_sample.ifc").ElementCount);
+        Assert.Equal(9, result.FileResults.Single(f => f.FileName == "a_sample.ifc").ElementCount);
         Assert.Equal(result.FileResults.Where(f => f.Success).Sum(f => f.ElementCount), result.TotalElements);
     }
 

@@ -27,7 +27,7 @@ namespace MelriLix.Core.Services
         // ---------------------------------------------------------------
         private static readonly HashSet<string> StructuralCategories = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "Walls", "Structural Columns", "Structural Framing", "Floors", "Foundation", "Columns",
+            "Walls", "Structural Columns", "Structural Framing", "Floors", "Foundation", "Columns", "Beams",
             "Murs", "Poteaux porteurs", "Ossatures", "Sols", "Fondations", "Poteaux",
             "IfcWall", "IfcColumn", "IfcBeam", "IfcSlab", "IfcFooting"
         };

@@ -285,8 +285,9 @@ namespace MelriLix.Core.Services
         private List<BimElement> FilterElementsByCategory(List<BimElement> elements, string category)
         {
             // The category match ignores case. A null rule category matches only elements whose
-            // category is also null.
-            return elements.Where(e => string.Equals(e.Category, category, StringComparison.OrdinalIgnoreCase)).ToList();
+            // category is also null. Les extracteurs rangent les dalles sous "floors" : une règle "Slabs" les retrouve.
+            return elements.Where(e => string.Equals(e.Category, category, StringComparison.OrdinalIgnoreCase)
+                || (string.Equals(category, "Slabs", StringComparison.OrdinalIgnoreCase) && string.Equals(e.Category, "floors", StringComparison.OrdinalIgnoreCase))).ToList();
         }
     }
 }

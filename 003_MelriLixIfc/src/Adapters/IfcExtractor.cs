@@ -370,6 +370,8 @@ namespace MelriLix.Ifc.Adapters
                     wall.Length = Quantity(bimElement, "Length") ?? Math.Max(dx, dy);
                     wall.Height = Quantity(bimElement, "Height") ?? dz;
                     wall.Thickness = Quantity(bimElement, "Width", "Thickness") ?? (layersThickness > 0 ? layersThickness : Math.Min(dx, dy));
+                    // La "Width" des quantités de base est l'épaisseur : la clé seule est celle de la largeur d'une baie
+                    bimElement.Parameters.Remove("Width");
                     wall.Area = Quantity(bimElement, "NetSideArea", "GrossSideArea", "Area") ?? wall.Length * wall.Height;
                     wall.Volume = Quantity(bimElement, "NetVolume", "GrossVolume", "Volume") ?? wall.Area * wall.Thickness;
                     bimElement.Parameters["Length"] = wall.Length;
@@ -395,6 +397,7 @@ namespace MelriLix.Ifc.Adapters
 
                 case MelriLix.Core.Models.Floor floor:
                     floor.Thickness = Quantity(bimElement, "Width", "Depth", "Thickness") ?? (layersThickness > 0 ? layersThickness : dz);
+                    bimElement.Parameters.Remove("Width");
                     floor.Area = Quantity(bimElement, "NetArea", "GrossArea", "Area") ?? dx * dy;
                     floor.Volume = Quantity(bimElement, "NetVolume", "GrossVolume", "Volume") ?? floor.Area * floor.Thickness;
                     bimElement.Parameters["Area"] = floor.Area;
@@ -417,6 +420,13 @@ namespace MelriLix.Ifc.Adapters
                     roof.Volume = Quantity(bimElement, "NetVolume", "GrossVolume", "Volume") ?? 0;
                     bimElement.Parameters["Area"] = roof.Area;
                     bimElement.Parameters["Volume"] = roof.Volume;
+                    break;
+
+                case MepElement when product is IIfcSpace:
+                    // Pièces : quantités de base (nettes, sinon brutes) sous les clés que lisent le PMR et la thermique
+                    if (Quantity(bimElement, "NetFloorArea", "GrossFloorArea") is double area) bimElement.Parameters["Area"] = area;
+                    if (Quantity(bimElement, "NetVolume", "GrossVolume") is double volume) bimElement.Parameters["Volume"] = volume;
+                    if (Quantity(bimElement, "FinishCeilingHeight", "Height") is double height) bimElement.Parameters["Height"] = height;
                     break;
 
                 case MelriLix.Core.Models.Beam beam:

@@ -1375,7 +1375,8 @@ namespace MelriLix.Ifc.Adapters
             if (cat == "windows")
                 return model.Instances.OfType<IIfcWindow>().Count();
 
-            if (cat == "slabs")
+            // Les extracteurs rangent les dalles sous "floors"
+            if (cat == "slabs" || cat == "floors")
                 return model.Instances.OfType<IIfcSlab>().Count();
 
             if (cat == "columns")
@@ -1408,7 +1409,7 @@ namespace MelriLix.Ifc.Adapters
             if (cat == "windows")
                 return model.Instances.OfType<IIfcWindow>().Cast<IIfcProduct>().ToList();
 
-            if (cat == "slabs")
+            if (cat == "slabs" || cat == "floors")
                 return model.Instances.OfType<IIfcSlab>().Cast<IIfcProduct>().ToList();
 
             if (cat == "columns")
