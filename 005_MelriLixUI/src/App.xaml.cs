@@ -107,6 +107,14 @@ namespace MelriLix.UI
                 // Ecran d'accueil premier demarrage (Phase 5.8). Modal, dismissable.
                 ShowWelcomeScreenIfNeeded(mainWindow);
 
+                // Action demandée par --action=<nom> (casse ignorée) ; un nom inconnu va au défaut d'ApplyStartupAction
+                var actionArgument = e.Args.FirstOrDefault(a => a.StartsWith("--action=", StringComparison.OrdinalIgnoreCase));
+                if (actionArgument != null)
+                {
+                    Enum.TryParse(actionArgument.Substring("--action=".Length), true, out StartupAction action);
+                    mainWindow.ApplyStartupAction(action);
+                }
+
                 // License validation différée (D-002) : une HttpRequestException au startup ne doit plus
                 // jamais être vue comme "invalid: true". Cf. ILicenseManager.StartDeferredValidationAsync.
                 var licenseManager = Services.GetService<ILicenseManager>();
