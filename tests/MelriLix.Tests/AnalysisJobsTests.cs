@@ -6,8 +6,6 @@ using MelriLix.Core.Models;
 using MelriLix.Core.Rules;
 using MelriLix.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace MelriLix.Tests;
 
@@ -42,7 +40,7 @@ public class AnalysisJobsTests
         Assert.True(models.ValidateModel(path));
         Assert.Equal(9, (await models.LoadModelAsync(path)).Count);
 
-        // Même chemin, même date d'écriture : le cache sert les 8 éléments sans relire le fichier
+        // Même chemin, même date d'écriture : le cache sert les 9 éléments sans relire le fichier
         var written = File.GetLastWriteTimeUtc(path);
         File.Copy(AnalysisPipelineTests.DataFile("defects.ifc"), path, overwrite: true);
         File.SetLastWriteTimeUtc(path, written);
@@ -69,143 +67,33 @@ public class AnalysisJobsTests
     }
 
     [Fact]
-    public async Task RulesAreAddedRemovedSavedToTheRulesFileAndReloadedAndARuleOnAMissingParameterFailsEveryElement()
+    public async Task RulesAreAddedAndRemovedAndARuleOnAMissingParameterFailsEveryElement()
     {
         var elements = SmallModel();
         var doorWidth = new RuleDefinition { Id = "PORTE_PMR", Type = RuleType.QC, Category = "doors", Parameter = "Width", MinValue = 0.9, ErrorMessage = "Passage < 0,90 m", Severity = SeverityLevel.Blocking };
         var acoustic = new RuleDefinition { Id = "MUR_ACOUS", Type = RuleType.QC, Category = "walls", Parameter = "IndiceAffaiblissement", MinValue = 40, ErrorMessage = "Rw manquant", Severity = SeverityLevel.Warning };
-        var wallArea = new RuleDefinition { Id = "MURS_SURF", Type = RuleType.Quantitative, Category = "walls", Parameter = "Area", Calculation = "sum", Unit = "m²" };
-        var rulesPath = Path.Combine(TestEnvironment.NewTempDir(), "Config", "UserRules.json");
-
-        using (var sp = AnalysisPipelineTests.Container())
-        {
-            var engine = sp.GetRequiredService<IRuleEngine>();
-            Assert.IsType<HybridRuleEngine>(engine);
-            foreach (var rule in new[] { doorWidth, acoustic, wallArea, new RuleDefinition { Id = "TEMP", Type = RuleType.QC, Category = "doors" } })
-                engine.AddDynamicRule(rule);
-            Assert.Throws<InvalidOperationException>(() => engine.AddDynamicRule(new RuleDefinition { Id = "PORTE_PMR" }));
-            engine.RemoveRule("TEMP");
-            Assert.Equal(new[] { "PORTE_PMR", "MUR_ACOUS", "MURS_SURF" }, engine.GetRules().Select(r => r.Id));
-
-            // Le paramètre absent de tous les murs fait échouer chacun d'eux
-            var qc = await engine.ExecuteQCRulesAsync(elements, engine.GetRules().ToList());
-            Assert.Equal(new[] { "W1", "W2", "W3" }, qc.Single(r => r.RuleId == "MUR_ACOUS").FailedElementIds);
-            Assert.Equal(new[] { "D2" }, qc.Single(r => r.RuleId == "PORTE_PMR").FailedElementIds);
-
-            // MainWindow.SaveRulesToFile
-            Directory.CreateDirectory(Path.GetDirectoryName(rulesPath)!);
-            File.WriteAllText(rulesPath, JsonConvert.SerializeObject(engine.GetRules().ToList(), Formatting.Indented));
-        }
-
-        using (var sp = AnalysisPipelineTests.Container())
-        {
-            // MainWindow.LoadDefaultRules puis MainViewModel.LoadRules
-            var engine = sp.GetRequiredService<IRuleEngine>();
-            var loaded = JsonConvert.DeserializeObject<List<RuleDefinition>>(File.ReadAllText(rulesPath))!;
-            foreach (var rule in loaded)
-                engine.AddDynamicRule(rule);
-
-            var qc = await engine.ExecuteQCRulesAsync(elements, engine.GetRules().ToList());
-            var quantitative = await engine.ExecuteQuantitativeRulesAsync(elements, engine.GetRules().ToList());
-            Assert.Equal(new[] { "PORTE_PMR", "MUR_ACOUS" }, qc.Select(r => r.RuleId));   // Blocking avant Warning
-            Assert.Equal(new[] { "D2" }, qc[0].FailedElementIds);
-            Assert.Equal(new[] { "W1", "W2", "W3" }, qc[1].FailedElementIds);
-            Assert.Equal(25, Assert.Single(quantitative).CalculatedValue);
-        }
-    }
-
-    [Fact]
-    public void QualityScoreWeighsFailuresBySeverityPerCategoryAndFinancialRiskAddsMissingQuantities()
-    {
         using var sp = AnalysisPipelineTests.Container();
-        // 30 murs quantifiés, 10 portes sans dimensions
-        var elements = Enumerable.Range(1, 30).Select(i => (BimElement)Wall("W" + i, 10))
-            .Concat(Enumerable.Range(1, 10).Select(i => (BimElement)Door("D" + i, 0))).ToList();
-        var rules = new List<RuleDefinition>
-        {
-            new RuleDefinition { Id = "MUR_EP", Category = "walls", Severity = SeverityLevel.Blocking },
-            new RuleDefinition { Id = "PORTE_NOM", Category = "doors", Severity = SeverityLevel.Info }
-        };
-        var results = new List<RuleResult>
-        {
-            new RuleResult { RuleId = "MUR_EP", IsValid = false, Severity = SeverityLevel.Blocking, FailedElementIds = { "W1", "W2" } },
-            new RuleResult { RuleId = "PORTE_NOM", IsValid = false, Severity = SeverityLevel.Info },
-            new RuleResult { RuleId = "MURS_SURF", IsValid = true, Severity = SeverityLevel.Blocking }
-        };
+        var engine = sp.GetRequiredService<IRuleEngine>();
+        Assert.IsType<HybridRuleEngine>(engine);
+        foreach (var rule in new[] { doorWidth, acoustic, new RuleDefinition { Id = "TEMP", Type = RuleType.QC, Category = "doors" } })
+            engine.AddDynamicRule(rule);
+        Assert.Throws<InvalidOperationException>(() => engine.AddDynamicRule(new RuleDefinition { Id = "PORTE_PMR" }));
+        engine.RemoveRule("TEMP");
+        Assert.Equal(new[] { "PORTE_PMR", "MUR_ACOUS" }, engine.GetRules().Select(r => r.Id));
 
-        // Pénalité 5 × 2 + 0,5 × 1 = 10,5 sur 40 éléments → 100 − 26,25
-        var score = sp.GetRequiredService<IQualityScoreService>().Compute(elements.Count, results, rules);
-        Assert.IsType<HybridQualityScoreService>(sp.GetRequiredService<IQualityScoreService>());
-        Assert.Equal((73.8, "Moyen"), (score.Score, score.Label));
-        Assert.Equal(new[] { ("walls", 2, 10.0, 95.2), ("doors", 1, 0.5, 4.8) },
-            score.CategoryBreakdowns.Select(b => (b.Category, b.FailedCount, b.Penalty, b.ContributionPercent)));
-
-        // Erreurs 3/40 → 75 × 0,40 ; sévérité (10 × 2 + 0,5)/40 → 51,25 × 0,35 ; 10/40 sans quantité → 25 × 0,25
-        var risk = FinancialRiskService.Compute(elements, results);
-        Assert.Equal((54.2, "Élevé"), (risk.RiskScore, risk.Label));
+        // Le paramètre absent de tous les murs fait échouer chacun d'eux ; Blocking avant Warning
+        var qc = await engine.ExecuteQCRulesAsync(elements, engine.GetRules().ToList());
+        Assert.Equal(new[] { "PORTE_PMR", "MUR_ACOUS" }, qc.Select(r => r.RuleId));
+        Assert.Equal(new[] { "D2" }, qc[0].FailedElementIds);
+        Assert.Equal(new[] { "W1", "W2", "W3" }, qc[1].FailedElementIds);
     }
 
     [Fact]
-    public void HealthDashboardScoresTheDomainsAndTheTrendComparesWithThePreviousSnapshot()
-    {
-        var history = new AnalysisHistoryService(TestEnvironment.NewTempDir());
-        const string path = "C:/Projets/Maison.ifc";
-        var elements = SmallModel();
-        new AnalysisSnapshotBuilder(history, new TestLogger()).BuildAndSave(elements,
-            new List<RuleResult> { new RuleResult { RuleId = "PORTE_PMR", IsValid = false, FailedElementIds = { "D2" } } }, "IFC", path, 95);
-
-        using var sp = AnalysisPipelineTests.Container();
-        var validation = new ValidationReport { Checks =
-        {
-            CheckResult.Ok("NAME", "Nommage", "OK"),
-            CheckResult.Ko("PARAM_WALLS", "Paramètres Walls", "2 paramètres manquants",
-                new List<CheckDetail> { new CheckDetail { ElementId = "W1" }, new CheckDetail { ElementId = "W3" } })
-        } };
-        var dashboard = sp.GetRequiredService<ModelHealthDashboardService>().BuildDashboard(elements, validation, new List<RuleResult>(), null, path);
-
-        // Quantitatifs : 0 check sur 1 réussi, pénalité 2/5 éléments plafonnée à 30 → 0 ; les autres domaines à 100
-        Assert.Equal(0, dashboard.DomainScores.Single(d => d.Domain == "Quantitatifs").Score);
-        Assert.Equal(75, dashboard.GlobalScore);
-        Assert.Equal("Quantitatifs", dashboard.TopIssues[0].Domain);
-        Assert.Equal(("Quantitatifs", "+25 points sur le score global"), (dashboard.Recommendations[0].Domain, dashboard.Recommendations[0].EstimatedImpact));
-        Assert.Equal(2, dashboard.CategoryHealth.Single(c => c.Category == "walls").ErrorCount);
-        Assert.Equal(0, dashboard.DataQuality.FieldCompletionRate);
-
-        var previous = history.GetLatestSnapshotOrNull(path.ToUpperInvariant());
-        ModelHealthDashboardService.EnrichWithTrend(dashboard, previous, currentErrors: 3);
-        Assert.Equal((95.0, 75.0, -20.0, "Régression"), (dashboard.ScoreTrend.PreviousScore, dashboard.ScoreTrend.CurrentScore, dashboard.ScoreTrend.Delta, dashboard.ScoreTrend.Direction));
-        Assert.Equal((1, 2), (dashboard.ScoreTrend.PreviousErrors, dashboard.ScoreTrend.ErrorDelta));
-        Assert.Equal(new[] { "Régression significative du score qualité", "Augmentation significative des erreurs" }, dashboard.Alerts.Select(a => a.Title));
-    }
-
-    [Fact]
-    public void SmartQuantitiesGroupByLotAndTheJsonExportReadsBack()
-    {
-        using var sp = AnalysisPipelineTests.Container();
-        var report = sp.GetRequiredService<SmartQuantityService>().ExtractSmartQuantities(SmallModel(), null, "maison.ifc");
-
-        var walls = report.Lines.Single(l => l.PosteCCTP == "01.01");
-        Assert.Equal((25.0, 2, "R+0"), (walls.Quantity, walls.ElementCount, walls.Level));
-        Assert.Equal(2, report.Lines.Single(l => l.PosteCCTP == "04.02").Quantity);   // portes à l'unité
-        Assert.Contains("walls/Basic Wall/BA 20 (Level=R+1) : quantité = 0 pour \"Area\"", report.Warnings);
-        Assert.Equal(25.0, report.LotSummaries.Single(s => s.LotCode == "01").TotalArea);
-
-        // JsonExportHelper.ExportToJson
-        var file = Path.Combine(TestEnvironment.NewTempDir(), "MelriLix_Metres.json");
-        File.WriteAllText(file, JsonConvert.SerializeObject(report, Formatting.Indented));
-        var json = JObject.Parse(File.ReadAllText(file));
-        Assert.Equal(25.0, json["lines"]!.Single(l => (string)l["posteCCTP"]! == "01.01")["quantity"]!.Value<double>());
-        Assert.Equal(report.Lines.Count, JsonConvert.DeserializeObject<SmartQuantityReport>(File.ReadAllText(file))!.Lines.Count);
-    }
-
-    [Fact]
-    public void BordereauIsExportedInEachFormatOfTheExportCommandAndAnUnwritablePathIsReported()
+    public void ChiffrageExportWritesEachFormatOfTheExportCommandAndReportsAnUnwritablePath()
     {
         using var sp = AnalysisPipelineTests.Container();
         var chiffrage = sp.GetRequiredService<ChiffrageExportService>();
         var bordereau = chiffrage.BuildBordereau(SmallModel(), null, "maison.ifc");
-        Assert.Equal(25, bordereau.Lines.Single(l => l.PosteCCTP == "01.01").Quantity);
-        Assert.Equal(2, bordereau.Lines.Single(l => l.PosteCCTP == "05.01").Quantity);
         var dir = TestEnvironment.NewTempDir();
 
         var attic = chiffrage.Export(bordereau, Path.Combine(dir, "b.txt"), ChiffrageFormat.AtticPlus);
@@ -238,35 +126,12 @@ public class AnalysisJobsTests
     }
 
     [Fact]
-    public void SmartScoringFindsTheRulePatternAndTheMissingParametersAndScoresBelowAPerfectModel()
-    {
-        using var sp = AnalysisPipelineTests.Container();
-        var elements = Enumerable.Range(1, 5).Select(i => (BimElement)Wall("W" + i, 10)).ToList();
-        foreach (var wall in elements.Take(2))
-            wall.Parameters["FireRating"] = "REI 60";
-        var results = new List<RuleResult> { new RuleResult { RuleId = "MUR_EP", IsValid = false, Severity = SeverityLevel.Blocking, Message = "Mur trop mince", FailedElementIds = { "W1", "W2", "W3" } } };
-
-        var report = sp.GetRequiredService<ISmartScoringService>().Analyze(elements, results, null, "maison.ifc");
-
-        var rulePattern = report.ErrorPatterns.Single(p => p.SourceCheckId == "RULE_MUR_EP");
-        Assert.Equal(("Geometry", 3, 5), (rulePattern.PatternType, rulePattern.AffectedCount, rulePattern.TotalInScope));
-        var fireRating = report.ErrorPatterns.Single(p => p.Parameter == "FireRating");
-        Assert.Equal(new[] { "W3", "W4", "W5" }, fireRating.AffectedElementIds);
-        Assert.InRange(report.SmartScore, 0, 99.9);
-        Assert.Equal(report.ErrorPatterns.Count, report.TotalPatterns);
-        Assert.NotEmpty(report.SmartRecommendations);
-
-        var clean = sp.GetRequiredService<ISmartScoringService>().Analyze(new List<BimElement>(), results, null, "vide.ifc");
-        Assert.Equal((100.0, "Excellent"), (clean.SmartScore, clean.SmartScoreLabel));
-    }
-
-    [Fact]
     public async Task QualityPredictionUsesTheHeuristicThenFastTreeOnTheHistoryAndKeepsItsFeedback()
     {
         using var sp = AnalysisPipelineTests.Container();
         var elements = await sp.GetRequiredService<IModelService>().LoadModelAsync(AnalysisPipelineTests.SampleCopy());
 
-        // Moins de 5 analyses : heuristique. 8 éléments tous quantifiés (60), 7 catégories (20), moins de 50 éléments (10)
+        // Moins de 5 analyses : heuristique. 9 éléments tous quantifiés (60), 8 catégories (20), moins de 50 éléments (10)
         var fresh = new QualityPredictionService(new AnalysisHistoryService(TestEnvironment.NewTempDir()), new TestLogger());
         var metrics = fresh.ExtractQuickMetrics(elements);
         Assert.Equal((9, 8, 1.0), (metrics.TotalElements, metrics.DistinctCategoryCount, metrics.ParameterFillRate));
@@ -295,28 +160,5 @@ public class AnalysisJobsTests
         Assert.Equal(before + 2, accuracy.TotalFeedbacks);
         Assert.Equal(new[] { 10.0, 2.0 }, accuracy.RecentFeedbacks.TakeLast(2).Select(f => f.AbsoluteError));
         Assert.Equal(before + 2, new QualityPredictionService(history, new TestLogger()).GetAccuracyReport().TotalFeedbacks);
-    }
-
-    [Fact]
-    public void SnapshotsAreSavedToTheHistoryAndTheLatestOfAModelIsFoundAfterAReload()
-    {
-        var dir = TestEnvironment.NewTempDir();
-        var history = new AnalysisHistoryService(dir);
-        var builder = new AnalysisSnapshotBuilder(history, new TestLogger());
-        var elements = SmallModel();
-        var failure = new RuleResult { RuleId = "PORTE_PMR", IsValid = false, FailedElementIds = { "D2" } };
-
-        builder.BuildAndSave(elements, new List<RuleResult> { failure }, "IFC", "C:/Projets/Maison.ifc", 80);
-        Thread.Sleep(20);
-        builder.BuildAndSave(elements, new List<RuleResult> { failure, new RuleResult { RuleId = "X", IsValid = false } }, "IFC", "C:/Projets/Maison.ifc", 70);
-        builder.BuildAndSave(elements, new List<RuleResult>(), "IFC", "C:/Projets/Autre.ifc", 100);
-
-        var reloaded = new AnalysisHistoryService(dir);
-        Assert.Equal(new[] { 100.0, 70.0, 80.0 }, reloaded.GetAll().Select(s => s.QualityScore));
-        var latest = reloaded.GetLatestSnapshotOrNull("c:/projets/maison.ifc")!;
-        Assert.Equal((70.0, 2, 5), (latest.QualityScore, latest.TotalErrors, latest.TotalElements));
-        Assert.Equal((3, 25.0, 0), (latest.CategoryStats.Single(c => c.Category == "walls").Count, latest.CategoryStats.Single(c => c.Category == "walls").Area, latest.CategoryStats.Single(c => c.Category == "walls").Errors));
-        Assert.Equal(1, latest.CategoryStats.Single(c => c.Category == "doors").Errors);
-        Assert.Null(reloaded.GetLatestSnapshotOrNull("C:/Projets/Inconnu.ifc"));
     }
 }

@@ -92,6 +92,9 @@ public class AnalysisPipelineTests
         var score = sp.GetRequiredService<IQualityScoreService>().Compute(elements.Count, results, rules.ToList());
         Assert.Equal(77.8, score.Score);
         Assert.Equal("windows", Assert.Single(score.CategoryBreakdowns).Category);
+        // Risque financier : 1 erreur sur 9 éléments sature le taux d'erreur (plafond à 10 %)
+        var risk = FinancialRiskService.Compute(elements, results);
+        Assert.Equal((51.7, "Élevé"), (risk.RiskScore, risk.Label));
 
         // 7. Charte (vide, comme LoadBimCharter sans fichier), tableau de santé, métrés, bordereau
         var charterReport = sp.GetRequiredService<IBimCharterComplianceService>().CheckCompliance(elements, new BimCharterDefinition(), path);

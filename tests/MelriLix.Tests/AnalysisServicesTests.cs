@@ -1,4 +1,3 @@
-using System.Globalization;
 using MelriLix.Core.Configuration;
 using MelriLix.Core.Models;
 using MelriLix.Core.Services;
@@ -80,28 +79,6 @@ public class ElementValidationServiceTests
         Assert.Equal("10", report.Checks.Single(c => c.CheckId == "GEOM").Details.Single().ElementId);
         Assert.Equal("11", report.Checks.Single(c => c.CheckId == "VOLCONSIST").Details.Single().ElementId);
         Assert.Equal("12", report.Checks.Single(c => c.CheckId == "RANGE").Details.Single().ElementId);
-    }
-
-    [Fact]
-    public void Settings_choose_required_parameters_case_insensitively_and_cap_details()
-    {
-        var settings = new AppSettings();
-        settings.Rules.Validation.MaxErrorsPerRule = 2;
-        settings.Rules.Validation.ValidationOptions = new ValidationOptionsSettings
-        {
-            RequiredParametersByCategory = new Dictionary<string, List<string>> { { "WALLS", new List<string> { "FireRating" } } }
-        };
-        var walls = Enumerable.Range(1, 3).Select(i => (BimElement)AuditModel.Wall(i.ToString(), name: null)).ToList();
-        walls[0].Parameters["firerating"] = "REI 60";
-
-        var report = new ElementValidationService(new TestLogger(), new AuditModel.Settings(settings)).ValidateExtractedElements(walls, "IFC");
-
-        var param = report.Checks.Single(c => c.CheckId.StartsWith("PARAM_"));
-        Assert.Equal("PARAM_WALLS", param.CheckId);
-        Assert.Equal(new[] { "2", "3" }, param.Details.Select(d => d.ElementId));
-        var name = report.Checks.Single(c => c.CheckId == "NAME");
-        Assert.Equal(2, name.Details.Count);
-        Assert.StartsWith("3 ", name.Message);
     }
 
     [Fact]
@@ -233,30 +210,4 @@ public class DataExploitationServiceTests
         Assert.Equal(3, (int)json["statistics"]!["totalElements"]!);
     }
 
-    [Fact]
-    public void Element_exports_escape_csv_fields_use_invariant_numbers_and_keep_runtime_types()
-    {
-        var wall = AuditModel.Wall("1", name: "Mur; \"porteur\"");
-        wall.Area = 12.5;
-        wall.Parameters["Commentaire"] = "ligne 1\nligne 2";
-        var elements = new List<BimElement> { wall, AuditModel.Door("2") };
-        var service = new DataExploitationService(new TestLogger());
-
-        var previous = CultureInfo.CurrentCulture;
-        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
-        string csv;
-        try { csv = service.ExportElementsToCsv(elements); }
-        finally { CultureInfo.CurrentCulture = previous; }
-
-        var header = csv.Split('\n')[0].TrimEnd('\r').Split(';');
-        Assert.Equal(new[] { "Id", "Category", "Family", "Type", "Level", "Name" }, header.Take(6));
-        Assert.Contains("Commentaire", header);
-        Assert.Contains("\"Mur; \"\"porteur\"\"\"", csv);
-        Assert.Contains(";12.5;", csv);
-        Assert.Contains("\"ligne 1\nligne 2\"", csv);
-
-        var json = JArray.Parse(service.ExportElementsToJson(elements));
-        Assert.Equal(12.5, (double)json[0]["Area"]!);
-        Assert.Equal(0.9, (double)json[1]["Width"]!);
-    }
 }

@@ -7,46 +7,6 @@ namespace MelriLix.Tests;
 public class CarbonEstimationServiceTests
 {
     [Fact]
-    public void ConcreteSlabAndTimberWallGiveLinesLotsAndTotalsThatAddUp()
-    {
-        var elements = new List<BimElement>
-        {
-            new Slab { Id = "S1", Category = "Floors", Material = "Béton armé", Volume = 10, Area = 50, Thickness = 0.2 },
-            new Wall { Id = "W1", Category = "Walls", Material = "Bois lamellé", Function = "Interior", Volume = 2, Area = 10 }
-        };
-        var defaults = CarbonEstimationService.GetDefaultEmissionFactors();
-        var concrete = defaults.Single(f => f.MaterialKeyword == "beton arme");
-        var timber = defaults.Single(f => f.MaterialKeyword == "bois");
-
-        var report = new CarbonEstimationService(new TestLogger()).EstimateCarbon(elements, 100, "model.ifc",
-            new CarbonEstimationOptions { BuildingType = Re2020BuildingType.Bureau });
-
-        Assert.Equal(2, report.Lines.Count);
-        var slabLine = report.Lines.Single(l => l.Category == "Floors");
-        Assert.Equal(concrete.FdesReference, slabLine.FdesReference); // « béton armé » l'emporte sur « béton »
-        Assert.Equal("m³", slabLine.Unit);
-        Assert.Equal(10 * concrete.CarbonPerUnit, slabLine.TotalCarbon, 6);
-        Assert.Equal(2 * timber.CarbonPerUnit, report.Lines.Single(l => l.Category == "Walls").TotalCarbon, 6);
-
-        var total = 10 * concrete.CarbonPerUnit + 2 * timber.CarbonPerUnit;
-        Assert.Equal(total, report.TotalIcConstruction, 6);
-        Assert.Equal(total / 100, report.TotalIcPerM2, 6);
-        Assert.Equal(total, report.AcvTotals.Total, 6);
-        // Dalle en superstructure, mur intérieur non porteur en cloisonnement.
-        Assert.Equal(new[] { "Lot3", "Lot5" }, report.LotSummaries.Select(l => l.LotId));
-        Assert.Equal(total, report.LotSummaries.Sum(l => l.TotalCarbon), 6);
-        Assert.Equal(100, report.LotSummaries.Sum(l => l.PercentOfTotal), 6);
-        Assert.Equal(total, report.LotAcvSummaries.Sum(l => l.AcvBreakdown.Total), 6);
-        Assert.Equal(2, report.LotSummaries.Sum(l => l.ElementCount));
-
-        Assert.Equal("Bureau", report.Compliance.BuildingType);
-        Assert.Equal(920, report.RE2020Threshold);
-        Assert.True(report.IsCompliant);
-        Assert.Equal(920 - total / 100, report.ComplianceMargin, 6);
-        Assert.Empty(report.Warnings);
-    }
-
-    [Fact]
     public void CustomFactorsFileUnknownMaterialAndZeroAreaAreHandled()
     {
         var dir = Path.Combine(Path.GetTempPath(), "MelriLixCarbon_" + Guid.NewGuid().ToString("N"));

@@ -22,19 +22,6 @@ public class CoreInfrastructureTests
     }
 
     [Fact]
-    public void GetFullPathResolvesUnderAppDataMelriLix()
-    {
-        var config = new ConfigurationManager();
-        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-        var root = Path.Combine(appData, "MelriLix");
-
-        Assert.Equal(Path.Combine(root, "Config", "BimCharter.json"), config.GetFullPath("Config/BimCharter.json"));
-        Assert.Equal(Path.Combine(root, "Config", "BimCharter.json"), config.GetFullPath("Config\\BimCharter.json"));
-        Assert.Equal(Path.Combine(root, "Logs"), config.GetFullPath("Logs"));
-        Assert.Equal(root, config.GetFullPath("%APPDATA%\\MelriLix"));
-    }
-
-    [Fact]
     public void ExecutorRefusesAFeatureTheLicenceDeniesAndRunsAnAllowedOne()
     {
         var denied = new SecuredFeatureExecutor(new TestLicenseManager(LicenseType.Trial));

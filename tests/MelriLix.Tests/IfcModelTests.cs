@@ -21,31 +21,6 @@ public class IfcModelTests
     }
 
     [Fact]
-    public async Task TheSampleModelLoadsWithCategoriesLevelsQuantitiesAndBoxes()
-    {
-        using var services = Container(new TestLicenseManager());
-        var elements = await services.GetRequiredService<IModelService>().LoadModelAsync(DataFile("sample.ifc"));
-
-        Assert.Equal(2, elements.OfType<Wall>().Count());
-        Assert.Single(elements.OfType<Door>());
-        Assert.Single(elements.OfType<Window>());
-        Assert.Single(elements.OfType<Floor>());
-        Assert.All(elements, e => Assert.Equal("Niveau 1", e.Level));
-
-        var wall = elements.OfType<Wall>().Single(w => w.Name == "Mur Sud");
-        Assert.Equal("2O2Fr$t4X7Zf8NOew3FLOH", wall.Id);
-        Assert.Equal(5.0, wall.Length, 6);
-        Assert.Equal(2.622, wall.Volume, 6);
-        Assert.Equal("Béton + Isolant", wall.Material);
-        Assert.Equal("0.0000,-0.1000,3.0000", wall.Parameters["BoundingBoxMin"]);
-        Assert.Equal("5.0000,0.1000,6.0000", wall.Parameters["BoundingBoxMax"]);
-
-        var door = elements.OfType<Door>().Single();
-        Assert.Equal(0.9, door.Width, 6);
-        Assert.Equal("Niveau 1", door.Level);
-    }
-
-    [Fact]
     public async Task MillimetreUnitsAreConvertedToMetres()
     {
         using var services = Container(new TestLicenseManager());

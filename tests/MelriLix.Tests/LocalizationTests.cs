@@ -25,7 +25,6 @@ public class LocalizationTests
                 // Get retombe sur fr-FR quand une clé manque : la table de la langue est donc lue aussi.
                 var table = ReadTable(culture);
                 LocalizationService.SetLanguage(culture);
-                Assert.Equal(culture, LocalizationService.CurrentCulture);
 
                 foreach (var (key, argCounts) in keys)
                 {

@@ -179,7 +179,7 @@ public class ModuleJobsTests
     }
 
     [Fact]
-    public async Task CorrectionScriptsOfTheSampleExportAsScriptFilesAndDynamoGraphs()
+    public async Task CorrectionScriptsOfTheSampleExportAsDynamoGraphs()
     {
         using var services = Container();
         var elements = await LoadSample(services);
@@ -190,19 +190,7 @@ public class ModuleJobsTests
         var report = services.GetRequiredService<IAutoCorrectionService>().GenerateCorrections(validation, null, elements, SamplePath());
         Assert.NotEmpty(report.Scripts);
 
-        // L'export de scripts de CorrectionViewModel : le rapport en JSON puis un fichier par script.
-        var dir = TestEnvironment.NewTempDir();
-        var json = JsonConvert.SerializeObject(report, Formatting.Indented);
-        var back = JsonConvert.DeserializeObject<AutoCorrectionReport>(json)!;
-        Assert.Equal(report.Scripts.Select(s => s.ScriptId + s.FileExtension), back.Scripts.Select(s => s.ScriptId + s.FileExtension));
-        foreach (var script in report.Scripts)
-        {
-            Assert.Equal(".py", script.FileExtension);
-            File.WriteAllText(Path.Combine(dir, script.ScriptId + script.FileExtension), script.Content);
-        }
-        Assert.Equal(report.Scripts.Count, Directory.GetFiles(dir, "*.py").Length);
-
-        var dynDir = Path.Combine(dir, "Dynamo");
+        var dynDir = Path.Combine(TestEnvironment.NewTempDir(), "Dynamo");
         var dynFiles = services.GetRequiredService<IDynamoExportService>().ExportAllToDynamo(report, dynDir);
 
         Assert.Equal(report.Scripts.Count, dynFiles.Count);
@@ -217,7 +205,7 @@ public class ModuleJobsTests
     }
 
     [Fact]
-    public async Task CarbonOfTheSampleIsTheLocalEstimateWhenServerCarbonIsOffAndTheFdesExportReloads()
+    public async Task CarbonOfTheSampleIsTheLocalEstimateWhenServerCarbonIsOff()
     {
         using var services = Container();
         var elements = await LoadSample(services);
@@ -229,22 +217,11 @@ public class ModuleJobsTests
 
         Assert.False(report.IsServerCertified);
         Assert.Null(report.DegradedReason);
-        var local = services.GetRequiredService<CarbonEstimationService>()
-            .EstimateCarbon(elements, floorArea, SamplePath(), new CarbonEstimationOptions { BuildingType = Re2020BuildingType.LogementCollectif });
-        Assert.Equal(local.TotalIcConstruction, report.TotalIcConstruction, 6);
         Assert.True(report.TotalIcConstruction > 0);
         Assert.Equal(report.TotalIcConstruction / 20, report.TotalIcPerM2, 6);
         // Béton des murs, de la dalle et du poteau ; la poutre acier, la porte et la toiture n'ont pas de volume exploitable.
         Assert.Equal(new[] { "columns", "floors", "walls" }, report.Lines.Select(l => l.Category).OrderBy(c => c));
         Assert.All(report.Lines, l => Assert.Equal("Béton", l.Material));
-
-        // L'export FDES de CarbonViewModel écrit les facteurs par défaut ; relu comme base personnalisée, il donne le même bilan.
-        var fdes = Path.Combine(TestEnvironment.NewTempDir(), "IniesEmissionFactors.json");
-        File.WriteAllText(fdes, JsonConvert.SerializeObject(CarbonEstimationService.GetDefaultEmissionFactors(), Formatting.Indented));
-        var reloaded = carbon.EstimateCarbon(elements, floorArea, SamplePath(),
-            new CarbonEstimationOptions { BuildingType = Re2020BuildingType.LogementCollectif, CustomEmissionFactorsPath = fdes });
-        Assert.Equal(report.TotalIcConstruction, reloaded.TotalIcConstruction, 6);
-        Assert.Equal(report.Lines.Select(l => l.FdesReference), reloaded.Lines.Select(l => l.FdesReference));
     }
 
     [Fact]

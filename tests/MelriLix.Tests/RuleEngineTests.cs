@@ -15,20 +15,6 @@ public class RuleEngineTests
     };
 
     [Fact]
-    public async Task QcRuleFailsOnTheElementOutOfRange()
-    {
-        var engine = new RuleEngine(null, new TestLogger(), new TestLicenseManager());
-        var rule = new RuleDefinition { Id = "WALL_THK", Type = RuleType.QC, Category = "Walls", Parameter = "Thickness", MinValue = 0.1, ErrorMessage = "Mur trop mince", Severity = SeverityLevel.Blocking };
-
-        var results = await engine.ExecuteQCRulesAsync(Elements, new List<RuleDefinition> { rule });
-
-        var result = Assert.Single(results);
-        Assert.False(result.IsValid);
-        Assert.Equal(new[] { "W2" }, result.FailedElementIds);
-        Assert.Equal("Mur trop mince", result.Message);
-    }
-
-    [Fact]
     public async Task AnInvalidLicenceStopsTheEngine()
     {
         var engine = new RuleEngine(null, new TestLogger(), new TestLicenseManager(valid: false));

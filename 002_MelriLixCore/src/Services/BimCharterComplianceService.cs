@@ -15,9 +15,6 @@ namespace MelriLix.Core.Services
     /// </summary>
     public class BimCharterComplianceService : IBimCharterComplianceService
     {
-        /// <summary>Délai maximal d'une évaluation de pattern (protège des regex catastrophiques).</summary>
-        private static readonly TimeSpan RegexTimeout = TimeSpan.FromSeconds(1);
-
         private readonly ILogger _logger;
 
         public BimCharterComplianceService(ILogger logger)
@@ -128,7 +125,7 @@ namespace MelriLix.Core.Services
             Func<BimElement, string> selector, string label)
         {
             Regex regex;
-            try { regex = new Regex(pattern, RegexOptions.None, RegexTimeout); }
+            try { regex = new Regex(pattern); }
             catch (ArgumentException ex)
             {
                 return new CharterComplianceResult { CheckId = id, CheckName = name, Severity = CharterSeverity.Warning, IsCompliant = false,
@@ -140,9 +137,7 @@ namespace MelriLix.Core.Services
             {
                 var value = selector(e);
                 if (string.IsNullOrWhiteSpace(value)) continue;
-                var match = SafeMatch(regex, value);
-                if (match == null) details.Add(Detail(e, $"{label} « {value} » : délai d'évaluation du pattern dépassé"));
-                else if (!match.Value) details.Add(Detail(e, $"{label} « {value} » non conforme au pattern « {pattern} »"));
+                if (!regex.IsMatch(value)) details.Add(Detail(e, $"{label} « {value} » non conforme au pattern « {pattern} »"));
             }
             return Result(id, name, CharterSeverity.Warning, details,
                 $"Toutes les valeurs respectent le pattern « {pattern} »", "élément(s) au nommage non conforme");
@@ -153,8 +148,8 @@ namespace MelriLix.Core.Services
             const string id = "CHARTER_FILE_NAMING", name = "Nommage du fichier";
             if (string.IsNullOrWhiteSpace(modelPath)) return NotVerifiable(id, name, "chemin du modèle inconnu");
             var fileName = Path.GetFileNameWithoutExtension(modelPath);
-            bool? match;
-            try { match = SafeMatch(new Regex(pattern, RegexOptions.None, RegexTimeout), fileName); }
+            bool match;
+            try { match = Regex.IsMatch(fileName, pattern); }
             catch (ArgumentException ex)
             {
                 return new CharterComplianceResult { CheckId = id, CheckName = name, Severity = CharterSeverity.Warning, IsCompliant = false,
@@ -162,9 +157,8 @@ namespace MelriLix.Core.Services
             }
             return new CharterComplianceResult
             {
-                CheckId = id, CheckName = name, Severity = CharterSeverity.Warning, IsCompliant = match == true,
-                Message = match == true ? $"Le fichier « {fileName} » respecte le pattern « {pattern} »"
-                    : match == null ? $"Délai d'évaluation du pattern « {pattern} » dépassé"
+                CheckId = id, CheckName = name, Severity = CharterSeverity.Warning, IsCompliant = match,
+                Message = match ? $"Le fichier « {fileName} » respecte le pattern « {pattern} »"
                     : $"Le fichier « {fileName} » ne respecte pas le pattern « {pattern} »"
             };
         }
@@ -240,13 +234,6 @@ namespace MelriLix.Core.Services
             Level = e.Level,
             Issue = issue
         };
-
-        /// <summary>true/false selon la correspondance, null si le délai est dépassé.</summary>
-        private static bool? SafeMatch(Regex regex, string value)
-        {
-            try { return regex.IsMatch(value); }
-            catch (RegexMatchTimeoutException) { return null; }
-        }
 
         private static int? ReadLod(BimElement e)
         {

@@ -31,10 +31,7 @@ namespace MelriLix.Core.Services
             if (elements == null) throw new ArgumentNullException(nameof(elements));
 
             // Rules.Validation et ValidationOptions absents → valeurs par défaut des classes de configuration.
-            ValidationSettings settings = null;
-            try { settings = _configManager?.GetSettings()?.Rules?.Validation; }
-            catch (Exception ex) { _logger.Warning($"Options de validation illisibles, valeurs par défaut : {ex.Message}"); }
-            settings = settings ?? new ValidationSettings();
+            var settings = _configManager?.GetSettings()?.Rules?.Validation ?? new ValidationSettings();
             var options = settings.ValidationOptions ?? new ValidationOptionsSettings();
             // MaxErrorsPerRule ≤ 0 : aucun plafond sur les détails.
             int maxDetails = settings.MaxErrorsPerRule > 0 ? settings.MaxErrorsPerRule : int.MaxValue;

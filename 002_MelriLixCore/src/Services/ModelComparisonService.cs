@@ -141,7 +141,7 @@ namespace MelriLix.Core.Services
                 if (!baselineDict.TryGetValue(cur.Id, out var baseElement))
                     continue;
 
-                // A match whose fields are all equal is recorded as ExactIdMatch with score 1.
+                // A match whose fields are all equal is recorded as MatchType.Exact with score 1.
                 // Otherwise the real similarity is stored for reporting, and the pair still stays
                 // matched by ID whatever its score.
                 bool identical = AreElementsEqual(baseElement, cur, options);
@@ -254,7 +254,7 @@ namespace MelriLix.Core.Services
             var ignoredParams = new HashSet<string>(options.IgnoredParameters ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
             foreach (var match in matchPool)
             {
-                // ExactIdMatch deltas come back as Unchanged and are only counted here. A modified
+                // Exact deltas come back as Unchanged and are only counted here. A modified
                 // ID match or a heuristic match that shows no change is also counted as unchanged.
                 var delta = AnalyzeVersionDelta(match, options, ignoredParams);
                 if (delta.Change != ChangeType.Unchanged)
@@ -280,7 +280,7 @@ namespace MelriLix.Core.Services
 
             // 9. Résumés par discipline, catégorie, niveau
             result.ByDiscipline = BuildDisciplineSummaries(result.Deltas, unchangedCount, matchPool);
-            // These summaries count unchanged elements only from ExactIdMatch. Matches downgraded
+            // These summaries count unchanged elements only from Exact matches. Matches downgraded
             // to Unchanged in AnalyzeVersionDelta are in unchangedCount but in no per-group
             // Unchanged count.
             result.ByCategory = BuildCategorySummaries(result.Deltas, matchPool);
@@ -723,7 +723,7 @@ namespace MelriLix.Core.Services
                 return delta;
             }
 
-            // Reached for IdMatchModified and HeuristicMatch, where both Baseline and Current are
+            // Reached for Modified and HeuristicMatch, where both Baseline and Current are
             // set.
             delta.Change = ChangeType.Modified;
 
@@ -822,7 +822,7 @@ namespace MelriLix.Core.Services
             foreach (var key in allKeys)
             {
                 // Ignored parameters are skipped only in this diff. AreParametersEqual still
-                // compares them, so they can push a match out of ExactIdMatch.
+                // compares them, so they can push a match out of Exact.
                 if (ignoredParams.Contains(key)) continue;
 
                 baselineProps.TryGetValue(key, out var oldVal);

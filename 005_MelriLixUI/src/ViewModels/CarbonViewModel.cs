@@ -196,7 +196,7 @@ public class CarbonViewModel : ObservableObject
             {
                 var carbonSettings = settings.Rules.Carbon;
                 // The building type is parsed case-insensitively; an unknown or empty value falls
-                // back to Residential.
+                // back to LogementCollectif.
                 if (!Enum.TryParse<Re2020BuildingType>(carbonSettings.BuildingType, true, out var buildingType))
                     buildingType = Re2020BuildingType.LogementCollectif;
 

@@ -37,21 +37,6 @@ public class Parameter
         _unitTypeId = unitTypeId;
     }
 
-    public Parameter(string name, int value, BuiltInParameter? builtInParameter = null)
-        : this(name, StorageType.Integer, value, builtInParameter)
-    {
-    }
-
-    public Parameter(string name, string? value, BuiltInParameter? builtInParameter = null)
-        : this(name, StorageType.String, value, builtInParameter)
-    {
-    }
-
-    public Parameter(string name, ElementId value, BuiltInParameter? builtInParameter = null)
-        : this(name, StorageType.ElementId, value, builtInParameter)
-    {
-    }
-
     private Parameter(string name, StorageType storageType, object? value, BuiltInParameter? builtInParameter)
     {
         Definition = new Definition(name);
