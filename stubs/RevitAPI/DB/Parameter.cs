@@ -23,7 +23,7 @@ public class Definition
 
 /// <summary>
 /// Paramètre d'un élément. Une valeur Double est en unités internes de Revit (pieds, pi², pi³).
-/// Les constructeurs sont propres au stand-in.
+/// Le constructeur est propre au stand-in.
 /// </summary>
 public class Parameter
 {
@@ -32,16 +32,11 @@ public class Parameter
 
     /// <param name="unitTypeId">Unité d'affichage du paramètre (null : sans unité)</param>
     public Parameter(string name, double value, ForgeTypeId? unitTypeId = null, BuiltInParameter? builtInParameter = null)
-        : this(name, StorageType.Double, value, builtInParameter)
-    {
-        _unitTypeId = unitTypeId;
-    }
-
-    private Parameter(string name, StorageType storageType, object? value, BuiltInParameter? builtInParameter)
     {
         Definition = new Definition(name);
-        StorageType = storageType;
+        StorageType = StorageType.Double;
         _value = value;
+        _unitTypeId = unitTypeId;
         BuiltInParameter = builtInParameter;
     }
 
