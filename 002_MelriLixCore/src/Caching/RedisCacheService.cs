@@ -45,8 +45,10 @@ namespace MelriLix.Core.Caching
         public async Task<T> GetOrCreateAsync<T>(string key, Func<Task<T>> factory, TimeSpan? expiry = null)
         {
             // A Redis or serialization failure is logged and then the factory runs, so callers
-            // still get a value, just uncached; a factory that throws inside the try runs a second
-            // time here.
+            // still get a value, just uncached; the factory runs at most once per call.
+            var factoryStarted = false;
+            var factoryDone = false;
+            T value = default;
             try
             {
                 var cachedValue = await _database.StringGetAsync(key);
@@ -58,7 +60,9 @@ namespace MelriLix.Core.Caching
                 }
                 
                 _logger.Debug($"Cache miss pour {key}, exécution de la factory");
-                var value = await factory();
+                factoryStarted = true;
+                value = await factory();
+                factoryDone = true;
                 
                 // Without an explicit expiry an entry lives one hour.
                 await _database.StringSetAsync(
@@ -73,7 +77,15 @@ namespace MelriLix.Core.Caching
             }
             catch (Exception ex)
             {
+                if (factoryStarted && !factoryDone)
+                {
+                    throw;
+                }
                 _logger.Error($"Erreur cache Redis pour {key}", ex);
+                if (factoryDone)
+                {
+                    return value;
+                }
                 return await factory();
             }
         }
