@@ -102,7 +102,7 @@ namespace MelriLix.Core.Rules
                     continue;
                 }
 
-                if (element.Parameters.TryGetValue(rule.Parameter, out object value))
+                if (rule.Parameter != null && element.Parameters.TryGetValue(rule.Parameter, out object value))
                 {
                     // Only a boxed double gets range checks; int or string values fall through to
                     // the boolean branch only when ExpectedBoolValue is set.
