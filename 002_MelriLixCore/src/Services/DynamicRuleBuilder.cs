@@ -69,11 +69,11 @@ namespace MelriLix.Core.Services
 
         public string CreateRuleScript(string category, string condition)
         {
-            // The condition is inserted into the JSON text without escaping. A quote or backslash
-            // inside it changes or breaks the JSON structure.
+            // The condition is inserted into the JSON text as an escaped JSON string, so a quote or
+            // backslash inside it keeps the JSON structure intact.
             var script = $@"
 {{
-    ""Condition"": ""{condition}"",
+    ""Condition"": {JsonConvert.ToString(condition)},
     ""Action"": ""FlagAsWarning"",
     ""Message"": ""Élément ne respecte pas les critères""
 }}";
