@@ -263,10 +263,10 @@ namespace MelriLix.Core.Services
                 // Personnes = 1 par 10 m²
                 int estimatedOccupants = Math.Max(1, (int)Math.Ceiling(area / 10.0));
                 // Exits and width are derived from the area: 1 person per 10 m², and 1 passage
-                // unit of 0.9 m per 100 people. For example, 1,250 m² gives 125 people, which
-                // means 2 UP and 1.80 m, and 2 exits because 125 > 50. An area of 0 still counts
-                // as 1 person. The 100 here is fixed, so rule.MaxOccupantsPerExit plays no part.
-                int requiredExits = Math.Max(1, (int)Math.Ceiling(estimatedOccupants / 100.0));
+                // unit of 0.9 m per rule.MaxOccupantsPerExit people. For example, with 100,
+                // 1,250 m² gives 125 people, which means 2 UP and 1.80 m, and 2 exits because
+                // 125 > 50. An area of 0 still counts as 1 person.
+                int requiredExits = Math.Max(1, (int)Math.Ceiling(estimatedOccupants / (double)rule.MaxOccupantsPerExit));
 
                 // On tente de trouver des portes sur le même niveau pour estimer les sorties
                 var nearbyDoors = doors.Where(d =>
