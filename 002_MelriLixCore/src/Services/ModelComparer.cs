@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -399,8 +400,8 @@ namespace MelriLix.Core.Services
             if (string.IsNullOrEmpty(locStr)) return null;
             var parts = locStr.Split(',');
             if (parts.Length >= 2 &&
-                double.TryParse(parts[0], out var x) &&
-                double.TryParse(parts[1], out var y))
+                double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
             {
                 return Tuple.Create(x, y);
             }
@@ -448,9 +449,9 @@ namespace MelriLix.Core.Services
             // The expected form is "LxWxH", split on a lowercase 'x' only.
             var parts = bboxStr.Split('x');
             if (parts.Length == 3 &&
-                double.TryParse(parts[0], out var l) &&
-                double.TryParse(parts[1], out var w) &&
-                double.TryParse(parts[2], out var h))
+                double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var l) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var w) &&
+                double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var h))
             {
                 return new[] { l, w, h };
             }
