@@ -117,10 +117,11 @@ public class ReportsTests
 
         using var pdf = PdfDocument.Open(path);
         var pages = pdf.GetPages().Select(p => Normalize(p.Text)).ToList();
-        // Couverture, synthèse, tableau de bord, quantitatif, QC, validation, statistiques, éléments, corrections.
+        // Couverture, synthèse, tableau de bord (ses recommandations se poursuivent sur une page), quantitatif, QC,
+        // validation, statistiques, éléments, corrections.
         var titles = new[]
         {
-            "Synthèse — Indicateurs clés", "Dashboard santé du modèle", "Récapitulatif quantitatif",
+            "Synthèse — Indicateurs clés", "Dashboard santé du modèle", "Dashboard santé — Recommandations (suite)", "Récapitulatif quantitatif",
             "Résultats du contrôle qualité", "Validation IFC", "Statistiques par catégorie", "Liste des éléments",
             "Suggestions de correction automatique"
         };
@@ -130,10 +131,11 @@ public class ReportsTests
         Assert.Equal(titles.Select(Normalize), pages.Skip(1).Select(p => titles.Select(Normalize).Single(t => p.StartsWith(t))));
 
         Assert.Contains(Normalize($"{dashboard.GlobalScore:F0}Score global /100 — {dashboard.GlobalLabel}"), pages[2]);
-        Assert.Contains(Normalize($"OK : {validation.PassedChecks} | KO : 3"), pages[5]);
-        Assert.Contains(Normalize("Nommage des éléments KO 1 élément(s) sans nom"), pages[5]);
-        Assert.All(new[] { "W1", "W2", "D1" }, id => Assert.Contains(id, pages[7]));
-        Assert.Contains(Normalize($"Suggestions : 3 | Éléments concernés : {corrections.TotalAffectedElements} | Scripts : 2"), pages[8]);
+        Assert.All(dashboard.Recommendations.Skip(1), rec => Assert.Contains(Normalize($"{rec.Priority}{rec.Domain}"), pages[3]));
+        Assert.Contains(Normalize($"OK : {validation.PassedChecks} | KO : 3"), pages[6]);
+        Assert.Contains(Normalize("Nommage des éléments KO 1 élément(s) sans nom"), pages[6]);
+        Assert.All(new[] { "W1", "W2", "D1" }, id => Assert.Contains(id, pages[8]));
+        Assert.Contains(Normalize($"Suggestions : 3 | Éléments concernés : {corrections.TotalAffectedElements} | Scripts : 2"), pages[9]);
     }
 
     [Fact]

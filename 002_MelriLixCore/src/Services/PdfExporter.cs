@@ -478,7 +478,7 @@ namespace MelriLix.Core.Services
                 y = DrawTableHeader(gfx, 50, y, recCols, recHeaders);
 
                 int rr = 0;
-                // Recommendation rows are not paginated and may run past the bottom of the page.
+                // Recommendation rows continue on a new page, with the table header repeated, when space runs short.
                 foreach (var rec in dashboard.Recommendations)
                 {
                     y = DrawTableRow(gfx, 50, y, recCols,
@@ -490,6 +490,18 @@ namespace MelriLix.Core.Services
                             TruncateString(rec.EstimatedImpact, 18)
                         }, rr % 2 == 0);
                     rr++;
+
+                    if (y > page.Height.Point - 80)
+                    {
+                        DrawPageFooter(gfx, page);
+                        page = document.AddPage();
+                        page.Size = PdfSharpCore.PageSize.A4;
+                        gfx = XGraphics.FromPdfPage(page);
+                        pw = page.Width.Point;
+                        DrawPageHeader(gfx, pw, "Dashboard santé — Recommandations (suite)");
+                        y = 80;
+                        y = DrawTableHeader(gfx, 50, y, recCols, recHeaders);
+                    }
                 }
             }
 
@@ -1399,7 +1411,7 @@ namespace MelriLix.Core.Services
         }
 
         /// <summary>
-        /// Landscape page; the lot table paginates, the summary table below it does not.
+        /// Landscape page; the lot table and the summary table below it both paginate.
         /// </summary>
         private void CreateCarbonLotsPage(PdfDocument document, CarbonEstimationReport report)
         {
@@ -1489,13 +1501,24 @@ namespace MelriLix.Core.Services
 
             // Resume par lot avec % du total
             y += 30;
+            if (y > page.Height.Point - 120)
+            {
+                DrawPageFooter(gfx, page);
+                page = document.AddPage();
+                page.Size = PdfSharpCore.PageSize.A4;
+                page.Orientation = PdfSharpCore.PageOrientation.Landscape;
+                gfx = XGraphics.FromPdfPage(page);
+                pageWidth = page.Width.Point;
+                DrawPageHeader(gfx, pageWidth, "Ventilation carbone par lot RE2020 (suite)");
+                y = 80;
+            }
             gfx.DrawString("Résumé par lot (% du total)", sectionFont, new XSolidBrush(NavyPrimary),
                 new XPoint(30, y));
             y += 8;
             gfx.DrawLine(new XPen(AccentBlue, 2), 30, y, 260, y);
             y += 15;
 
-            // The summary table is not paginated. It continues from wherever the lot table ended.
+            // The summary table continues from wherever the lot table ended and goes on to new pages when needed.
             if (report.LotSummaries != null && report.LotSummaries.Count > 0)
             {
                 double[] summaryCols = { 60, 140, 100, 80, 60 };
@@ -1515,6 +1538,19 @@ namespace MelriLix.Core.Services
                     };
                     y = DrawTableRow(gfx, 30, y, summaryCols, values, sIdx % 2 == 0);
                     sIdx++;
+
+                    if (y > page.Height.Point - 80)
+                    {
+                        DrawPageFooter(gfx, page);
+                        page = document.AddPage();
+                        page.Size = PdfSharpCore.PageSize.A4;
+                        page.Orientation = PdfSharpCore.PageOrientation.Landscape;
+                        gfx = XGraphics.FromPdfPage(page);
+                        pageWidth = page.Width.Point;
+                        DrawPageHeader(gfx, pageWidth, "Ventilation carbone par lot RE2020 (suite)");
+                        y = 80;
+                        y = DrawTableHeader(gfx, 30, y, summaryCols, summaryHeaders);
+                    }
                 }
             }
 
