@@ -706,10 +706,7 @@ namespace MelriLix.Core.Services
             sb.AppendLine("            continue");
             sb.AppendLine("        ids_to_select.Add(ElementId(int(rmid)))");
             sb.AppendLine("        slope_param = elem.LookupParameter('Slope')");
-            // Falls back to a second parameter name when 'Slope' is absent. A missing parameter
-            // prints 0%.
-            sb.AppendLine("        if slope_param is None:");
-            sb.AppendLine("            slope_param = elem.LookupParameter('Maximum Incline Length')");
+            // A missing parameter prints 0%.
             sb.AppendLine("        slope_val = slope_param.AsDouble() if slope_param else 0");
             sb.AppendLine("        family_name = ''");
             sb.AppendLine("        if hasattr(elem, 'Symbol') and elem.Symbol:");
@@ -844,7 +841,7 @@ namespace MelriLix.Core.Services
         private static double? GetSlope(BimElement element)
         {
             // Premier paramètre positif trouvé, par ordre de priorité
-            foreach (var paramName in new[] { "Slope", "Pente", "Maximum Incline Length", "Actual Tread Depth" })
+            foreach (var paramName in new[] { "Slope", "Pente" })
             {
                 var value = GetNumericParameter(element, paramName);
                 if (value.HasValue && value.Value > 0)
