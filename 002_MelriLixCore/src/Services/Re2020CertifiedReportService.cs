@@ -174,7 +174,7 @@ namespace MelriLix.Core.Services
                     {
                         IcConstruction = carbonReport.TotalIcPerM2,
                         IcEnergie = carbonReport.TotalIcEnergiePerM2,
-                        IsCompliant = carbonReport.IsCompliant,
+                        IsCompliant = Re2020Versions.IsCompliantForVersion(targetVersion, carbonReport.Compliance),
                         BuildingType = carbonReport.Compliance?.BuildingType,
                         ReferenceArea = carbonReport.ReferenceArea,
                         Re2020Version = targetVersion
