@@ -45,6 +45,10 @@ namespace MelriLix.Core.Services
                 // One value expression feeds both comparisons. It is evaluated again in each
                 // comparison.
                 var paramValue = GetParameterValueExpression(elementParam, rule.Parameter);
+                expression = Expression.AndAlso(expression, Expression.Call(
+                    Expression.Property(elementParam, "Parameters"),
+                    typeof(Dictionary<string, object>).GetMethod("ContainsKey"),
+                    Expression.Constant(rule.Parameter)));
                 
                 if (rule.MinValue.HasValue)
                 {
