@@ -285,7 +285,7 @@ namespace MelriLix.Core.Services
             // A non-numeric indent or progress is ignored silently and keeps the default.
             if (parts.Length > 8 && int.TryParse(parts[8].Trim(), out indent)) task.IndentLevel = indent;
             double progress;
-            if (parts.Length > 9 && double.TryParse(parts[9].Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out progress)) task.ProgressPercent = progress;
+            if (parts.Length > 9 && double.TryParse(parts[9].Trim().Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out progress)) task.ProgressPercent = progress;
 
             return task;
         }
