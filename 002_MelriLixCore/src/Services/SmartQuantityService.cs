@@ -313,7 +313,7 @@ namespace MelriLix.Core.Services
                     LotCode = lotCode,
                     LotName = lotName,
                     LineCount = groupLines.Count,
-                    ElementCount = groupLines.Sum(l => l.ElementCount),
+                    ElementCount = groupLines.SelectMany(l => l.ElementIds).Distinct().Count(),
                     TotalArea = groupLines.Where(l => string.Equals(l.Unit, "m²", StringComparison.OrdinalIgnoreCase)).Sum(l => l.Quantity),
                     TotalVolume = groupLines.Where(l => string.Equals(l.Unit, "m³", StringComparison.OrdinalIgnoreCase)).Sum(l => l.Quantity),
                     TotalLength = groupLines.Where(l => string.Equals(l.Unit, "ml", StringComparison.OrdinalIgnoreCase)).Sum(l => l.Quantity)
