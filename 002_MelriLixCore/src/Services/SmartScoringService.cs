@@ -1349,8 +1349,8 @@ namespace MelriLix.Core.Services
                         .Select(e => {
                             string v = null;
                             // This reads both spellings of the key, and the first non-empty one
-                            // wins. It assumes Parameters is non-null on every wall of the
-                            // category.
+                            // wins. A wall without Parameters yields no value.
+                            if (e.Parameters == null) return v;
                             if (e.Parameters.TryGetValue("FireRating", out object val) && val != null)
                                 v = val.ToString().Trim();
                             if (string.IsNullOrEmpty(v) && e.Parameters.TryGetValue("Fire Rating", out object val2) && val2 != null)
