@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using MelriLix.Core.Abstractions;
 using MelriLix.Core.Models;
@@ -82,15 +83,15 @@ namespace MelriLix.Core.Spatial
         {
             coord = null;
 
-            // "Location" wins over "BoundingBox". double.TryParse uses the current culture, so
-            // "1.5,2" may fail under a comma-decimal culture.
+            // "Location" wins over "BoundingBox". Numbers are parsed with the invariant culture, so
+            // "1.5,2" reads as the two values 1.5 and 2.
             if (element.Parameters.TryGetValue("Location", out var loc) &&
                 loc is string locStr)
             {
                 var parts = locStr.Split(',');
                 if (parts.Length == 2 &&
-                    double.TryParse(parts[0], out var x) &&
-                    double.TryParse(parts[1], out var y))
+                    double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x) &&
+                    double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y))
                 {
                     coord = new Coordinate(x, y);
                     return true;
@@ -104,8 +105,8 @@ namespace MelriLix.Core.Spatial
                 // third only has to be present.
                 var parts = bboxStr.Split('x');
                 if (parts.Length == 3 &&
-                    double.TryParse(parts[0], out var width) &&
-                    double.TryParse(parts[1], out var height))
+                    double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var width) &&
+                    double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var height))
                 {
                     // A size string carries no position, so the centre of a box anchored at the
                     // origin is used: "4x2x3" -> (2, 1).
@@ -136,8 +137,8 @@ namespace MelriLix.Core.Spatial
 
             var parts = bboxStr.Split('x');
             if (parts.Length == 3 &&
-                double.TryParse(parts[0], out var width) &&
-                double.TryParse(parts[1], out var height))
+                double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var width) &&
+                double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var height))
             {
                 // The element is treated as an origin-anchored box; the query envelope is tested
                 // against that, not the element's actual position.
