@@ -859,7 +859,10 @@ public partial class RevitExtractor : IBimExtractor
 
             // Longueurs (pieds → mètres)
             if (spec.Equals(UnitTypeId.Meters) || spec.Equals(UnitTypeId.Feet) ||
-                spec.Equals(UnitTypeId.Millimeters) || spec.Equals(UnitTypeId.Centimeters))
+                spec.Equals(UnitTypeId.Millimeters) || spec.Equals(UnitTypeId.Centimeters) ||
+                spec.Equals(UnitTypeId.Inches) || spec.Equals(UnitTypeId.FractionalInches) ||
+                spec.Equals(UnitTypeId.FeetFractionalInches) || spec.Equals(UnitTypeId.Decimeters) ||
+                spec.Equals(UnitTypeId.MetersCentimeters))
             {
                 return UnitUtils.ConvertFromInternalUnits(rawValue, UnitTypeId.Meters);
             }

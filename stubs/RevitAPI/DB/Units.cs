@@ -32,6 +32,11 @@ public static class UnitTypeId
     public static ForgeTypeId Meters { get; } = new("meters");
     public static ForgeTypeId Centimeters { get; } = new("centimeters");
     public static ForgeTypeId Millimeters { get; } = new("millimeters");
+    public static ForgeTypeId Decimeters { get; } = new("decimeters");
+    public static ForgeTypeId MetersCentimeters { get; } = new("metersCentimeters");
+    public static ForgeTypeId Inches { get; } = new("inches");
+    public static ForgeTypeId FractionalInches { get; } = new("fractionalInches");
+    public static ForgeTypeId FeetFractionalInches { get; } = new("feetFractionalInches");
     public static ForgeTypeId SquareFeet { get; } = new("squareFeet");
     public static ForgeTypeId SquareMeters { get; } = new("squareMeters");
     public static ForgeTypeId CubicFeet { get; } = new("cubicFeet");
