@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Threading;
@@ -20,6 +21,12 @@ namespace MelriLix.UI.Helpers
         private static readonly List<WeakReference<LocalizeExtension>> _instances =
             new List<WeakReference<LocalizeExtension>>();
         private static bool _eventRegistered;
+
+        /// <summary>
+        /// Keeps each tracked extension alive exactly as long as the element it targets.
+        /// </summary>
+        private static readonly ConditionalWeakTable<DependencyObject, List<LocalizeExtension>> _owners =
+            new ConditionalWeakTable<DependencyObject, List<LocalizeExtension>>();
 
         private DependencyObject _targetObject;
         private DependencyProperty _targetProperty;
@@ -56,6 +63,7 @@ namespace MelriLix.UI.Helpers
                     // Only extensions attached to a dependency property can be updated later, so
                     // only they are tracked.
                     _instances.Add(new WeakReference<LocalizeExtension>(this));
+                    _owners.GetValue(_targetObject, k => new List<LocalizeExtension>()).Add(this);
                 }
             }
 
