@@ -547,8 +547,9 @@ namespace MelriLix.UI.ViewModels
             }
             // CancelAnalysis reads this field, so it must hold the new source before the first
             // awaited step.
-            _analysisCts = new CancellationTokenSource();
-            var cancellationToken = _analysisCts.Token;
+            var analysisCts = new CancellationTokenSource();
+            _analysisCts = analysisCts;
+            var cancellationToken = analysisCts.Token;
 
             IsAnalysisRunning = true;
             try
@@ -669,13 +670,12 @@ namespace MelriLix.UI.ViewModels
             finally
             {
                 // The field is cleared before disposal so that CancelAnalysis sees null rather
-                // than a disposed source. The local copy keeps a concurrent replacement from being
-                // disposed here.
-                var cts = _analysisCts;
-                _analysisCts = null;
+                // than a disposed source. Only this run's own source is cleared and disposed, so a
+                // concurrent replacement is left untouched.
+                if (ReferenceEquals(_analysisCts, analysisCts)) _analysisCts = null;
                 try
                 {
-                    cts?.Dispose();
+                    analysisCts.Dispose();
                 }
                 catch
                 {
@@ -2195,8 +2195,9 @@ namespace MelriLix.UI.ViewModels
             // Annule une analyse précédente si ce n'est pas la première
             _analysisCts?.Cancel();
             try { _analysisCts?.Dispose(); } catch { }
-            _analysisCts = new System.Threading.CancellationTokenSource();
-            var cancellationToken = _analysisCts.Token;
+            var analysisCts = new System.Threading.CancellationTokenSource();
+            _analysisCts = analysisCts;
+            var cancellationToken = analysisCts.Token;
 
             try
             {
@@ -2215,11 +2216,10 @@ namespace MelriLix.UI.ViewModels
             }
             finally
             {
-                // The field is cleared before disposal, as in AnalyzeAsync, so cancel requests
-                // never reach a disposed source.
-                var cts = _analysisCts;
-                _analysisCts = null;
-                try { cts?.Dispose(); } catch { }
+                // As in AnalyzeAsync, only this run's own source is cleared before disposal, so
+                // cancel requests never reach a disposed source and a newer run keeps its own.
+                if (ReferenceEquals(_analysisCts, analysisCts)) _analysisCts = null;
+                try { analysisCts.Dispose(); } catch { }
             }
         }
 
@@ -2262,7 +2262,17 @@ namespace MelriLix.UI.ViewModels
                 ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             // The file count is taken only to confirm with the user and to stop on an empty
             // folder. The service enumerates the folder again itself.
-            var files = Directory.GetFiles(directoryPath, "*.ifc", searchOption);
+            string[] files;
+            try
+            {
+                files = Directory.GetFiles(directoryPath, "*.ifc", searchOption);
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = MelriLix.Core.Localization.LocalizationService.Format("Batch_Error", ex.Message);
+                _logger.Error("Erreur batch processing : " + ex.Message, ex);
+                return;
+            }
 
             if (files.Length == 0)
             {
@@ -2278,8 +2288,9 @@ namespace MelriLix.UI.ViewModels
 
             _analysisCts?.Cancel();
             try { _analysisCts?.Dispose(); } catch { }
-            _analysisCts = new System.Threading.CancellationTokenSource();
-            var cancellationToken = _analysisCts.Token;
+            var analysisCts = new System.Threading.CancellationTokenSource();
+            _analysisCts = analysisCts;
+            var cancellationToken = analysisCts.Token;
 
             try
             {
@@ -2316,9 +2327,8 @@ namespace MelriLix.UI.ViewModels
             }
             finally
             {
-                var cts = _analysisCts;
-                _analysisCts = null;
-                try { cts?.Dispose(); } catch { }
+                if (ReferenceEquals(_analysisCts, analysisCts)) _analysisCts = null;
+                try { analysisCts.Dispose(); } catch { }
             }
         }
 
