@@ -337,6 +337,7 @@ namespace MelriLix.UI.ViewModels
             // run, so changes the caller makes later are seen.
             _elements = elements;
             GenerateCommand.NotifyCanExecuteChanged();
+            LinkTasksCommand.NotifyCanExecuteChanged();
         }
 
         private void ExecuteGenerate()
@@ -375,11 +376,12 @@ namespace MelriLix.UI.ViewModels
                 IsGenerated = true;
 
                 BuildStepSummaries();
-                // IsGenerated and the summaries are set before CurrentStep is assigned. If
-                // CurrentStep was already 0 from an earlier run, SetProperty sees no change and
-                // UpdateVisibleElements is not called, so the visible elements and label from the
-                // earlier report can remain.
-                CurrentStep = 0;
+                // IsGenerated and the summaries are set before CurrentStep is assigned. The step is
+                // reset directly and the visible elements refreshed explicitly, so they always
+                // reflect the new report even if CurrentStep was already 0.
+                _currentStep = 0;
+                OnPropertyChanged(nameof(CurrentStep));
+                UpdateVisibleElements();
 
                 StatusMessage = LocalizationService.Format("Phasing_Generated", _report.Steps.Count, _report.TotalElements);
             }
@@ -584,6 +586,8 @@ namespace MelriLix.UI.ViewModels
                 }
 
                 _importedTasks = _lastImportResult.Tasks;
+                _linkingReport = null;
+                HasLinkingReport = false;
                 // A new collection object is assigned rather than filling the existing one, so
                 // PropertyChanged must be raised explicitly for the view to rebind.
                 ImportedTasks = new ObservableCollection<ScheduleTask>(_importedTasks);
