@@ -776,7 +776,7 @@ public partial class RevitExtractor : IBimExtractor
                 bimElement.Parameters["BoundingBox_Width"] = width;
                 bimElement.Parameters["BoundingBox_Height"] = height;
                 bimElement.Parameters["BoundingBox_Depth"] = depth;
-                bimElement.Parameters["BoundingBox"] = $"{width:F2}x{height:F2}x{depth:F2}";
+                bimElement.Parameters["BoundingBox"] = FormattableString.Invariant($"{width:F2}x{height:F2}x{depth:F2}");
                 
                 // Stocker les coordonnées min/max pour calcul d'espacement
                 var minX = UnitUtils.ConvertFromInternalUnits(bbox.Min.X, UnitTypeId.Meters);
@@ -786,11 +786,11 @@ public partial class RevitExtractor : IBimExtractor
                 var maxY = UnitUtils.ConvertFromInternalUnits(bbox.Max.Y, UnitTypeId.Meters);
                 var maxZ = UnitUtils.ConvertFromInternalUnits(bbox.Max.Z, UnitTypeId.Meters);
 
-                bimElement.Parameters["BoundingBoxMin"] = $"{minX:F4},{minY:F4},{minZ:F4}";
-                bimElement.Parameters["BoundingBoxMax"] = $"{maxX:F4},{maxY:F4},{maxZ:F4}";
+                bimElement.Parameters["BoundingBoxMin"] = FormattableString.Invariant($"{minX:F4},{minY:F4},{minZ:F4}");
+                bimElement.Parameters["BoundingBoxMax"] = FormattableString.Invariant($"{maxX:F4},{maxY:F4},{maxZ:F4}");
                 // Plan location is the box's minimum corner in X and Y, not the element's
                 // insertion point.
-                bimElement.Parameters["Location"] = $"{UnitUtils.ConvertFromInternalUnits(bbox.Min.X, UnitTypeId.Meters):F2},{UnitUtils.ConvertFromInternalUnits(bbox.Min.Y, UnitTypeId.Meters):F2}";
+                bimElement.Parameters["Location"] = FormattableString.Invariant($"{UnitUtils.ConvertFromInternalUnits(bbox.Min.X, UnitTypeId.Meters):F2},{UnitUtils.ConvertFromInternalUnits(bbox.Min.Y, UnitTypeId.Meters):F2}");
                 
                 // Calculer le volume depuis bounding box pour portes/fenêtres
                 bimElement.Parameters["Volume_BBox"] = width * height * depth;
