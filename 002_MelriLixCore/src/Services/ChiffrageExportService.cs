@@ -211,8 +211,7 @@ namespace MelriLix.Core.Services
             foreach (var rule in rules)
             {
                 // Several rules can match the same elements (walls feed 01.01, 01.01.V and 08.01),
-                // so one element can appear on several lines; this is intended and ElementCount is
-                // summed per lot, not deduplicated.
+                // so one element can appear on several lines; a lot counts each element once.
                 var matching = FilterElements(elements, rule);
 
                 if (matching.Count == 0) continue;
@@ -289,7 +288,7 @@ namespace MelriLix.Core.Services
                     LotCode = g.Key,
                     LotName = LotNames.TryGetValue(g.Key, out var n) ? n : $"Lot {g.Key}",
                     LineCount = g.Count(),
-                    ElementCount = g.Sum(l => l.ElementCount),
+                    ElementCount = g.SelectMany(l => l.ElementIds).Distinct().Count(),
                     Subtotal = g.Any(l => l.TotalPrice.HasValue) ? g.Where(l => l.TotalPrice.HasValue).Sum(l => l.TotalPrice.Value) : (double?)null,
                 })
                 .OrderBy(s => s.LotCode)
