@@ -33,6 +33,8 @@ public class LibraryClassesTests
         Assert.True(bounded(Wall("B", 0.5)));
         Assert.False(bounded(Wall("C", 0.6)));
         Assert.False(bounded(Wall("D"))); // clé requise absente : court-circuit avant la lecture
+        // Une borne sur un paramètre non requis et absent refuse l'élément sans lever d'exception.
+        Assert.False(parser.CompileRule(new RuleDefinition { Parameter = "Thickness", MinValue = 0.1 })(Wall("F")));
         // Une règle sans condition accepte tout élément.
         Assert.True(parser.CompileRule(new RuleDefinition())(Wall("E")));
     }
@@ -112,6 +114,9 @@ public class LibraryClassesTests
         });
         Assert.Equal(("THICK", false, SeverityLevel.Warning), (range.RuleId, range.IsValid, range.Severity));
         Assert.Equal(new[] { "W2", "W3" }, range.FailedElementIds);
+        // Une règle sans Parameter ne vérifie que les paramètres requis.
+        var required = await checker.CheckRuleAsync(elements, new RuleDefinition { Id = "REQ", Category = "Walls", RequiredParameters = new() { "Thickness" } });
+        Assert.Equal(new[] { "W3" }, required.FailedElementIds);
 
         elements[0].Parameters["IsExternal"] = "True";
         elements[1].Parameters["IsExternal"] = "0";

@@ -125,6 +125,17 @@ public class ModuleJobsTests
         Assert.Equal("Non conforme — critique", result.GlobalComplianceLabel);
         Assert.Contains(result.CriticalIssues, i => i.Contains(PorteP1));
 
+        // ERP_R_5 : une unité de passage (0,90 m) pour 50 personnes ; 600 m² font 60 personnes, donc 2 UP (1,80 m).
+        var hall = new List<BimElement>
+        {
+            new MepElement { Id = "S1", Category = "Rooms", Level = "RDC", Parameters = { ["Area"] = 600.0 } },
+            new Door { Id = "P1", Category = "Doors", Level = "RDC", Width = 0.8 },
+            new Door { Id = "P2", Category = "Doors", Level = "RDC", Width = 0.8 }
+        };
+        var r5 = await services.GetRequiredService<IFireSafetyService>().AnalyzeAsync(hall, new FireSafetyOptions { ErpType = "ERP_R", ErpCategory = "5", CheckEgress = true });
+        var hallEgress = Assert.Single(r5.EgressResults);
+        Assert.Equal((60, 2, 1.8, false), (hallEgress.OccupantLoad, hallEgress.ExitCount, hallEgress.MinRequiredWidth, hallEgress.IsCompliant));
+
         var export = services.GetRequiredService<IFireSafetyExportService>();
         var dir = TestEnvironment.NewTempDir();
         export.ExportExcel(result, Path.Combine(dir, "feu.xlsx"));
