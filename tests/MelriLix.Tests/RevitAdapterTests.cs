@@ -1,3 +1,4 @@
+using System.Globalization;
 using Autodesk.Revit.DB;
 using MelriLix.Bootstrapper;
 using MelriLix.Core.Abstractions;
@@ -23,7 +24,8 @@ public class RevitAdapterTests
         var wallType = doc.Add(new WallType { Name = "Béton 20 cm", Width = 0.2 / Ft });
         var wall = doc.Add(new Autodesk.Revit.DB.Wall { Name = "Béton 20 cm", Category = new Category(BuiltInCategory.OST_Walls, "Murs"), LevelId = level.Id, TypeId = wallType.Id,
             BoundingBox = new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(5 / Ft, 0.2 / Ft, 3 / Ft) } });
-        wall.Parameters.Add(new Parameter("Longueur", 5 / Ft, UnitTypeId.Meters, BuiltInParameter.CURVE_ELEM_LENGTH));
+        // Affichée en pieds-pouces comme dans un projet impérial ; la valeur interne reste en pieds.
+        wall.Parameters.Add(new Parameter("Longueur", 5 / Ft, UnitTypeId.FeetFractionalInches, BuiltInParameter.CURVE_ELEM_LENGTH));
         wall.Parameters.Add(new Parameter("Surface", 15 / (Ft * Ft), UnitTypeId.SquareMeters, BuiltInParameter.HOST_AREA_COMPUTED));
         wall.MaterialIds.Add(concrete.Id);
 
@@ -49,6 +51,8 @@ public class RevitAdapterTests
     [Fact]
     public async Task TheOpenDocumentLoadsThroughTheRevitRegistration()
     {
+        // La culture d'un poste français, qui écrit 0,2 et non 0.2.
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
         var doc = BuildDocument();
         using var services = Container(doc, validLicence: true);
         var models = services.GetRequiredService<IModelService>();
@@ -60,8 +64,12 @@ public class RevitAdapterTests
         var door = Assert.Single(elements.OfType<CoreModels.Door>());
         var floor = Assert.Single(elements.OfType<CoreModels.Floor>());
         Assert.Equal(5.0, wall.Length, 6);
+        Assert.Equal(5.0, (double)wall.Parameters["Longueur"]!, 6);
         Assert.Equal(15.0, wall.Area, 6);
         Assert.Equal("Béton", wall.Material);
+        // Les lecteurs (conflits, comparaison, index spatial) lisent ces textes avec la culture invariante.
+        Assert.Equal(("0.00,0.00", "5.00x0.20x3.00", "5.0000,0.2000,3.0000"),
+            (wall.Parameters["Location"], wall.Parameters["BoundingBox"], wall.Parameters["BoundingBoxMax"]));
         Assert.Equal(0.9, door.Width, 6);
         Assert.Equal(wall.Id, door.Parameters["Host Id"]?.ToString());
         Assert.Equal(50.0, floor.Area, 6);
