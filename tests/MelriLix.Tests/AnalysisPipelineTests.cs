@@ -110,11 +110,13 @@ public class AnalysisPipelineTests
         var wallArea = quantities.Lines.Single(l => l.PosteCCTP == "01.01");
         Assert.Equal((25.11, 2), (wallArea.Quantity, wallArea.ElementCount));
         Assert.Equal(3.0 + 5.0 + 9.0, quantities.LotSummaries.Single(s => s.LotCode == "01").TotalLength, 6); // poteau + poutre + murs
+        Assert.Equal(6, quantities.LotSummaries.Single(s => s.LotCode == "01").ElementCount); // murs, dalle, poteau, poutre, toiture : une fois chacun
 
         var bordereau = sp.GetRequiredService<ChiffrageExportService>().BuildBordereau(elements, null, path);
         Assert.Equal("rooms", Assert.Single(bordereau.UnmappedCategories));
         Assert.Equal(new[] { "01", "04", "05", "07", "08" }, bordereau.LotSummaries.Select(s => s.LotCode));
         Assert.Equal(1, bordereau.Lines.Single(l => l.PosteCCTP == "05.01").Quantity);
+        Assert.Equal(6, bordereau.LotSummaries.Single(s => s.LotCode == "01").ElementCount);
 
         // 8. Scoring IA : la fenêtre n'a ni allège ni type de vitrage
         var smart = sp.GetRequiredService<ISmartScoringService>().Analyze(elements, results, validationReport, path);
