@@ -73,7 +73,7 @@ public class PlanningAndComparisonTests
         "TaskId;Name;Start;End;Discipline;Level;Categories\n" +
         "T1;Structure;2025-03-03;2025-03-14;Structure;Niveau 1;columns,beams,floors\n" +
         "T2;Murs;2025-03-10;2025-03-28;Gros oeuvre;Niveau 1;walls\n" +
-        "T3;Menuiseries;31/03/2025;11/04/2025;Menuiserie;Niveau 1;doors,windows\n" +
+        "T3;Menuiseries;31/03/2025;11/04/2025;Menuiserie;Niveau 1;doors,windows;;0;45,5\n" +
         "T4;Ligne sans dates;;;Structure;Niveau 1;walls\n";
 
     private const string PlanningXml =
@@ -103,7 +103,7 @@ public class PlanningAndComparisonTests
         Assert.True(csv.Success, csv.ErrorMessage);
         Assert.Equal(new[] { "T1", "T2", "T3" }, csv.Tasks.Select(t => t.TaskId));
         var t3 = csv.Tasks[2];
-        Assert.Equal((new DateTime(2025, 3, 31), new DateTime(2025, 4, 11), "Niveau 1"), (t3.StartDate, t3.EndDate, t3.Level));
+        Assert.Equal((new DateTime(2025, 3, 31), new DateTime(2025, 4, 11), "Niveau 1", 45.5), (t3.StartDate, t3.EndDate, t3.Level, t3.ProgressPercent));
         Assert.Equal(new[] { "doors", "windows" }, t3.LinkedCategories);
         Assert.Equal(1, csv.SkippedLines);
         Assert.Contains("Ligne 5", Assert.Single(csv.Warnings));
