@@ -1,6 +1,6 @@
 // Stand-in (remplacement minimal) de l'API Revit (Autodesk.Revit.DB, fournie par le programme hôte Revit,
-// non disponible ici) : seuls les membres appelés par MelriLix (004_MelriLixRevitAdapters et le démarrage
-// de l'add-in dans 005_MelriLixUI). Le document est construit en mémoire par l'appelant (Add).
+// non disponible ici) : seuls les membres appelés par MelriLix (MelriLix.Revit et le démarrage
+// de l'add-in dans MelriLix.UI). Le document est construit en mémoire par l'appelant (Add).
 using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB;

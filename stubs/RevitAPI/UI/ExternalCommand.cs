@@ -1,6 +1,6 @@
 // Stand-in (remplacement minimal) de l'API d'interface de Revit (Autodesk.Revit.UI, fournie par le programme
 // hôte Revit, non disponible ici) : seuls les membres appelés par le démarrage de l'add-in MelriLix
-// (005_MelriLixUI/src/RevitCommand.cs). Ici, rien n'appelle la commande : Revit le fait à l'exécution.
+// (MelriLix.UI/src/RevitCommand.cs). Ici, rien n'appelle la commande : Revit le fait à l'exécution.
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI;
