@@ -17,7 +17,7 @@ using PdfSharpCore.Pdf.IO;
 namespace MelriLix.Tests;
 
 /// <summary>
-/// One test per module job of the program's tabs (issue 7): clashes, fire safety, accessibility,
+/// One test per module job of the program's tabs: clashes, fire safety, accessibility,
 /// corrections, carbon and the RE2020 certified report, each through the service the program's
 /// container resolves.
 /// </summary>

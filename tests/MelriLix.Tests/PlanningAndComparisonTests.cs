@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 namespace MelriLix.Tests;
 
 /// <summary>
-/// Phasage et planning, comparaison de versions, batch et analytics (issue 7) : chaque job passe par
+/// Phasage et planning, comparaison de versions, batch et analytics : chaque job passe par
 /// le service que le programme résout de son conteneur, avec un double de licence enregistré après
 /// AddCoreServices.
 /// </summary>

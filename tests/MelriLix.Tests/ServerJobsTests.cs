@@ -15,7 +15,7 @@ using Newtonsoft.Json.Linq;
 namespace MelriLix.Tests;
 
 /// <summary>
-/// Jobs that talk to a server (issue 10). Each test answers from its own listener on 127.0.0.1;
+/// Jobs that talk to a server. Each test answers from its own listener on 127.0.0.1;
 /// no test reaches a host named in the code.
 /// </summary>
 public class ServerJobsTests
