@@ -104,7 +104,7 @@ namespace MelriLix.UI
                 MainWindow = mainWindow;
                 mainWindow.Show();
 
-                // Ecran d'accueil premier demarrage (Phase 5.8). Modal, dismissable.
+                // Ecran d'accueil premier demarrage. Modal, dismissable.
                 ShowWelcomeScreenIfNeeded(mainWindow);
 
                 // Action demandée par --action=<nom> (casse ignorée) ; un nom inconnu va au défaut d'ApplyStartupAction
@@ -115,18 +115,18 @@ namespace MelriLix.UI
                     mainWindow.ApplyStartupAction(action);
                 }
 
-                // License validation différée (D-002) : une HttpRequestException au startup ne doit plus
+                // License validation différée : une HttpRequestException au startup ne doit plus
                 // jamais être vue comme "invalid: true". Cf. ILicenseManager.StartDeferredValidationAsync.
                 var licenseManager = Services.GetService<ILicenseManager>();
                 // Not awaited. Licence validation runs in the background and does not hold up the
                 // main window.
                 licenseManager?.StartDeferredValidationAsync();
 
-                // Auto-update check en arrière-plan (Phase 5.9). Si une version plus
+                // Auto-update check en arrière-plan. Si une version plus
                 // récente est trouvée, prompt user.
                 _ = CheckForUpdatesAsync();
 
-                // Telemetrie opt-in (Phase 5.12). Premier demarrage : prompt modal RGPD
+                // Telemetrie opt-in. Premier demarrage : prompt modal RGPD
                 // si TelemetrySettings.PromptShown == false.
                 // Tardif 3s pour ne pas bloquer le welcome screen ni le bootstrap.
                 _ = Task.Run(async () =>

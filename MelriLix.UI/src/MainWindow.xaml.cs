@@ -65,7 +65,7 @@ namespace MelriLix.UI
         }
 
         /// <summary>
-        /// RM-72 — Handler invoked when <see cref="ILicenseManager.LicenseStateChanged"/> fires.
+        /// Handler invoked when <see cref="ILicenseManager.LicenseStateChanged"/> fires.
         /// Bounces the resync onto the WPF dispatcher to avoid cross-thread UI access when
         /// background work trips the event.
         /// </summary>
@@ -102,7 +102,7 @@ namespace MelriLix.UI
         }
 
         /// <summary>
-        /// RM-12: subscribes to the rule collection so any add / remove triggers a
+        /// Subscribes to the rule collection so any add / remove triggers a
         /// debounced save of the current rules to <c>UserRulesPath</c>. Setting
         /// <c>Rules.AutoSave = false</c> disables this entirely.
         /// Debounce (<see cref="AutoSaveDebounceMs"/>) batches rapid edits into one save.
@@ -190,7 +190,7 @@ namespace MelriLix.UI
         }
 
         /// <summary>
-        /// RM-51 — Apply a startup action requested via <c>--action=…</c>.
+        /// Apply a startup action requested via <c>--action=…</c>.
         /// <para>
         /// <see cref="StartupAction.RunAnalysis"/> selects the Results tab and triggers
         /// <see cref="MainViewModel.AnalyzeCommand"/> when it can execute.

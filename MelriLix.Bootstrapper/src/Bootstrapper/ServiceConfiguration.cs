@@ -80,7 +80,7 @@ namespace MelriLix.Bootstrapper
             services.AddSingleton<IAnalysisSnapshotBuilder, AnalysisSnapshotBuilder>();
             services.AddSingleton<IBimCharterComplianceService, BimCharterComplianceService>();
 
-            // ========== LAYER 5 (v9): Model Health Dashboard ==========
+            // ========== LAYER 5: Model Health Dashboard ==========
             services.AddSingleton<ModelHealthDashboardService>();
             // Callers of the interface get the secured wrapper. The concrete service stays
             // registered on its own so the wrapper can receive it.
@@ -89,14 +89,14 @@ namespace MelriLix.Bootstrapper
                     sp.GetRequiredService<ModelHealthDashboardService>(),
                     sp.GetRequiredService<Core.Services.Security.SecuredFeatureExecutor>()));
 
-            // ========== LAYER 5 (v9): Quantitatifs intelligents (BPU/DPGF) ==========
+            // ========== LAYER 5: Quantitatifs intelligents (BPU/DPGF) ==========
             services.AddSingleton<SmartQuantityService>();
             services.AddSingleton<ISmartQuantityService>(sp =>
                 new SecuredSmartQuantityService(
                     sp.GetRequiredService<SmartQuantityService>(),
                     sp.GetRequiredService<Core.Services.Security.SecuredFeatureExecutor>()));
 
-            // ========== LAYER 5b (v2.9): Bilan carbone automatique ==========
+            // ========== LAYER 5b: Bilan carbone automatique ==========
             services.AddSingleton<CarbonEstimationService>();
             services.AddSingleton<Core.Licensing.FeatureGuard>();
             // This wrapper also needs IComputeGateway and the licensing services; resolution fails
@@ -110,17 +110,17 @@ namespace MelriLix.Bootstrapper
                     sp.GetRequiredService<MelriLix.Core.Configuration.IConfigurationManager>(),
                     sp.GetRequiredService<ILogger>()));
 
-            // ========== LAYER 5c (v2.7): Rapport Re2020 Certifié CSTB ==========
+            // ========== LAYER 5c: Rapport Re2020 Certifié CSTB ==========
             services.AddSingleton<IRe2020CertifiedReportService, Re2020CertifiedReportService>();
 
-            // ========== LAYER 5d (v15.03 + v15.24): CCTP Forensics + Marketplace Orchestrator ==========
+            // ========== LAYER 5d: CCTP Forensics + Marketplace Orchestrator ==========
             services.AddSingleton<ChiffrageExportService>();
             services.AddSingleton<IChiffrageExportService>(sp =>
                 new SecuredChiffrageExportService(
                     sp.GetRequiredService<ChiffrageExportService>(),
                     sp.GetRequiredService<Core.Services.Security.SecuredFeatureExecutor>()));
 
-            // ========== LAYER 5 (absorb v9): Advanced BIM quality + automation ==========
+            // ========== LAYER 5: Advanced BIM quality + automation ==========
             services.AddSingleton<IDataExploitationService, DataExploitationService>();
             services.AddSingleton<IAutoCorrectionService, AutoCorrectionService>();
             services.AddSingleton<IDynamoExportService, DynamoExportService>();
@@ -134,7 +134,7 @@ namespace MelriLix.Bootstrapper
                     sp.GetRequiredService<BatchProcessingService>(),
                     sp.GetRequiredService<Core.Services.Security.SecuredFeatureExecutor>()));
 
-            // ========== LAYER 5 (absorb BimOpsStudio v9.0b+): Clash detection, phasing, schedule ==========
+            // ========== LAYER 5: Clash detection, phasing, schedule ==========
             // BcfExportService est disponible pour les contextes Revit ET non-Revit (WPF/CLI).
             services.AddSingleton<MelriLix.Core.Services.BcfExportService>();
             services.AddSingleton<IClashDetectionService, ClashDetectionService>();
@@ -147,7 +147,7 @@ namespace MelriLix.Bootstrapper
             services.AddSingleton<ITemporalConflictDetector, TemporalConflictDetector>();
             services.AddSingleton<ScheduleExportService>();
 
-            // ========== LAYER 5 (absorb MelriLix v5.2): FireSafety + Thermal ==========
+            // ========== LAYER 5: FireSafety + Thermal ==========
             // Les services concrets pures calc (FireSafetyService, ThermalComplianceService, etc.)
             // sont enregistrés ici car ils n'appellent pas l'API Revit.
             services.AddSingleton<IFireSafetyService, FireSafetyService>();
@@ -157,13 +157,13 @@ namespace MelriLix.Bootstrapper
             services.AddSingleton<ThermalBridgeDetector>();
             services.AddSingleton<ThermalReportGenerator>();
 
-            // ========== LAYER 6 (absorb merge v3): Analytics ==========
+            // ========== LAYER 6: Analytics ==========
             services.AddSingleton<IStatisticsCalculator, StatisticsCalculator>();
             services.AddSingleton<IAnomalyDetector, AnomalyDetector>();
             services.AddSingleton<ITrendAnalyzer, TrendAnalyzer>();
             services.AddSingleton<AnalyticsEngine>();
 
-            // ========== LAYER 5 (absorb MelriLix v9.5): PRO services ==========
+            // ========== LAYER 5: PRO services ==========
             services.AddSingleton<ILicenseSignatureVerifier, LicenseSignatureVerifier>();
             services.AddSingleton<LicenseManager>();
             // The license interfaces are forwarded to the single LicenseManager registration, so
@@ -171,7 +171,7 @@ namespace MelriLix.Bootstrapper
             services.AddSingleton<ILicenseManager>(sp => sp.GetRequiredService<LicenseManager>());
             services.AddSingleton<IEmbeddedPublicKeyProvider>(sp => sp.GetRequiredService<LicenseManager>());
 
-            // ========== LAYER 5 (absorb merge): Server Compute Engine ==========
+            // ========== LAYER 5: Server Compute Engine ==========
             services.AddSingleton<IFeatureAuthorizationProvider>(sp => sp.GetRequiredService<LicenseManager>());
             services.AddSingleton<IComputeCache, ComputeCache>();
             services.AddSingleton<IServerComputeService, ServerComputeService>();

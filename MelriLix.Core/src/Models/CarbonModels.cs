@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace MelriLix.Core.Models
 {
     /// <summary>
-    /// Résumé ACV agrégé pour un lot (CC1).
+    /// Résumé ACV agrégé pour un lot.
     /// </summary>
     public class CarbonLotAcvSummary
     {
@@ -180,7 +180,7 @@ namespace MelriLix.Core.Models
         public List<string> Warnings { get; set; } = new List<string>();
 
         // ========================================
-        // Phase B : niveaux de conformité multiples
+        // Niveaux de conformité multiples
         // ========================================
 
         /// <summary>Détail des seuils et de la conformité par jalon.</summary>
@@ -188,7 +188,7 @@ namespace MelriLix.Core.Models
         public Re2020Compliance Compliance { get; set; }
 
         // ========================================
-        // Phase D : Type de surface + Iccons+D
+        // Type de surface + Iccons+D
         // ========================================
 
         /// <summary>Impact carbone construction intégrant l'étape D.</summary>
@@ -200,7 +200,7 @@ namespace MelriLix.Core.Models
         public ReferenceAreaType ReferenceAreaType { get; set; }
 
         // ========================================
-        // Phase CC1 : ACV par étape
+        // ACV par étape
         // ========================================
 
         /// <summary>Totaux agrégés par module ACV en kgCO2eq.</summary>

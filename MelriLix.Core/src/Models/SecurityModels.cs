@@ -170,7 +170,7 @@ namespace MelriLix.Core.Models
         }
     }
     /// <summary>
-    /// Rapport complet de santé du modèle (Phase 5.0).
+    /// Rapport complet de santé du modèle.
     /// Agrège tous les résultats de validation en un score unique.
     /// </summary>
     public class ModelHealthDashboard
@@ -218,7 +218,7 @@ namespace MelriLix.Core.Models
         [JsonProperty("dataQuality")]
         public DataQualityMetrics DataQuality { get; set; } = new DataQualityMetrics();
 
-        // ── Tendances et incidents (V2 Enhanced) ────────────────
+        // ── Tendances et incidents ──────────────────────────────
         [JsonProperty("scoreTrend")]
         public ScoreTrend ScoreTrend { get; set; }
 

@@ -13,7 +13,7 @@ using MelriLix.Core.Rules;
 namespace MelriLix.Core.Services
 {
     /// <summary>
-    /// M10 — Service de traitement batch de plusieurs fichiers IFC.
+    /// Service de traitement batch de plusieurs fichiers IFC.
     /// Valide et évalue chaque fichier séquentiellement, consolide les résultats.
     /// </summary>
     public class BatchProcessingService : IBatchProcessingService

@@ -11,7 +11,7 @@ using MelriLix.Core.Models;
 namespace MelriLix.Core.Services
 {
     /// <summary>
-    /// R12 — Service d'export BCF 2.1 : génère un paquet BCF depuis une comparaison de versions.
+    /// Service d'export BCF 2.1 : génère un paquet BCF depuis une comparaison de versions.
     /// Chaque VersionDelta (changement/ajout/suppression) devient un Topic BCF.
     /// </summary>
     public class BcfExportService

@@ -15,7 +15,7 @@ namespace MelriLix.Core.Services
     public class RuleStorage : IRuleStorage
     {
         /// <summary>
-        /// Types de règles valides. Correspond exactement aux noms du enum RuleType v1.2.
+        /// Types de règles valides. Correspond exactement aux noms du enum RuleType.
         /// </summary>
         private static readonly HashSet<string> ValidRuleTypes = new HashSet<string>(
             StringComparer.OrdinalIgnoreCase) { "Quantitative", "QC" };
@@ -127,7 +127,7 @@ namespace MelriLix.Core.Services
         /// Vérifie que :
         ///   - chaque élément est un objet JSON
         ///   - la propriété RuleId est présente et non-vide
-        ///   - la propriété RuleType est dans {Quantitative, QC} (PascalCase v1.2)
+        ///   - la propriété RuleType est dans {Quantitative, QC} (PascalCase)
         ///   - la propriété Category est présente et non-vide
         ///   - la propriété Severity (si présente) est dans {Blocking, Warning, Info}
         /// </summary>
@@ -157,7 +157,7 @@ namespace MelriLix.Core.Services
                     errors.Add($"Règle [{i}] : propriété 'RuleId' manquante ou vide.");
                 }
 
-                // RuleType — requis, dans l'enum v1.2
+                // RuleType — requis, dans l'enum
                 string ruleType = item["RuleType"]?.Value<string>();
                 if (string.IsNullOrWhiteSpace(ruleType))
                 {
