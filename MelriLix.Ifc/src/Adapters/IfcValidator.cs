@@ -35,8 +35,6 @@ namespace MelriLix.Ifc.Adapters
             { "Beams", new List<string> { "Name" } }
         };
 
-        // BIM-47 v1.0 hotfix Bug4 (V1.0.5)
-        //
         // Table de reference IFC standard : classe IFC entitee -> Property Sets standards attendus
         // Sans ces Psets, les parametres Revit (types) ne sont pas exportes
         // et les proprietaires BET ne peuvent pas valider au moment du transfert documentaire.
@@ -54,7 +52,7 @@ namespace MelriLix.Ifc.Adapters
             { "IIfcRoof", new List<string> { "Pset_RoofCommon" } }
         };
 
-        // Table des MVD (Model View Definition) connues pour validation BIM-49
+        // Table des MVD (Model View Definition) connues pour validation
         private static readonly HashSet<string> KnownValidMvds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "CoordinationView_V2.0", "CoordinationView",
@@ -109,7 +107,7 @@ namespace MelriLix.Ifc.Adapters
                     ? options.RequiredParametersByCategory
                     : DefaultRequiredParameters;
 
-                // 0. IFC Schema & Syntax (BIM-81)
+                // 0. IFC Schema & Syntax
                 report.Checks.Add(CheckIfcSchema(model, filePath));
 
                 // 1. Catégories présentes
@@ -121,18 +119,18 @@ namespace MelriLix.Ifc.Adapters
                 // 3. Détection IfcBuildingElementProxy
                 report.Checks.Add(DetectProxies(model));
 
-                // 4. Structure spatiale IFC — BIM-32 ISO 19650-2 §17.3
+                // 4. Structure spatiale IFC — ISO 19650-2 §17.3
                 //    Vérifie : chaque élément est rattaché à IfcSpatialStructureElement
                 //    (IfcSite / IfcBuilding / IfcStorey) via IfcRelContainedInSpatialStructure
                 //    ou IfcRelAggregates
                 report.Checks.Add(CheckSpatialStructure(model));
 
-                // 5. Géoréférencement — BIM-46
+                // 5. Géoréférencement
                 //    Vérifie RefLatitude/RefLongitude/RefElevation sur IfcSite
                 //    Coordonnées aberrantes → game-breaker pour la coordination BET
                 report.Checks.Add(CheckGeoreferencing(model));
 
-                // 6. Ouvertures (HAB) — BIM-44
+                // 6. Ouvertures (HAB)
                 //    Vérifie que les IfcOpeningElement sont bien associés à une porte/fenêtre
                 //    via IfcRelFillsElement (remplissage). Un trou non rempli est une erreur
                 //    fréquente du transfert Revit → IFC.
@@ -151,10 +149,10 @@ namespace MelriLix.Ifc.Adapters
                 report.Checks.Add(CheckProjectUnits(model));
 
                 // 10. Property Sets standard (Pset_WallCommon, Pset_DoorCommon, etc.)
-                //     BIM-47 Bug4 : parametres Revit non exportes sans ces Psets
+                //     Parametres Revit non exportes sans ces Psets
                 report.Checks.Add(CheckStandardPropertySets(model));
 
-                // 11. MVD declaree dans FILE_DESCRIPTION (BIM-49)
+                // 11. MVD declaree dans FILE_DESCRIPTION
                 //     buildingSMART MVD (Model View Definition) conformite
                 report.Checks.Add(CheckMvdDeclaration(model, filePath));
 
@@ -521,7 +519,7 @@ namespace MelriLix.Ifc.Adapters
             }
 
             // Coordonnées projet aberrantes : placement IfcProject beaucoup trop loin
-            // (game-breaker BIM-46 : impossible de coordonner avec un voisin/infra)
+            // (impossible de coordonner avec un voisin/infra)
             var project = model.Instances.OfType<IIfcProject>().FirstOrDefault();
             if (project != null)
             {
@@ -535,10 +533,10 @@ namespace MelriLix.Ifc.Adapters
                         var bldPlacement = firstBuilding.ObjectPlacement as IIfcLocalPlacement;
                         if (bldPlacement != null)
                         {
-                            var relPlamt = bldPlacement.RelativePlacement as IIfcAxis2Placement3D;
-                            if (relPlamt != null && relPlamt.Location is not null)
+                            var relativePlacement = bldPlacement.RelativePlacement as IIfcAxis2Placement3D;
+                            if (relativePlacement != null && relativePlacement.Location is not null)
                             {
-                                var coords = relPlamt.Location.Coordinates.ToList();
+                                var coords = relativePlacement.Location.Coordinates.ToList();
                                 if (coords.Count >= 2)
                                 {
                                     double x = (double)coords[0];
@@ -566,7 +564,7 @@ namespace MelriLix.Ifc.Adapters
                 catch { /* best-effort */ }
             }
 
-            // TrueNorth (BIM-46 geolocalisation IFC pour bureaux d'etudes)
+            // TrueNorth (geolocalisation IFC pour bureaux d'etudes)
             // Verifie dans IfcGeometricRepresentationContext si TrueNorth est defini
             try
             {
@@ -585,8 +583,8 @@ namespace MelriLix.Ifc.Adapters
                         {
                             hasTrueNorth = true;
                             // Verifier validite : direction non nulle
-                            var dim = ctx.TrueNorth;
-                            var dirs = dim.DirectionRatios.ToList();
+                            var trueNorth = ctx.TrueNorth;
+                            var dirs = trueNorth.DirectionRatios.ToList();
                             if (dirs.Count >= 2)
                             {
                                 double x = (double)dirs[0];
@@ -1037,7 +1035,7 @@ namespace MelriLix.Ifc.Adapters
         }
 
         // ===========================================================
-        // BIM-47 v1.0 hotfix Bug4 : Property Sets standard IFC manquants
+        // Property Sets standard IFC manquants
         // ===========================================================
         // Cette validation detecte les elements IFC pour lesquels les Property Sets
         // standards (Pset_*Common) ne sont pas presents. Sans ces Psets :
@@ -1051,7 +1049,7 @@ namespace MelriLix.Ifc.Adapters
             int missingCount = 0;
 
             // Set pour identifier les Psets additionnels (non-standard)
-            var allFoundPsetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var nonStandardPsetNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int elementsOnlyWithCustomPsets = 0;
 
             // Each element is counted once per type key it belongs to; a type matched by two keys
@@ -1068,7 +1066,7 @@ namespace MelriLix.Ifc.Adapters
                 foreach (var elem in elements)
                 {
                     totalElements++;
-                    var foundPsetIds = new List<string>();
+                    var foundPsetNames = new List<string>();
 
                     // Parcourt IsDefinedBy (IfcRelDefinesByProperties) pour trouver les Psets
                     try
@@ -1089,7 +1087,7 @@ namespace MelriLix.Ifc.Adapters
                                 // A property set without a name is recorded as an empty string,
                                 // which never matches an expected name and is ignored by the
                                 // non-standard scan below.
-                                foundPsetIds.Add(psSet.Name ?? "");
+                                foundPsetNames.Add(psSet.Name ?? "");
                             }
                             // Soit IfcPropertySetDefinitionSelect = selection
                             else if (propSetDef != null)
@@ -1106,7 +1104,7 @@ namespace MelriLix.Ifc.Adapters
                                         {
                                             if (item is IIfcPropertySet psNested)
                                             {
-                                                foundPsetIds.Add(psNested.Name ?? "");
+                                                foundPsetNames.Add(psNested.Name ?? "");
                                             }
                                         }
                                     }
@@ -1120,7 +1118,7 @@ namespace MelriLix.Ifc.Adapters
                     // Verifie si les Psets standard attendus sont presents
                     foreach (var expectedPset in expectedPsets)
                     {
-                        bool found = foundPsetIds.Any(n =>
+                        bool found = foundPsetNames.Any(n =>
                             string.Equals(n, expectedPset, StringComparison.OrdinalIgnoreCase));
                         if (!found)
                         {
@@ -1145,7 +1143,7 @@ namespace MelriLix.Ifc.Adapters
                     }
 
                     // Collecte des Psets non-standard
-                    foreach (var psetName in foundPsetIds)
+                    foreach (var psetName in foundPsetNames)
                     {
                         // Names starting with Pset_, Qto_ or BaseQuantities are treated as
                         // standard and never reported as custom, even when they are not in the
@@ -1155,7 +1153,7 @@ namespace MelriLix.Ifc.Adapters
                             !psetName.StartsWith("Qto_", StringComparison.OrdinalIgnoreCase) &&
                             !psetName.StartsWith("BaseQuantities", StringComparison.OrdinalIgnoreCase))
                         {
-                            allFoundPsetNames.Add(psetName);
+                            nonStandardPsetNames.Add(psetName);
                         }
                     }
                 }
@@ -1170,20 +1168,20 @@ namespace MelriLix.Ifc.Adapters
             }
 
             // Signalement si des Psets non-standard sont presents
-            if (allFoundPsetNames.Count > 0 && issues.Count < 100)
+            if (nonStandardPsetNames.Count > 0 && issues.Count < 100)
             {
-                string psetList = string.Join(", ", allFoundPsetNames.Take(10));
-                if (allFoundPsetNames.Count > 10)
-                    psetList += $"... (+{allFoundPsetNames.Count - 10})";
+                string psetList = string.Join(", ", nonStandardPsetNames.Take(10));
+                if (nonStandardPsetNames.Count > 10)
+                    psetList += $"... (+{nonStandardPsetNames.Count - 10})";
 
                 issues.Add(new CheckDetail
                 {
                     Type = "IfcPropertySet",
-                    Issue = $"{allFoundPsetNames.Count} Property Set(s) non-standard détecté(s) : {psetList} — conventions BET spécifiques, interopérabilité réduite"
+                    Issue = $"{nonStandardPsetNames.Count} Property Set(s) non-standard détecté(s) : {psetList} — conventions BET spécifiques, interopérabilité réduite"
                 });
             }
 
-            if (missingCount == 0 && allFoundPsetNames.Count == 0)
+            if (missingCount == 0 && nonStandardPsetNames.Count == 0)
             {
                 return CheckResult.Ok("IFC_PSET", "Property Sets standard (interopérabilité)",
                     $"{totalElements} élément(s) vérifiés — tous les Pset_*Common standard sont présents");
@@ -1192,7 +1190,7 @@ namespace MelriLix.Ifc.Adapters
             // Psets standard manquants = KO ; sinon simple signalement des conventions non-standard
             string summary = missingCount > 0
                 ? $"{missingCount}/{totalElements} élément(s) sans Property Set standard (perte de données Revit → IFC)"
-                : $"Psets standard présents — {allFoundPsetNames.Count} convention(s) BET non-standard détectée(s)";
+                : $"Psets standard présents — {nonStandardPsetNames.Count} convention(s) BET non-standard détectée(s)";
 
             // Custom Psets alone never fail the check; only a missing standard Pset gives KO, and
             // in that case the custom-Pset note travels with the details.
@@ -1202,7 +1200,7 @@ namespace MelriLix.Ifc.Adapters
         }
 
         // ===========================================================
-        // BIM-49 v1.0 hotfix : MVD (Model View Definition) manquante dans FILE_DESCRIPTION
+        // MVD (Model View Definition) manquante dans FILE_DESCRIPTION
         // ===========================================================
         // Detecte l'absence de la MVD (Model View Definition) dans le bloc FILE_DESCRIPTION
         // du header STEP IFC. La MVD declare le sous-ensemble IFC utilise pour l'echange
@@ -1286,7 +1284,7 @@ namespace MelriLix.Ifc.Adapters
         }
 
         // ===========================================================
-        // BIM-47 v1.0 hotfix Bug1bis : géométrie exportable en IFC
+        // Géométrie exportable en IFC
         // ===========================================================
         // Verifie que chaque element de construction a une representation geometrique
         // non vide (IfcShapeRepresentation avec au moins un item).
