@@ -503,10 +503,10 @@ public partial class RevitExtractor : IBimExtractor
         }
         
         // Pour les éléments non-FamilyInstance, utiliser le paramètre standard
-        var familyId = element.GetTypeId();
-        if (familyId != null && familyId != ElementId.InvalidElementId)
+        var typeId = element.GetTypeId();
+        if (typeId != null && typeId != ElementId.InvalidElementId)
         {
-            var elementType = _document.GetElement(familyId);
+            var elementType = _document.GetElement(typeId);
             if (elementType != null)
             {
                 // ALL_MODEL_FAMILY_NAME = Famille du type

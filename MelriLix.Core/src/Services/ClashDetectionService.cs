@@ -605,11 +605,11 @@ namespace MelriLix.Core.Services
             // survives, and with it its Level label, may differ between runs.
             foreach (ClashResult c in clashes)
             {
-                string pairKey = string.Compare(c.ElementIdA, c.ElementIdB, StringComparison.Ordinal) <= 0
+                string firstId = string.Compare(c.ElementIdA, c.ElementIdB, StringComparison.Ordinal) <= 0
                     ? c.ElementIdA
                     : c.ElementIdB;
-                string other = pairKey == c.ElementIdA ? c.ElementIdB : c.ElementIdA;
-                string key = $"{c.TestName}|{pairKey}|{other}";
+                string other = firstId == c.ElementIdA ? c.ElementIdB : c.ElementIdA;
+                string key = $"{c.TestName}|{firstId}|{other}";
 
                 if (seen.Add(key))
                     result.Add(c);

@@ -606,7 +606,7 @@ namespace MelriLix.Core.Services
         {
             if (string.IsNullOrEmpty(rating)) return 0;
 
-            int maxMinutes = 0;
+            int lastMinutes = 0;
             bool inNumber = false;
             int numberStart = 0;
 
@@ -625,13 +625,13 @@ namespace MelriLix.Core.Services
                 {
                     if (inNumber)
                     {
-                        // Only the last digit run in the string is kept, not the largest one,
-                        // despite the variable name. "REI 120" gives 120, while "EI 60 / 30" gives
+                        // Only the last digit run in the string is kept, not the largest one.
+                        // "REI 120" gives 120, while "EI 60 / 30" gives
                         // 30. A run that does not fit in an int fails TryParse, so the previously
                         // stored value stays. A string with no digits gives 0.
                         string numStr = rating.Substring(numberStart, i - numberStart);
                         if (int.TryParse(numStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out int num))
-                            maxMinutes = num;
+                            lastMinutes = num;
                         inNumber = false;
                     }
                 }
@@ -643,10 +643,10 @@ namespace MelriLix.Core.Services
             {
                 string numStr = rating.Substring(numberStart);
                 if (int.TryParse(numStr, NumberStyles.Integer, CultureInfo.InvariantCulture, out int num))
-                    maxMinutes = num;
+                    lastMinutes = num;
             }
 
-            return maxMinutes;
+            return lastMinutes;
         }
 
         private static bool IsFireProtectionElement(BimElement element)

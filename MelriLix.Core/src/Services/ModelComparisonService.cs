@@ -977,9 +977,9 @@ namespace MelriLix.Core.Services
 
             // The rate divides by the larger of the two totals. Example: 3 added, 2 deleted and 5
             // modified out of max(100, 101) gives about 9.9 %.
-            int totalChanges = Math.Max(baselineCount, currentCount);
-            stats.ChangePercentage = totalChanges > 0
-                ? ((double)(stats.AddedElements + stats.DeletedElements + stats.ModifiedElements) / totalChanges) * 100.0
+            int totalElements = Math.Max(baselineCount, currentCount);
+            stats.ChangePercentage = totalElements > 0
+                ? ((double)(stats.AddedElements + stats.DeletedElements + stats.ModifiedElements) / totalElements) * 100.0
                 : 0;
 
             return stats;
@@ -1250,19 +1250,19 @@ namespace MelriLix.Core.Services
             VersionComparisonOptions options)
         {
             // Indexer les suppressions et ajouts
-            var deletedByCategory = deltas.Where(d => d.Change == ChangeType.Deleted).ToList();
-            var addedByCategory = deltas.Where(d => d.Change == ChangeType.Added).ToList();
+            var deletedDeltas = deltas.Where(d => d.Change == ChangeType.Deleted).ToList();
+            var addedDeltas = deltas.Where(d => d.Change == ChangeType.Added).ToList();
 
-            if (deletedByCategory.Count == 0 || addedByCategory.Count == 0)
+            if (deletedDeltas.Count == 0 || addedDeltas.Count == 0)
                 return;
 
             // Distance max pour considérer additions/suppressions comme fusion/division (en mètres)
             const double fusionThreshold = 5.0;
 
             // Détection Division : 1 source supprimée + ≥2 ajoutés de la même catégorie proches
-            foreach (var del in deletedByCategory)
+            foreach (var del in deletedDeltas)
             {
-                var candidates = addedByCategory
+                var candidates = addedDeltas
                     .Where(a => a.MergeSplitHint == MergeSplitType.None
                         && string.Equals(a.Category, del.Category, StringComparison.OrdinalIgnoreCase)
                         && string.Equals(a.Level, del.Level, StringComparison.OrdinalIgnoreCase))
@@ -1300,12 +1300,12 @@ namespace MelriLix.Core.Services
             }
 
             // Détection Fusion : 1 cible ajoutée + ≥2 sources supprimées de la même catégorie proches
-            foreach (var addItem in addedByCategory)
+            foreach (var addItem in addedDeltas)
             {
                 if (addItem.MergeSplitHint != MergeSplitType.None)
                     continue;
 
-                var candidates = deletedByCategory
+                var candidates = deletedDeltas
                     .Where(d => d.MergeSplitHint == MergeSplitType.None
                         && string.Equals(d.Category, addItem.Category, StringComparison.OrdinalIgnoreCase)
                         && string.Equals(d.Level, addItem.Level, StringComparison.OrdinalIgnoreCase))

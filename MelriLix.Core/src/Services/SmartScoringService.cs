@@ -357,7 +357,7 @@ namespace MelriLix.Core.Services
                 // This is set when at least one type pattern is emitted. The family-level pattern
                 // is then omitted, even when other types of the family also lack the value but
                 // fell below 70%.
-                bool sgeneratedTypePattern = false;
+                bool generatedTypePattern = false;
 
                 foreach (var typeGroup in typeGroups)
                 {
@@ -402,12 +402,12 @@ namespace MelriLix.Core.Services
                         };
                         pattern.SourceCheckId = "PARAM_" + category.ToUpper();
                         patterns.Add(pattern);
-                        sgeneratedTypePattern = true;
+                        generatedTypePattern = true;
                     }
                 }
 
                 // Si pas de pattern par type, créer un pattern famille-level
-                if (!sgeneratedTypePattern)
+                if (!generatedTypePattern)
                 {
                     var pattern = new ErrorPattern
                     {

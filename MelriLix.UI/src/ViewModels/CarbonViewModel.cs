@@ -346,11 +346,11 @@ public class CarbonViewModel : ObservableObject
                 List<CarbonEmissionFactor>? factors = null;
                 // The custom base is exported if present and non-empty; otherwise the built-in
                 // default factors are written.
-                var defaultFactorsPath = _configManager.GetFullPath("Config/IniesEmissionFactors.json");
-                if (System.IO.File.Exists(defaultFactorsPath))
+                var customFactorsPath = _configManager.GetFullPath("Config/IniesEmissionFactors.json");
+                if (System.IO.File.Exists(customFactorsPath))
                 {
                     factors = Newtonsoft.Json.JsonConvert.DeserializeObject<List<CarbonEmissionFactor>>(
-                        System.IO.File.ReadAllText(defaultFactorsPath));
+                        System.IO.File.ReadAllText(customFactorsPath));
                 }
 
                 if (factors == null || factors.Count == 0)
