@@ -113,13 +113,13 @@ namespace MelriLix.Core.Services
                         string description = string.Format(
                             "{0} porte(s) ont une largeur de passage inférieure au seuil réglementaire PMR de {1:F2} m " +
                             "(Arrêté du 20/04/2017). Ces portes doivent être remplacées ou élargies.",
-                            check.NonCompliantCount, 0.9);
+                            check.NonCompliantCount, PmrConstants.MinDoorPassageWidth);
 
                         var manualSteps = new List<string>
                         {
                             "1. Sélectionner les portes signalées par leur ID dans Revit",
                             "2. Vérifier la largeur de passage (Width) dans les propriétés de type",
-                            string.Format("3. Remplacer la famille de porte par un modèle ≥ {0:F2} m (ex : 0,93 m standard PMR)", 0.9),
+                            string.Format("3. Remplacer la famille de porte par un modèle ≥ {0:F2} m (ex : 0,93 m standard PMR)", PmrConstants.MinDoorPassageWidth),
                             "4. Vérifier que l'ouverture murale est adaptée à la nouvelle largeur",
                             "5. Contrôler l'arc d'ouverture — espace libre ≥ 0,90 m côté poignée",
                             "6. Relancer l'analyse PMR pour valider la correction"
@@ -168,12 +168,12 @@ namespace MelriLix.Core.Services
                         // use the same value.
                         string description = string.Format(
                             "{0} sanitaire(s) n'ont pas une surface suffisante pour inscrire un cercle de rotation de ∅{1:F2} m (surface minimale {2:F2} m², NF P 99-611).",
-                            check.NonCompliantCount, 1.5, PmrConstants.MinRotationArea);
+                            check.NonCompliantCount, PmrConstants.MinRotationDiameter, PmrConstants.MinRotationArea);
 
                         var manualSteps = new List<string>
                         {
                             "1. Identifier les sanitaires signalés dans la vue en plan",
-                            string.Format("2. Vérifier la surface : doit permettre un cercle ∅{0:F2} m (aire ≥ {1:F2} m²)", 1.5, PmrConstants.MinRotationArea),
+                            string.Format("2. Vérifier la surface : doit permettre un cercle ∅{0:F2} m (aire ≥ {1:F2} m²)", PmrConstants.MinRotationDiameter, PmrConstants.MinRotationArea),
                             "3. Déplacer ou supprimer les équipements sanitaires obstruant l'aire de rotation",
                             "4. Si la surface est insuffisante : modifier les cloisons pour agrandir la pièce",
                             "5. Placer un cercle de référence ∅1,50 m pour vérifier visuellement la rotation fauteuil",
@@ -306,7 +306,7 @@ namespace MelriLix.Core.Services
                     continue; // paramètre non renseigné
 
                 // The threshold is inclusive: a width of exactly 0.90 m passes, 0.89 m fails.
-                bool compliant = width >= 0.9;
+                bool compliant = width >= PmrConstants.MinDoorPassageWidth;
                 if (compliant)
                 {
                     compliantCount++;
@@ -321,9 +321,9 @@ namespace MelriLix.Core.Services
                         Level = door.Level,
                         CheckType = PmrCheckType.DoorPassageWidth,
                         MeasuredValue = width,
-                        ThresholdValue = 0.9,
+                        ThresholdValue = PmrConstants.MinDoorPassageWidth,
                         Unit = "m",
-                        Issue = string.Format("Largeur de passage {0:F2} m < {1:F2} m (seuil PMR)", width, 0.9)
+                        Issue = string.Format("Largeur de passage {0:F2} m < {1:F2} m (seuil PMR)", width, PmrConstants.MinDoorPassageWidth)
                     });
                 }
             }
@@ -345,8 +345,8 @@ namespace MelriLix.Core.Services
                 NonCompliantCount = details.Count,
                 ComplianceRate = complianceRate,
                 Message = isCompliant
-                    ? string.Format("{0} porte(s) vérifiée(s) — toutes conformes (≥ {1:F2} m)", checkedCount, 0.9)
-                    : string.Format("{0}/{1} porte(s) non conformes (largeur < {2:F2} m)", details.Count, checkedCount, 0.9),
+                    ? string.Format("{0} porte(s) vérifiée(s) — toutes conformes (≥ {1:F2} m)", checkedCount, PmrConstants.MinDoorPassageWidth)
+                    : string.Format("{0}/{1} porte(s) non conformes (largeur < {2:F2} m)", details.Count, checkedCount, PmrConstants.MinDoorPassageWidth),
                 Details = details
             };
         }
@@ -421,7 +421,7 @@ namespace MelriLix.Core.Services
                         Unit = "m²",
                         Issue = string.Format(
                             "Surface {0:F2} m² < {1:F2} m² (aire de rotation ∅{2:F2} m inscrite)",
-                            area, PmrConstants.MinRotationArea, 1.5)
+                            area, PmrConstants.MinRotationArea, PmrConstants.MinRotationDiameter)
                     });
                 }
             }
@@ -493,7 +493,7 @@ namespace MelriLix.Core.Services
                         Level = ramp.Level,
                         CheckType = PmrCheckType.RampSlope,
                         MeasuredValue = 0,
-                        ThresholdValue = 0.05,
+                        ThresholdValue = PmrConstants.MaxRampSlope,
                         Unit = "ratio",
                         Issue = "Pente de la rampe non renseignée — vérification manuelle requise"
                     });
@@ -503,7 +503,7 @@ namespace MelriLix.Core.Services
                 checkedCount++;
                 // The slope is a ratio and the limit is inclusive: 0.05 passes. A value of 0.06
                 // fails and is shown as "6.0%".
-                bool compliant = slope.Value <= 0.05;
+                bool compliant = slope.Value <= PmrConstants.MaxRampSlope;
 
                 if (compliant)
                 {
@@ -519,7 +519,7 @@ namespace MelriLix.Core.Services
                         Level = ramp.Level,
                         CheckType = PmrCheckType.RampSlope,
                         MeasuredValue = Math.Round(slope.Value, 4),
-                        ThresholdValue = 0.05,
+                        ThresholdValue = PmrConstants.MaxRampSlope,
                         Unit = "ratio",
                         Issue = string.Format(
                             "Pente {0:F1}% > {1:F0}% (seuil PMR)",
@@ -574,7 +574,7 @@ namespace MelriLix.Core.Services
             sb.AppendLine(string.Format("door_ids = [{0}]", FormatIdList(elementIds)));
             // InvariantCulture keeps the decimal point in the generated Python. Under a French
             // culture, 0.9 would print as "0,9", which Python reads as a tuple.
-            sb.AppendLine(string.Format("MIN_WIDTH = {0}  # metres", 0.9.ToString(CultureInfo.InvariantCulture)));
+            sb.AppendLine(string.Format("MIN_WIDTH = {0}  # metres", PmrConstants.MinDoorPassageWidth.ToString(CultureInfo.InvariantCulture)));
             sb.AppendLine();
             sb.AppendLine("ids_to_select = List[ElementId]()");
             sb.AppendLine("print('=== Rapport portes PMR non conformes ===')");
@@ -693,7 +693,7 @@ namespace MelriLix.Core.Services
             sb.AppendLine(string.Format("ramp_ids = [{0}]", FormatIdList(elementIds)));
             // InvariantCulture for the same reason as MIN_WIDTH: the value must be a Python float
             // literal.
-            sb.AppendLine(string.Format("MAX_SLOPE = {0}  # ratio (5%)", 0.05.ToString(CultureInfo.InvariantCulture)));
+            sb.AppendLine(string.Format("MAX_SLOPE = {0}  # ratio (5%)", PmrConstants.MaxRampSlope.ToString(CultureInfo.InvariantCulture)));
             sb.AppendLine();
             sb.AppendLine("ids_to_select = List[ElementId]()");
             sb.AppendLine("print('=== Rapport rampes PMR — pente non conforme ===')");

@@ -1085,7 +1085,7 @@ namespace MelriLix.Core.Services
             var isCompliant = Re2020Versions.IsCompliantForVersion(targetVersion, report.Compliance);
             var threshold = Re2020Versions.GetThresholdForVersion(targetVersion, report.Compliance);
             var verdictBg = isCompliant
-                ? XColor.FromArgb(255, 232, 245, 233)
+                ? CertifiedBg
                 : XColor.FromArgb(255, 253, 237, 237);
             var verdictStroke = isCompliant ? SuccessGreen : ErrorRed;
 

@@ -228,10 +228,7 @@ public partial class ComparisonViewModel : ObservableObject
         foreach (var m in result.MaterialChanges)
             MaterialChanges.Add(m);
 
-        int added = AddedCount;
-        int deleted = DeletedCount;
-        int modified = ModifiedCount;
-        ComparisonSummary = $"{result.BaselineLabel} → {result.CurrentLabel} : {added} ajouté(s), {deleted} supprimé(s), {modified} modifié(s), {UnchangedCount} inchangé(s) ({ChangePercentage:F1}% de changements) — {result.ComparisonDuration.TotalSeconds:F1}s";
+        ComparisonSummary = $"{result.BaselineLabel} → {result.CurrentLabel} : {AddedCount} ajouté(s), {DeletedCount} supprimé(s), {ModifiedCount} modifié(s), {UnchangedCount} inchangé(s) ({ChangePercentage:F1}% de changements) — {result.ComparisonDuration.TotalSeconds:F1}s";
 
         // The heuristic-match suffix is added only when at least one heuristic match occurred.
         // With two such matches the summary ends in " [2 match(s) heuristique(s)]".
