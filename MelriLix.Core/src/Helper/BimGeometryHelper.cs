@@ -21,7 +21,7 @@ namespace MelriLix.Core.Helper
         /// <summary>
         /// Longueur minimale plausible d'un mur ; en deçà, combinée à une hauteur excessive → permutation probable.
         /// </summary>
-        private const double MIN_WALL_HEIGHT = 1.0;
+        private const double MIN_WALL_LENGTH = 1.0;
 
         /// <summary>
         /// Épaisseur maximale plausible (au-delà → mur courbe ou aberration géométrique).
@@ -99,9 +99,7 @@ namespace MelriLix.Core.Helper
             // Example: Height 6.2 and Length 0.4 give a swap, while Height 6.2 and Length 3.0 do
             // not.
             bool heightTooLarge = height > MAX_WALL_HEIGHT;
-            // The minimum-height constant is used here as the length threshold, so both checks
-            // share the 1.0 m limit.
-            bool lengthTooSmall = length < MIN_WALL_HEIGHT;
+            bool lengthTooSmall = length < MIN_WALL_LENGTH;
 
             // After the swap, Height 6.2 and Length 0.4 become Height 0.4 and Length 6.2.
             if (heightTooLarge && lengthTooSmall)
