@@ -97,7 +97,7 @@ public class LibraryClassesTests
         Assert.Equal(new[] { "THICK", "NO_DOORS_MATCH" }, results.Select(r => r.RuleId));
         Assert.False(results[0].IsValid);
         Assert.Equal(new[] { "W2", "W3" }, results[0].FailedElementIds.OrderBy(i => i));
-        Assert.Equal("Mur trop fin : 0.05 m", results[0].Message);
+        Assert.Equal($"Mur trop fin : {0.05} m", results[0].Message);
         Assert.True(results[1].IsValid);
         Assert.Equal("OK", results[1].Message);
     }
