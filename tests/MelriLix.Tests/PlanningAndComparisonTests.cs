@@ -231,6 +231,11 @@ public class PlanningAndComparisonTests
         Assert.Equal(3, markups.Count);
         Assert.Contains(markups, m => m.Contains("<Title>Élément supprimé : Poutre B1 [beams]</Title>") && m.Contains("Priority=\"Critical\""));
         Assert.Contains(zip.Entries, e => e.FullName == "bcf.version");
+
+        // Un écart sur un paramètre ignoré laisse l'élément inchangé, y compris dans son groupe
+        current.Single(e => e.Name == "Mur Sud").Parameters["Commentaire"] = "revu";
+        var ignored = await comparison.CompareVersionsAsync(baseline, current, new VersionComparisonOptions { IgnoredParameters = { "Commentaire" } });
+        Assert.Equal((7, 7, 2), (ignored.Statistics.UnchangedElements, ignored.ByCategory.Sum(c => c.Unchanged), comparison.FilterByCategory(ignored, "walls").Statistics.UnchangedElements));
     }
 
     // ---------- Traitement par lot ----------

@@ -251,6 +251,7 @@ namespace MelriLix.Core.Services
 
             // 6. Diff propriété par propriété
             int unchangedCount = 0;
+            var unchangedMatches = new List<ElementMatch>();
             var ignoredParams = new HashSet<string>(options.IgnoredParameters ?? new List<string>(), StringComparer.OrdinalIgnoreCase);
             foreach (var match in matchPool)
             {
@@ -260,7 +261,10 @@ namespace MelriLix.Core.Services
                 if (delta.Change != ChangeType.Unchanged)
                     result.Deltas.Add(delta);
                 else
+                {
                     unchangedCount++;
+                    unchangedMatches.Add(match);
+                }
             }
 
             // 7. Calcul des statistiques
@@ -279,12 +283,9 @@ namespace MelriLix.Core.Services
             };
 
             // 9. Résumés par discipline, catégorie, niveau
-            result.ByDiscipline = BuildDisciplineSummaries(result.Deltas, unchangedCount, matchPool);
-            // These summaries count unchanged elements only from Exact matches. Matches downgraded
-            // to Unchanged in AnalyzeVersionDelta are in unchangedCount but in no per-group
-            // Unchanged count.
-            result.ByCategory = BuildCategorySummaries(result.Deltas, matchPool);
-            result.ByLevel = BuildLevelSummaries(result.Deltas, matchPool);
+            result.ByDiscipline = BuildDisciplineSummaries(result.Deltas, unchangedCount, unchangedMatches);
+            result.ByCategory = BuildCategorySummaries(result.Deltas, unchangedMatches);
+            result.ByLevel = BuildLevelSummaries(result.Deltas, unchangedMatches);
 
             // 10. Changements matériaux & quantitatif
             result.MaterialChanges = BuildMaterialChangeSummaries(result.Deltas);
@@ -1018,16 +1019,13 @@ namespace MelriLix.Core.Services
             // Ajouter les inchangés comptés depuis les matches
             foreach (var match in matches)
             {
-                if (match.Type == MatchType.Exact)
+                string disc = GetDiscipline(match.Current ?? match.Baseline);
+                if (!disciplineMap.TryGetValue(disc, out var summary))
                 {
-                    string disc = GetDiscipline(match.Current ?? match.Baseline);
-                    if (!disciplineMap.TryGetValue(disc, out var summary))
-                    {
-                        summary = new DisciplineSummary { Discipline = disc };
-                        disciplineMap[disc] = summary;
-                    }
-                    summary.Unchanged++;
+                    summary = new DisciplineSummary { Discipline = disc };
+                    disciplineMap[disc] = summary;
                 }
+                summary.Unchanged++;
             }
 
             // Calculer les taux et compteurs de base
@@ -1067,7 +1065,7 @@ namespace MelriLix.Core.Services
                 }
             }
 
-            foreach (var match in matches.Where(m => m.Type == MatchType.Exact))
+            foreach (var match in matches)
             {
                 string cat = (match.Current ?? match.Baseline).Category ?? "Unknown";
                 if (!map.TryGetValue(cat, out var summary))
@@ -1111,7 +1109,7 @@ namespace MelriLix.Core.Services
                 }
             }
 
-            foreach (var match in matches.Where(m => m.Type == MatchType.Exact))
+            foreach (var match in matches)
             {
                 string lvl = (match.Current ?? match.Baseline).Level ?? "Non défini";
                 if (!map.TryGetValue(lvl, out var summary))
