@@ -2,6 +2,7 @@ using ClosedXML.Excel;
 using MelriLix.Core.Models;
 using MelriLix.Core.Models.Thermal;
 using MelriLix.Core.Services;
+using PdfSharpCore.Pdf.IO;
 
 namespace MelriLix.Tests;
 
@@ -42,7 +43,7 @@ public class ThermalDataExtractorTests
     }
 
     [Fact]
-    public void ExcelExportOpensWithClosedXml()
+    public void ExcelAndPdfExportsOpenInTheirReaders()
     {
         var path = Path.Combine(Path.GetTempPath(), "MelriLixThermal_" + Guid.NewGuid().ToString("N") + ".xlsx");
         try
@@ -57,10 +58,15 @@ public class ThermalDataExtractorTests
             Assert.Equal("EXT", sheet.Cell(2, 1).GetString());
             Assert.Equal(0.25, sheet.Cell(2, 4).GetDouble());
             Assert.Equal(data.Count + 1, sheet.LastRowUsed()!.RowNumber());
+
+            new ThermalReportGenerator(new TestLogger()).ExportToPdf(report, Path.ChangeExtension(path, ".pdf"));
+            using var pdf = PdfReader.Open(Path.ChangeExtension(path, ".pdf"), PdfDocumentOpenMode.Import);
+            Assert.Equal(1, pdf.PageCount);
         }
         finally
         {
             File.Delete(path);
+            File.Delete(Path.ChangeExtension(path, ".pdf"));
         }
     }
 }

@@ -4,12 +4,14 @@ using MelriLix.Core.Abstractions;
 using MelriLix.Core.Models.Thermal;
 using ClosedXML.Excel;
 using Newtonsoft.Json;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Pdf;
 
 namespace MelriLix.Core.Services
 {
     /// <summary>
     /// Exporte le rapport de pré-analyse thermique en Excel (synthèse, éléments, conformité, ponts
-    /// thermiques) et en JSON.
+    /// thermiques), en PDF et en JSON.
     /// </summary>
     public class ThermalReportGenerator
     {
@@ -57,6 +59,54 @@ namespace MelriLix.Core.Services
             EnsureDirectory(outputPath);
             File.WriteAllText(outputPath, json);
             _logger.Info("Thermique — JSON exporté avec succès.");
+        }
+
+        public void ExportToPdf(ThermalAnalysisReport report, string outputPath)
+        {
+            if (report == null) throw new ArgumentNullException(nameof(report));
+            if (string.IsNullOrEmpty(outputPath)) throw new ArgumentNullException(nameof(outputPath));
+
+            _logger.Info("Thermique — Export PDF : " + outputPath);
+
+            var document = new PdfDocument();
+            document.Info.Title = "Pré-analyse thermique";
+            document.Info.Author = "MelriLix";
+
+            var page = document.AddPage();
+            page.Size = PdfSharpCore.PageSize.A4;
+            var gfx = XGraphics.FromPdfPage(page);
+            var fontTitle = new XFont("Arial", 16, XFontStyle.Bold);
+            var fontSection = new XFont("Arial", 12, XFontStyle.Bold);
+            var fontNormal = new XFont("Arial", 10, XFontStyle.Regular);
+
+            double y = 40;
+            double x = 40;
+
+            gfx.DrawString("PRÉ-ANALYSE THERMIQUE — SYNTHÈSE", fontTitle, XBrushes.DarkBlue, x, y);
+            y += 30;
+            gfx.DrawString($"Profil réglementaire : {report.RegulationProfile ?? "—"}   |   ΔT de référence : {report.ReferenceDeltaT:F1} K", fontNormal, XBrushes.Black, x, y);
+            y += 16;
+            gfx.DrawString($"Surface d'enveloppe : {report.TotalEnvelopeArea:F1} m²   |   Volume chauffé : {report.TotalHeatedVolume:F1} m³", fontNormal, XBrushes.Black, x, y);
+            y += 16;
+            gfx.DrawString($"U·A : {report.EstimatedHeatLossCoefficient:F1} W/K   |   Déperditions estimées : {report.EstimatedHeatLossWatts:F0} W", fontNormal, XBrushes.Black, x, y);
+            y += 16;
+            gfx.DrawString($"Couverture des données : {report.DataQuality?.CoveragePercent ?? 0:F1}%", fontNormal, XBrushes.Black, x, y);
+            y += 30;
+
+            gfx.DrawString($"Conformité ({report.ComplianceResults.Count})", fontSection, XBrushes.Black, x, y);
+            y += 18;
+            foreach (var c in report.ComplianceResults)
+            {
+                if (y > page.Height - 60) { page = document.AddPage(); page.Size = PdfSharpCore.PageSize.A4; gfx = XGraphics.FromPdfPage(page); y = 40; }
+                var brush = c.IsCompliant ? XBrushes.DarkGreen : XBrushes.DarkRed;
+                var mark = c.IsCompliant ? "✓" : "✗";
+                gfx.DrawString($"{mark} {c.ElementId} — {c.Category} — U {c.UValue:F2} (max {c.MaxAllowedU:F2}) — {c.RegulationReference}", fontNormal, brush, x + 10, y);
+                y += 14;
+            }
+
+            EnsureDirectory(outputPath);
+            document.Save(outputPath);
+            _logger.Info("Thermique — PDF exporté avec succès.");
         }
 
         private void CreateSummarySheet(XLWorkbook workbook, ThermalAnalysisReport report)

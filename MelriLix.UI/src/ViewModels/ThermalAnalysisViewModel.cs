@@ -462,9 +462,7 @@ namespace MelriLix.UI.ViewModels
                         _reportGenerator.ExportToJson(_report, dialog.FileName);
                         break;
                     default:
-                        var json = Newtonsoft.Json.JsonConvert.SerializeObject(_report,
-                            Newtonsoft.Json.Formatting.Indented);
-                        System.IO.File.WriteAllText(dialog.FileName, json);
+                        _reportGenerator.ExportToPdf(_report, dialog.FileName);
                         break;
                 }
 
