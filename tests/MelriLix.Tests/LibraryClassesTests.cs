@@ -50,6 +50,8 @@ public class LibraryClassesTests
         Assert.Equal((RuleType.QC, "Walls", "Area", SeverityLevel.Warning, (double?)1.0, (double?)50.0),
             (rule.Type, rule.Category, rule.Parameter, rule.Severity, rule.MinValue, rule.MaxValue));
         Assert.Throws<ArgumentException>(() => builder.CreateRuleFromTemplate("Inconnu", new()));
+        var blocking = builder.CreateRuleFromTemplate("AreaCheck", new Dictionary<string, object> { ["Severity"] = "Blocking", ["Type"] = (int)RuleType.Quantitative });
+        Assert.Equal((SeverityLevel.Blocking, RuleType.Quantitative), (blocking.Severity, blocking.Type));
 
         var fromJson = builder.CreateRuleFromJson("{\"RuleId\":\"R1\",\"RuleType\":\"QC\",\"Category\":\"Doors\",\"Parameter\":\"Width\",\"MinValue\":0.8}");
         Assert.Equal(("R1", RuleType.QC, "Doors", (double?)0.8), (fromJson.Id, fromJson.Type, fromJson.Category, fromJson.MinValue));

@@ -82,8 +82,9 @@ namespace MelriLix.Core.Services
 
         /// <summary>
         /// Each key must match a public RuleDefinition property name exactly. Unknown or read-only
-        /// keys are skipped without notice. A value that Convert.ChangeType cannot turn into the
-        /// property type throws, and the rule is not returned.
+        /// keys are skipped without notice. An enum property takes a member name or number; any
+        /// other value that Convert.ChangeType cannot turn into the property type throws, and the
+        /// rule is not returned.
         /// </summary>
         private void ApplyParameters(RuleDefinition rule, Dictionary<string, object> parameters)
         {
@@ -92,7 +93,9 @@ namespace MelriLix.Core.Services
                 var property = typeof(RuleDefinition).GetProperty(param.Key);
                 if (property != null && property.CanWrite)
                 {
-                    property.SetValue(rule, Convert.ChangeType(param.Value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType));
+                    var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+                    property.SetValue(rule, !type.IsEnum ? Convert.ChangeType(param.Value, type)
+                        : param.Value is string name ? Enum.Parse(type, name) : Enum.ToObject(type, param.Value));
                 }
             }
         }
