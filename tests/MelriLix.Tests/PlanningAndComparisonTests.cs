@@ -108,6 +108,14 @@ public class PlanningAndComparisonTests
         Assert.Equal(1, csv.SkippedLines);
         Assert.Contains("Ligne 5", Assert.Single(csv.Warnings));
 
+        // Séparateur virgule : la colonne des catégories, entre guillemets, garde ses virgules
+        var comma = Path.Combine(TestEnvironment.NewTempDir(), "planning.csv");
+        File.WriteAllText(comma, "TaskId,Name,Start,End,Discipline,Level,Categories,ParentTaskId,IndentLevel,ProgressPercent\n" +
+            "T5,Menuiseries,2025-03-31,2025-04-11,Menuiserie,Niveau 1,\"doors,windows\",T3,1,\"45,5\"\n");
+        var t5 = Assert.Single(services.GetRequiredService<IScheduleImportService>().Import(comma).Tasks);
+        Assert.Equal(new[] { "doors", "windows" }, t5.LinkedCategories);
+        Assert.Equal(("T3", 1, 45.5), (t5.ParentTaskId, t5.IndentLevel, t5.ProgressPercent));
+
         Assert.True(xml.Success, xml.ErrorMessage);
         var roof = Assert.Single(xml.Tasks);
         Assert.Equal(("10", "Couverture", new DateTime(2025, 4, 15, 17, 0, 0), 25.0), (roof.TaskId, roof.Name, roof.EndDate, roof.ProgressPercent));

@@ -118,10 +118,9 @@ namespace MelriLix.Core.Services
                         continue;
                     }
 
-                    // A plain split with no quote handling. With ',' as the separator, the
-                    // comma-separated Categories column is split across columns and shifts the
-                    // ones after it.
-                    var parts = line.Split(separator);
+                    // A field between double quotes keeps its separators, so with ',' as the
+                    // separator the Categories column is written "doors,windows".
+                    var parts = SplitCsvLine(line, separator);
                     // TaskId, Name, Start and End are required, so fewer than 4 columns cannot
                     // form a task.
                     if (parts.Length < 4)
@@ -396,6 +395,21 @@ namespace MelriLix.Core.Services
                 DateTimeStyles.None, out result) ||
                    DateTime.TryParse(value, CultureInfo.GetCultureInfo("fr-FR"),
                 DateTimeStyles.None, out result);
+        }
+
+        private static string[] SplitCsvLine(string line, char separator)
+        {
+            var parts = new List<string>();
+            var field = new StringBuilder();
+            bool quoted = false;
+            foreach (char c in line)
+            {
+                if (c == '"') quoted = !quoted;
+                else if (c == separator && !quoted) { parts.Add(field.ToString()); field.Clear(); }
+                else field.Append(c);
+            }
+            parts.Add(field.ToString());
+            return parts.ToArray();
         }
 
         private char DetectCsvSeparator(string headerLine)
