@@ -48,7 +48,7 @@ public class ReportsTests
     private static string Normalize(string text) => Regex.Replace(text, @"\s+", "");
 
     [Fact]
-    public void ExcelExportWritesTheValidationQuantityAndQcSheets()
+    public async Task ExcelExportWritesTheValidationQuantityAndQcSheets()
     {
         using var services = Services();
         var elements = SmallModel();
@@ -77,6 +77,15 @@ public class ReportsTests
         var qc = workbook.Worksheet("Contrôle Qualité");
         Assert.Equal(new[] { "WALL_THICK", "ERREUR", "Blocking", "Épaisseur; trop faible", "W2" }, Enumerable.Range(1, 5).Select(c => qc.Cell(2, c).GetString()));
         Assert.Equal("OK", qc.Cell(3, 2).GetString());
+
+        // Rapport complet : surfaces et volumes ont chacun leur total
+        var quantities = new Dictionary<string, double> { ["Walls_Area"] = 22, ["Walls_Volume"] = 4.4, ["Floors_Area"] = 50 };
+        var report = await services.GetRequiredService<IExportService>().GenerateReportAsync(new ExportData { Quantities = quantities, ProjectInfo = new ProjectInfo() }, ReportFormat.Excel);
+        using var full = new XLWorkbook(report);
+        var totals = full.Worksheet("Quantitatif");
+        File.Delete(report);
+        Assert.Equal(("TOTAL", "SUMIF(D4:D6,\"m²\",C4:C6)", "m²", "SUMIF(D4:D6,\"m³\",C4:C6)", "m³"),
+            (totals.Cell(7, 1).GetString(), totals.Cell(7, 3).FormulaA1, totals.Cell(7, 4).GetString(), totals.Cell(8, 3).FormulaA1, totals.Cell(8, 4).GetString()));
     }
 
     [Fact]
@@ -136,6 +145,13 @@ public class ReportsTests
         Assert.Contains(Normalize("Nommage des éléments KO 1 élément(s) sans nom"), pages[6]);
         Assert.All(new[] { "W1", "W2", "D1" }, id => Assert.Contains(id, pages[8]));
         Assert.Contains(Normalize($"Suggestions : 3 | Éléments concernés : {corrections.TotalAffectedElements} | Scripts : 2"), pages[9]);
+
+        // Surfaces, volumes et comptages : un total par unité
+        var mixedPath = Path.Combine(TestEnvironment.NewTempDir(), "quantites.pdf");
+        var quantities = new Dictionary<string, double> { ["Walls_Area"] = 22, ["Walls_Volume"] = 4.4, ["Doors_Count"] = 1, ["Floors_Area"] = 50 };
+        services.GetRequiredService<IExportService>().ExportToPdf(mixedPath, quantities, qc, elements, project, null);
+        using var mixed = PdfDocument.Open(mixedPath);
+        Assert.Contains(Normalize($"TOTAL {72.0:N2} m² TOTAL {4.4:N2} m³ TOTAL {1.0:N2} unité"), Normalize(mixed.GetPage(3).Text));
     }
 
     [Fact]

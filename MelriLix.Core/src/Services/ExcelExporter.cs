@@ -568,13 +568,20 @@ namespace MelriLix.Core.Services
                 row++;
             }
 
-            sheet.Cell(row, 1).Value = "TOTAL";
-            sheet.Cell(row, 1).Style.Font.Bold = true;
-            // The total sums every value regardless of unit, so areas, volumes and counts are
-            // added together. With no quantities the formula is SUM(C4:C3).
-            sheet.Cell(row, 3).FormulaA1 = $"SUM(C4:C{row - 1})";
-            sheet.Cell(row, 3).Style.Font.Bold = true;
-            sheet.Cell(row, 3).Style.NumberFormat.Format = "#,##0.00";
+            // One TOTAL row per unit of column D, so areas, volumes and counts are not added
+            // together. With no quantities a single TOTAL row is written.
+            int lastQuantityRow = row - 1;
+            foreach (var unit in Enumerable.Range(4, lastQuantityRow - 3).Select(r => sheet.Cell(r, 4).GetString()).Distinct().DefaultIfEmpty(""))
+            {
+                sheet.Cell(row, 1).Value = "TOTAL";
+                sheet.Cell(row, 1).Style.Font.Bold = true;
+                sheet.Cell(row, 3).FormulaA1 = $"SUMIF(D4:D{lastQuantityRow},\"{unit}\",C4:C{lastQuantityRow})";
+                sheet.Cell(row, 3).Style.Font.Bold = true;
+                sheet.Cell(row, 3).Style.NumberFormat.Format = "#,##0.00";
+                sheet.Cell(row, 4).Value = unit;
+                row++;
+            }
+            row--;
 
             sheet.Columns(1, 5).AdjustToContents();
             FormatAsTable(sheet, 3, row, 5);

@@ -813,11 +813,22 @@ namespace MelriLix.Core.Services
                 }
             }
             
-            // Total
-            var totalValues = new[] { "TOTAL", "", quantities.Values.Sum().ToString("N2"), "" };
-            // The total row is drawn after the pagination check. It lands at the current y, which
-            // is at most one row past the break point.
-            DrawTableRow(gfx, 50, y, colWidths, totalValues, false, true);
+            // Total, one row per unit so that areas, volumes and counts are not added together
+            foreach (var unitTotal in quantities.GroupBy(q => GetUnitForParameter(q.Key.Contains('_') ? q.Key.Split('_')[1] : q.Key)))
+            {
+                if (y > page.Height.Point - 80)
+                {
+                    DrawPageFooter(gfx, page);
+                    page = document.AddPage();
+                    page.Size = PdfSharpCore.PageSize.A4;
+                    gfx = XGraphics.FromPdfPage(page);
+                    DrawPageHeader(gfx, pageWidth, "Récapitulatif quantitatif (suite)");
+                    y = 80;
+                    y = DrawTableHeader(gfx, 50, y, colWidths, headers);
+                }
+                var totalValues = new[] { "TOTAL", "", unitTotal.Sum(q => q.Value).ToString("N2"), unitTotal.Key };
+                y = DrawTableRow(gfx, 50, y, colWidths, totalValues, false, true);
+            }
             
             DrawPageFooter(gfx, page);
         }
