@@ -161,6 +161,7 @@ public class ModuleJobsTests
         elements.Add(new Door { Id = "D2", Name = "Porte étroite", Category = "Doors", Level = "Niveau 1", Width = 0.8 });
         elements.Add(new Floor { Id = "WC1", Name = "WC PMR", Category = "Rooms", Level = "Niveau 1", Area = 1.5 });
         elements.Add(new StructuralElement { Id = "R1", Name = "Rampe d'accès", Category = "Ramps", Level = "Niveau 1", Parameters = { ["Slope"] = 0.08 } });
+        elements.Add(new StructuralElement { Id = "GC1", Name = "Main courante", Category = "Railings", Family = "Rampe bois", Level = "Niveau 1" }); // pas une rampe
         var pmr = services.GetRequiredService<IPmrAccessibilityService>();
 
         var report = pmr.CheckAccessibility(elements, SamplePath());

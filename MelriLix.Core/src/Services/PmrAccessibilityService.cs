@@ -816,6 +816,10 @@ namespace MelriLix.Core.Services
             if (cat.Contains("ramp"))
                 return true;
 
+            // Un garde-corps n'est jamais une rampe : "rampe" y désigne la main courante
+            if (cat.Contains("railing"))
+                return false;
+
             // Vérifier aussi dans famille, type, nom
             string fam = (element.Family ?? "").ToLower();
             string type = (element.Type ?? "").ToLower();
